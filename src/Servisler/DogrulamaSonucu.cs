@@ -1,0 +1,4 @@
+namespace CyteNia.Servisler;
+
+/// <summary>Kaynak doğrulama sonucu.</summary>
+public record DogrulamaSonucu(bool Gecerli, string Mesaj, string Ozet = "", string Taban = "");
