@@ -279,7 +279,7 @@ public class IcerikListesi : Grid
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(0, 0, 0, 14),
         };
-        KeyboardNavigation.SetDirectionalNavigation(panel,
+        System.Windows.Input.KeyboardNavigation.SetDirectionalNavigation(panel,
             System.Windows.Input.KeyboardNavigationMode.Continue);
         // In the `Satir` format `_sutun` is always 1, so each row holds exactly one item.
         if (_bicim == Bicim.Satir)

@@ -62,7 +62,7 @@ public class CihazlarEkrani : Ekran
         icerik.Children.Add(_durum);
         icerik.Children.Add(_liste);
 
-        var tekrar = Dugme(DilServisi.M("tekrar_ara"), (_, _) => AramayiBaslat(), ikincil: false);
+        var tekrar = Dugme(DilServisi.M("tekrar_ara"), (_, _) => AramayiBaslat(), birincil: true);
         tekrar.MinWidth = 220;
         tekrar.HorizontalAlignment = HorizontalAlignment.Left;
         tekrar.HorizontalContentAlignment = HorizontalAlignment.Center;
@@ -189,7 +189,7 @@ public class CihazlarEkrani : Ekran
         kart.Children.Add(_simdiSes);
 
         var kumanda = Dugme(DilServisi.M("kumanda"),
-            (_, _) => AnaPencere.Ac(new KumandaEkrani(cihaz)), ikincil: false);
+            (_, _) => AnaPencere.Ac(new KumandaEkrani(cihaz)), birincil: true);
         kumanda.MinWidth = 200;
         kumanda.HorizontalAlignment = HorizontalAlignment.Left;
         kumanda.HorizontalContentAlignment = HorizontalAlignment.Center;
@@ -293,7 +293,7 @@ public class CihazlarEkrani : Ekran
                 // The receiver is saved as the selection before the remote screen opens with it.
                 YayinKomutu.Sec(c);
                 AnaPencere.Ac(new KumandaEkrani(c));
-            }, ikincil: false);
+            }, birincil: true);
             // Receivers are matched by address, not by object identity, because the list holds
             // fresh instances from discovery.
             if (secili != null && secili.Adres == c.Adres)

@@ -21,7 +21,7 @@ public class DiziEkrani : Ekran
     private readonly TextBlock _durum = new();
     private List<Sezon> _sezonListesi = new();
 
-    public DiziEkrani(Kaynak kaynak, Icerik dizi) : base(dizi.Ad, anaMenu: true)
+    public DiziEkrani(Kaynak kaynak, Icerik dizi) : base(dizi.Ad, true)
     {
         _kaynak = kaynak;
         _dizi = dizi;

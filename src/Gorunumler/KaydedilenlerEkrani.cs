@@ -30,7 +30,7 @@ public class KaydedilenlerEkrani : Ekran
     private readonly IzlemeDeposu _izleme = new();
     private bool _kopyalaniyor;
 
-    public KaydedilenlerEkrani() : base(DilServisi.M("kaydedilenler"), arama: true)
+    public KaydedilenlerEkrani() : base(DilServisi.M("kaydedilenler"), true)
     {
         _kaydirma = new ScrollViewer
         {

@@ -14,7 +14,7 @@ namespace CyteNia.Gorunumler
         private readonly StackPanel _liste = new();
 
         public KaynaklarEkrani()
-            : base(DilServisi.M("kaynaklar_baslik"), kok: true)
+            : base(DilServisi.M("kaynaklar_baslik"), true)
         {
             SeritEylemi(Duzen.Dugme(DilServisi.M("kaynak_ekle"), (_, _) => AnaPencere.Ac(new KaynakEkleEkrani()), true));
 

@@ -10,7 +10,7 @@ using System.Windows.Threading;
 using CyteNia.Arayuz;
 using CyteNia.Servisler;
 using static CyteNia.Servisler.DilServisi;
-using CyteNia.Servisler.YayinProtokolu;
+using static CyteNia.Servisler.YayinProtokolu;
 
 namespace CyteNia.Gorunumler;
 
@@ -33,7 +33,7 @@ public class KumandaEkrani : Ekran
     int _sonSure;
     bool _ulasilamadiBildirildi;
 
-    public KumandaEkrani(Cihaz cihaz) : base(M("kumanda"), sol: true)
+    public KumandaEkrani(Cihaz cihaz) : base(M("kumanda"), true)
     {
         _cihaz = cihaz;
         // After each command the state is re-read, so the icon follows what the device really did
@@ -207,11 +207,11 @@ public class KumandaEkrani : Ekran
         var satir = new SaranSatir();
         // Releasing the connection happens before navigating back so the previous screen does not
         // see this device as still held.
-        var birak = Duzen.Dugme(M("baglantiyi_kes"), (_, _) => { YayinKomutu.Birak(); AnaPencere.Geri(); }, ikincil: false);
+        var birak = Duzen.Dugme(M("baglantiyi_kes"), (_, _) => { YayinKomutu.Birak(); AnaPencere.Geri(); }, birincil: true);
         birak.MinWidth = 180; birak.HorizontalAlignment = HorizontalAlignment.Left;
         birak.HorizontalContentAlignment = HorizontalAlignment.Center; birak.Margin = new Thickness(0, 0, 10, 0);
         satir.Children.Add(birak);
-        var cihazlar = Duzen.Dugme(M("cihaz_sec"), (_, _) => AnaPencere.Ac(new CihazlarEkrani()), ikincil: false);
+        var cihazlar = Duzen.Dugme(M("cihaz_sec"), (_, _) => AnaPencere.Ac(new CihazlarEkrani()), birincil: true);
         cihazlar.MinWidth = 170; cihazlar.HorizontalAlignment = HorizontalAlignment.Left;
         cihazlar.HorizontalContentAlignment = HorizontalAlignment.Center;
         satir.Children.Add(cihazlar);

@@ -47,7 +47,7 @@ namespace CyteNia.Gorunumler
             _kaynak = new KaynakDeposu().SeciliOlan();
 
             _icerikler.Gorunum = tur == IcerikTuru.Canli
-                ? IcerikListesi.Bicim.Liste : IcerikListesi.Bicim.Izgara;
+                ? IcerikListesi.Bicim.Satir : IcerikListesi.Bicim.Izgara;
             _icerikler.Secildi += Ac;
             _icerikler.FavoriKur(_kaynak?.Kimlik ?? "", AdresUret);
 

@@ -85,7 +85,7 @@ public class IzlemeDeposu
         if (tur is not null) liste = liste.Where(x => x.Tur == tur).ToList();
         // Only unfinished non-live items with more than 5 seconds watched count as resumable. Live
         // channels never qualify because KonumYaz zeroes their position.
-        if (yalnizYarim) liste = liste.Where(x => x.Tur != IcerikTuru.CANLI && !x.Bitti && x.KonumSaniye > 5).ToList();
+        if (yalnizYarim) liste = liste.Where(x => x.Tur != IcerikTuru.Canli && !x.Bitti && x.KonumSaniye > 5).ToList();
         return liste;
     }
 
@@ -112,7 +112,7 @@ public class IzlemeDeposu
             liste.RemoveAll(x => x.Anahtar == kayit.Anahtar);
             kayit.Zaman = DateTime.UtcNow;
             // A live stream has no meaningful resume point, so its position is stored as 0.
-            if (kayit.Tur == IcerikTuru.CANLI) kayit.KonumSaniye = 0;
+            if (kayit.Tur == IcerikTuru.Canli) kayit.KonumSaniye = 0;
             liste.Insert(0, kayit);
             // For example, 401 entries after the insert become 400, and the last, oldest one is
             // dropped.

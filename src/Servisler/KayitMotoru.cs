@@ -1,14 +1,9 @@
 using System.IO;
-using CyteNia.Kaynaklar;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using CyteNia.Modeller;
 
 namespace CyteNia.Servisler;
-
-public sealed record KayitIstegi(string Ad, string Adres, IcerikTuru Tur, string KaynakKimlik, string GorselAdres,
-    DateTime? PlanBaslangic = null, DateTime? PlanBitis = null, string Kunye = "",
-    int BaslangicSaniye = 0, int HedefSaniye = 0, int ToplamSaniye = 0);
 
 /// <summary>
 /// Tekrar kullanılabilir kayıt motoru. İptal ve bitiş tüm yollarda temizlenir.

@@ -34,6 +34,8 @@ public record LisansDurumu(
     public int SinirliDakika { get; init; } = LisansServisi.SinirliDakikaVarsayilan;
     /// <summary>Sunucu sinirli dakikayi imza3 ile bildirdiyse true.</summary>
     public bool SunucuDakikaBildirdi { get; init; }
+    /// <summary>Kullanim sinirli kipin durum kodu; bu durumda izin yoksa da menu acilir.</summary>
+    public const int KullanimLimiti = 3;
 }
 
 public static class LisansServisi

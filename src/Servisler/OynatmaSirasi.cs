@@ -1,0 +1,8 @@
+namespace CyteNia.Servisler;
+
+/// <summary>Oynatma sırası: önceki ve sonraki öge.</summary>
+public static class OynatmaSirasi
+{
+    public static void Kur(List<OynatmaIstegi> sira, int aktif) => throw new NotImplementedException();
+    public static bool KomsuVarMi(int yon) => throw new NotImplementedException();
+}

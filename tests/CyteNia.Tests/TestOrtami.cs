@@ -1,0 +1,21 @@
+using System.Runtime.CompilerServices;
+
+// The services keep static state (Ayarlar, LisansServisi, the stores) for the whole process.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CyteNia.Tests;
+
+internal static class TestOrtami
+{
+    /// <summary>
+    /// Gunluk.Klasor lies under LocalApplicationData, which on Linux is XDG_DATA_HOME and is ""
+    /// when the folder does not exist: point it at a fresh temporary folder before any test runs.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void Kur()
+    {
+        var klasor = Path.Combine(Path.GetTempPath(), "cytenia-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(klasor);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", klasor);
+    }
+}
