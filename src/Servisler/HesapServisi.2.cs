@@ -9,7 +9,7 @@ namespace CyteNia.Servisler;
 
 public static class HesapServisi
 {
-    private const string MerkezAdresi = "https://merkez.example/api/player-hesap";
+    private static string MerkezAdresi => Ayarlar.Metin("merkez_adresi", "https://merkez.example/api/player-hesap");
     private const string AnEposta = "hesap.eposta";
     private const string AnToken = "hesap.token";
     private const string AnAnahtar = "hesap.anahtar";
@@ -572,7 +572,7 @@ public static class HesapServisi
         return b;
     }
 
-    private static async Task<(bool ok, string mesaj, JsonObject? veri, string kod)> GonderAsync(string uc, JsonObject govde)
+    internal static async Task<(bool ok, string mesaj, JsonObject? veri, string kod)> GonderAsync(string uc, JsonObject govde)
     {
         try
         {

@@ -198,7 +198,8 @@ namespace CyteNia.Servisler
                 return false;
             }
 
-            var duz = HesapSifreleme.Coz(anahtar, paket);
+            // KaynaklariAlAsync may have replaced a stale key with the escrowed one, so it is read again.
+            var duz = HesapSifreleme.Coz(HesapServisi.Anahtar() ?? anahtar, paket);
             if (duz == null)
             {
                 Gunluk.Uyari("SENKRON paket acilamadi (anahtar uyumsuz)");
