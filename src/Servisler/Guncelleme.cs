@@ -13,7 +13,7 @@ namespace CyteNia.Servisler
     // bir betik araciligiyla calisan exe'nin yerine koyup yeniden baslatir.
     public static class GuncellemeServisi
     {
-        private const string RepoTaban = "https://repo.updates.example";
+        private static string RepoTaban => Ayarlar.Metin("guncelleme_adresi", "https://repo.updates.example");
         private const string UygulamaKodu = "cytenia-windows";
         private const string Platform = "win-x64";
         private static bool _calisiyor;

@@ -25,7 +25,7 @@ public static class TaniServisi
     private const string AnahtarSonGonderilen = "tani_son_gonderilen";
     private const string AnahtarOynatmaAcik = "oynatma_acik";
 
-    private const string MerkezUcu = "https://erp.example/api/player-hesap/hata";
+    private static string MerkezUcu => Ayarlar.Metin("tani_adresi", "https://erp.example/api/player-hesap/hata");
 
     private const int KuyrukUst = 30;
     private const int SonGonderilenUst = 10;
