@@ -19,7 +19,7 @@ public class GuncellemeTestleri : IDisposable
     public void Dispose()
     {
         _depo.Dispose();
-        Ayarlar.Sil("guncelleme_adresi");
+        TestOrtami.YerelAdresler();
         Ayarlar.Sil("tani_kapali");
         Ayarlar.Sil("guncelleme_beklenen");
         var klasor = Path.Combine(Gunluk.Klasor, "guncelleme");

@@ -27,7 +27,7 @@ public abstract class MerkezTesti : IDisposable
     {
         HesapServisi.YereliTemizle();
         File.Delete(Path.Combine(Gunluk.Klasor, "kaynaklar.json"));
-        Ayarlar.Sil("merkez_adresi");
+        TestOrtami.YerelAdresler();
         Ayarlar.Sil("emanet_ozeti");
         if (_tani.Length == 0) Ayarlar.Sil("tani_kapali"); else Ayarlar.MetinYaz("tani_kapali", _tani);
         Merkez.Dispose();

@@ -25,7 +25,7 @@ public class TaniTestleri : IDisposable
     public void Dispose()
     {
         Temizle();
-        Ayarlar.Sil("tani_adresi");
+        TestOrtami.YerelAdresler();
         Alan("_sonGonderim", DateTime.MinValue);
     }
 

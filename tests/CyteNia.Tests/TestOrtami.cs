@@ -17,5 +17,16 @@ internal static class TestOrtami
         var klasor = Path.Combine(Path.GetTempPath(), "cytenia-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(klasor);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", klasor);
+        YerelAdresler();
+    }
+
+    /// <summary>
+    /// The servers' fixed addresses are settings: between tests they point at a closed port on this
+    /// machine, so nothing a test starts in the background leaves it.
+    /// </summary>
+    internal static void YerelAdresler()
+    {
+        foreach (var anahtar in new[] { "merkez_adresi", "guncelleme_adresi", "tani_adresi" })
+            CyteNia.Servisler.Ayarlar.MetinYaz(anahtar, "http://127.0.0.1:9/kapali");
     }
 }
