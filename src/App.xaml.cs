@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Threading;
 using CyteNia.Arayuz;
 using CyteNia.Gorunumler;
 using CyteNia.Servisler;
@@ -70,6 +71,20 @@ public partial class App : System.Windows.Application
         GuncellemeServisi.BeklenenSurumuDenetle();
         ArkaplandaBaslat = e.Args.Any(a =>
             string.Equals(a, BaslangicAyari.ArkaplanArgumani, StringComparison.OrdinalIgnoreCase));
+        // Every exit is explicit (tray exit, a close that does not hide, the first-run hand-over),
+        // so neither a hidden window nor the first-run dialogs closing end the program.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        // A background start comes from the sign-in entry, which the first run has already set.
+        if (!ArkaplandaBaslat && IlkCalistirma.SoruGerekli() && KurulumSorusu())
+        {
+            // The installed copy is starting and must find the single-instance name free.
+            _tekOrnek.ReleaseMutex();
+            _tekOrnek.Dispose();
+            _tekOrnek = null;
+            StartupUri = null;
+            Shutdown();
+            return;
+        }
         BaslangicAyari.KaydiUygula();
 
         try
@@ -82,6 +97,60 @@ public partial class App : System.Windows.Application
         }
 
         KayitPlanlayici.Baslat();
+
+        TepsiSimgesi.Kur(AnaPencere.OneCagir, Cik);
+        if (ArkaplandaBaslat)
+        {
+            // With no StartupUri the window is made here and not shown; only the tray icon appears.
+            StartupUri = null;
+            new AnaPencere();
+            TepsiSimgesi.Goster(false);
+        }
+        _lisansSaati.Tick += async (_, _) => await LisansiTazele();
+        _lisansSaati.Start();
+    }
+
+    /// <summary>True once the program is leaving, so closing the window no longer hides it.</summary>
+    internal static bool Cikiyor { get; private set; }
+
+    /// <summary>Programdan çıkar; servisler ve tepsi simgesi OnExit'te kapanır.</summary>
+    internal static void Cik()
+    {
+        Cikiyor = true;
+        Current.Shutdown();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        KayitPlanlayici.Durdur();
+        GuncellemeNobetcisi.Durdur();
+        TepsiSimgesi.Kaldir();
+        base.OnExit(e);
+    }
+
+    /// <summary>
+    /// The heartbeat period. An offline check counts at most 15 minutes of the offline budget, so
+    /// a check every 15 minutes spends it at the rate the time passes.
+    /// </summary>
+    private static readonly TimeSpan LisansPeriyodu = TimeSpan.FromMinutes(15);
+
+    /// <summary>Ticks every second, so the limited countdown ends on time.</summary>
+    private readonly DispatcherTimer _lisansSaati = new() { Interval = TimeSpan.FromSeconds(1) };
+    private bool _lisansSoruluyor;
+
+    /// <summary>
+    /// The licence while running: the heartbeat on its period (TazeleAsync answers from memory
+    /// in between), then the window applies the decision.
+    /// </summary>
+    private async Task LisansiTazele()
+    {
+        // The splash screen makes the first decision; a hidden start has none, so its first tick
+        // makes it (scheduled recordings need one).
+        if (_lisansSoruluyor || (LisansServisi.SonDurum is null && !ArkaplandaBaslat)) return;
+        _lisansSoruluyor = true;
+        try { await LisansServisi.TazeleAsync(LisansPeriyodu); }
+        finally { _lisansSoruluyor = false; }
+        AnaPencere.LisansiUygula();
     }
 
     private static void OneGetirDinlemeyeBasla()
