@@ -35,6 +35,9 @@ public partial class AnaPencere : Window
         // to MainWindow as their owner.
         Application.Current.MainWindow = this;
         Title = DilServisi.M("uygulama_adi");
+        // The palette's brushes are resources, so a change of mode recolours the window too.
+        SetResourceReference(BackgroundProperty, "Zemin");
+        SetResourceReference(ForegroundProperty, "Yazi");
         OynatimKur();
         Koy(new AcilisEkrani());
 
@@ -132,8 +135,6 @@ public partial class AnaPencere : Window
     private void Koy(UIElement? ekran)
     {
         if (ekran != null) _yigin.Add(ekran);
-        // Screens read Tema when they are built, so the background follows a theme change too.
-        Background = Tema.Firca(Tema.ZeminAlt);
         EkranKatmani.Content = _yigin[^1];
         KatmanDegisti?.Invoke();
     }
