@@ -23,10 +23,12 @@ public partial class AnaPencere
         Closed += (_, _) => OynatimKapat();
     }
 
-    /// <summary>Yeni oynatıcıyı katmana koyar; pencere yoksa false.</summary>
+    /// <summary>Yeni oynatıcıyı katmana koyar; pencere yoksa ya da lisanstan geçilmediyse false.</summary>
     internal static bool OynatimYerlestir(OynatimEkrani oynatim)
     {
-        if (Ornek is not { } p) return false;
+        // Like screens, playback opens only past the licence (the menu is the root), so a remote
+        // start cannot play over the splash or the licence screen.
+        if (Ornek is not { MenudeMi: true } p) return false;
         _oynatim = oynatim;
         p.OynatimKatmani.Children.Add(oynatim);
         p.OynatimKatmani.Visibility = Visibility.Visible;

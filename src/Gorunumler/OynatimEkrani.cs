@@ -130,6 +130,19 @@ public class OynatimEkrani : UserControl
             Yeniden();
         };
         PreviewKeyDown += (_, e) => e.Handled = Tus(e.Key);
+        // The borderless mini player is moved by dragging its video; WinForms gives the device
+        // pixels that KucukOynaticiPenceresi.Kaydir takes.
+        System.Drawing.Point? tutulan = null;
+        _panel.MouseDown += (_, e) =>
+            tutulan = e.Button == System.Windows.Forms.MouseButtons.Left ? System.Windows.Forms.Control.MousePosition : null;
+        _panel.MouseUp += (_, _) => tutulan = null;
+        _panel.MouseMove += (_, _) =>
+        {
+            if (tutulan is not { } once || Window.GetWindow(_video) is not KucukOynaticiPenceresi kucuk) return;
+            var simdi = System.Windows.Forms.Control.MousePosition;
+            kucuk.Kaydir(simdi.X - once.X, simdi.Y - once.Y);
+            tutulan = simdi;
+        };
     }
 
     /// <summary>
