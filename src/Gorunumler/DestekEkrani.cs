@@ -50,6 +50,8 @@ public class DestekEkrani : Ekran
         try
         {
             var (ok, mesaj, talepler) = await IletisimServisi.TaleplerAsync();
+            // A ticket or the new-ticket form may have been opened while the list loaded.
+            if (!_govde.Children.Contains(yeni)) return;
             _durum.Text = ok ? "" : mesaj;
             if (!ok) return;
             if (talepler.Count == 0)
@@ -76,6 +78,8 @@ public class DestekEkrani : Ekran
         try
         {
             var (ok, mesaj, yazisma) = await IletisimServisi.YazismaAsync(id);
+            // Back (the list) or another view may have been drawn while the messages loaded.
+            if (_govde.Children.Count > 0) return;
             if (!ok || yazisma == null) { _durum.Text = mesaj; return; }
             _durum.Text = $"{yazisma.TalepNo} · {yazisma.Konu} · {DilServisi.M("talep_durum_" + yazisma.Durum)}";
             foreach (var m in yazisma.Mesajlar)

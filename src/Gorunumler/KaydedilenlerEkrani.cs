@@ -430,6 +430,9 @@ public class KaydedilenlerEkrani : Ekran
     {
         if (!k.OynatilabilirMi) return;
         var izleme = _izleme.Kayit(k.Anahtar);
+        // Started on its own, not from a list: a queue left by an earlier list must not step
+        // away from the recording.
+        OynatmaSirasi.Kur([], -1);
         OynatmaBaslatici.Baslat(new OynatmaIstegi
         {
             Ad = k.Ad,

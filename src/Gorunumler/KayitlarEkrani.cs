@@ -202,6 +202,9 @@ public class KayitlarEkrani : Ekran
             Pencere.Bilgi(DilServisi.M("favoriler"), DilServisi.M("kaynak_secili_degil"));
             return;
         }
+        // Started on its own, not from a list: a queue left by an earlier list must not step
+        // away from it (an episode then gets its season queue from OynatmaBaslatici).
+        OynatmaSirasi.Kur([], -1);
         OynatmaBaslatici.Baslat(new OynatmaIstegi
         {
             Ad = k.Ad, Adres = k.OynatmaAdresi, Tur = k.Tur, Anahtar = k.Anahtar,

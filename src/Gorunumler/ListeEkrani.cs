@@ -115,12 +115,16 @@ namespace CyteNia.Gorunumler
             SizeChanged += (_, _) => DuzeniUygula();
             // Layout is applied before loading so the correct category control is visible when the
             // rows first appear.
-            Loaded += (_, _) => { DuzeniUygula(); Yukle(); SenkronServisi.Baslat(false); };
+            // The sync handler is attached on every load (removed first, so only once): coming back
+            // from a film or series screen reloads the list and keeps it following later syncs.
+            Loaded += (_, _) =>
+            {
+                SenkronServisi.Tazelendi -= Tazelendi;
+                SenkronServisi.Tazelendi += Tazelendi;
+                DuzeniUygula(); Yukle(); SenkronServisi.Baslat(false);
+            };
             // The handler is removed on unload so a closed screen is not reloaded by later syncs.
-            // It is attached only in the constructor, so a screen that is loaded again after an
-            // unload stops getting these events.
             Unloaded += (_, _) => SenkronServisi.Tazelendi -= Tazelendi;
-            SenkronServisi.Tazelendi += Tazelendi;
             IlkOdak = _arama;
         }
 

@@ -71,8 +71,8 @@ public static class SenkronServisi
             {
                 // Only the type name: the message may hold the address with the credentials.
                 Gunluk.Uyari($"Katalog esitlenemedi ({tur}): {ex.GetType().Name}");
-                // An HTTP status was already reported by the client.
-                if (ex is not HttpRequestException { StatusCode: not null } && TaniServisi.BirKez("senkron " + tur + " " + ex.GetType().Name))
+                // The Xtream client already reported an HTTP status; the M3U client reports none.
+                if ((istemci is M3uIstemcisi || ex is not HttpRequestException { StatusCode: not null }) && TaniServisi.BirKez("senkron " + tur + " " + ex.GetType().Name))
                     TaniServisi.Bildir("senkron", tur + " " + ex.GetType().Name, TaniServisi.SeviyeSec(ex));
             }
         }
