@@ -47,6 +47,8 @@ public partial class App : System.Windows.Application
         if (!yeniOrnek)
         {
             CalisaniOneGetir();
+            // Shutdown only queues the exit; WPF still loads StartupUri after OnStartup.
+            StartupUri = null;
             Shutdown();
             return;
         }

@@ -23,10 +23,13 @@ public partial class AnaPencere
         Closed += (_, _) => OynatimKapat();
     }
 
-    /// <summary>Yeni oynatıcıyı katmana koyar; pencere yoksa false.</summary>
+    /// <summary>
+    /// Yeni oynatıcıyı katmana koyar; pencere yoksa false. Playback too is past the licence only:
+    /// a remote start (YayinAlicisi listens from the splash on) over the licence screen is refused.
+    /// </summary>
     internal static bool OynatimYerlestir(OynatimEkrani oynatim)
     {
-        if (Ornek is not { } p) return false;
+        if (Ornek is not { MenudeMi: true } p) return false;
         _oynatim = oynatim;
         p.OynatimKatmani.Children.Add(oynatim);
         p.OynatimKatmani.Visibility = Visibility.Visible;

@@ -48,7 +48,10 @@ public partial class AnaPencere : Window
         {
             // Escape belongs to the player while it covers the screens.
             if (e.Key != Key.Escape || (Oynatim != null && !KucukMu)) return;
-            Geri();
+            // As the back button: a screen's own back step (a sub-view back to its list) comes first.
+            var serit = ((EkranKatmani.Content as Ekran)?.Content as System.Windows.Controls.Grid)?.Children.OfType<BaslikSeridi>().FirstOrDefault();
+            if (serit?.GeriDavranisi is { } geri) geri();
+            else Geri();
             e.Handled = true;
         };
         Closing += (_, e) =>
