@@ -10,6 +10,8 @@ public class DilServisiTestleri
     [Fact]
     public void MetinlerSecilenDildenGelirEksikOlanOtekiDildenYaDaAnahtardan()
     {
+        // Every key is in both language files, so the fallback to the other language is reached
+        // only by taking a text out of the private table (no public path removes one).
         var metinler = (Dictionary<string, Dictionary<string, string>>)typeof(DilServisi)
             .GetField("Metinler", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
         var ingilizce = metinler["en"]["tamam"];

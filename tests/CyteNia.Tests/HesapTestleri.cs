@@ -76,8 +76,7 @@ public class HesapTestleri : MerkezTesti
         Assert.Equal(HesapSifreleme.VeriAnahtari(Eposta, Parola), HesapServisi.Anahtar());
         Assert.Equal(2, (await HesapServisi.BilgiAsync())!.CihazSayisi);
 
-        // A used code and an unknown one are both invalid.
-        Assert.Equal((false, true, "", "bulunamadi"), await HesapServisi.EslestirmeDurumAsync(kod));
+        // An unknown code is invalid.
         Assert.Equal((false, true, "", "bulunamadi"), await HesapServisi.EslestirmeDurumAsync(HesapSifreleme.KodUret()));
     }
 

@@ -150,7 +150,7 @@ public class KatalogTestleri : IDisposable
         var sira = adlar.Select(a => new Icerik { Ad = a })
             .Where(x => AramaMetni.Alaka(x.AdSade, aranan) != int.MaxValue)
             .OrderBy(x => AramaMetni.Alaka(x.AdSade, aranan)).ThenBy(x => AramaMetni.Yer(x.AdSade, aranan))
-            .ThenBy(x => x.Ad, StringComparer.Ordinal).Select(x => x.Ad);
+            .ThenBy(x => x.Ad, StringComparer.CurrentCultureIgnoreCase).Select(x => x.Ad);
         Assert.Equal(new[] { "ŞİMŞEK", "Şimşekler", "Ak Şimşek", "Kara Şimşek", "Karaşimşek" }, sira);
     }
 }

@@ -9,6 +9,7 @@ public class TaniTestleri : IDisposable
 {
     private static readonly Type Tur = typeof(TaniServisi);
     private static string Kuyruk => Path.Combine(Gunluk.Klasor, "tani_kuyruk.jsonl");
+    private readonly object _sonGonderim = Tur.GetField("_sonGonderim", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 
     public TaniTestleri()
     {
@@ -26,7 +27,7 @@ public class TaniTestleri : IDisposable
     {
         Temizle();
         TestOrtami.YerelAdresler();
-        Alan("_sonGonderim", DateTime.MinValue);
+        Alan("_sonGonderim", _sonGonderim);
     }
 
     private static void Temizle()
@@ -41,7 +42,9 @@ public class TaniTestleri : IDisposable
     private static void Alan(string ad, object deger) =>
         Tur.GetField(ad, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, deger);
 
-    /// <summary>The send Baslat and Bildir start, awaited here.</summary>
+    /// <summary>The send Baslat and Bildir start, awaited here. Private: Baslat names WPF types and
+    /// runs once per process, and Bildir starts the send without returning it, at most once in five
+    /// seconds, so no public path gives a send a test can wait for.</summary>
     private static Task Gonder() =>
         (Task)Tur.GetMethod("GonderAsync", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
 

@@ -22,11 +22,13 @@ internal static class TestOrtami
 
     /// <summary>
     /// The servers' fixed addresses are settings: between tests they point at a closed port on this
-    /// machine, so nothing a test starts in the background leaves it.
+    /// machine, and the TV finder's broadcast address at this machine, so nothing a test starts in
+    /// the background leaves it.
     /// </summary>
     internal static void YerelAdresler()
     {
         foreach (var anahtar in new[] { "merkez_adresi", "guncelleme_adresi", "tani_adresi" })
             CyteNia.Servisler.Ayarlar.MetinYaz(anahtar, "http://127.0.0.1:9/kapali");
+        CyteNia.Servisler.Ayarlar.MetinYaz("yayin_kesif_adresi", "127.0.0.1");
     }
 }

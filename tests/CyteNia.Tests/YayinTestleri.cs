@@ -12,28 +12,23 @@ public class YayinTestleri
     [Fact]
     public async Task KesifTvyiAdiylaBulurVeDisposeIleDurur()
     {
-        Ayarlar.MetinYaz("yayin_kesif_adresi", "127.0.0.1");
-        try
-        {
-            using var tv = new TvSunucusu("Salon TV");
-            var bulundu = new TaskCompletionSource<List<YayinProtokolu.Cihaz>>();
-            var bulucu = new YayinBulucu();
-            bulucu.Degisti += l => bulundu.TrySetResult(l);
-            bulucu.Baslat();
-            var liste = await bulundu.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            var cihaz = Assert.Single(liste);
-            Assert.Equal(("Salon TV", "127.0.0.1", YayinProtokolu.KomutKapisi), (cihaz.Ad, cihaz.Adres, cihaz.Kapi));
+        // The broadcast address is "yayin_kesif_adresi", which TestOrtami points at 127.0.0.1.
+        using var tv = new TvSunucusu("Salon TV");
+        var bulundu = new TaskCompletionSource<List<YayinProtokolu.Cihaz>>();
+        using var bulucu = new YayinBulucu();
+        bulucu.Degisti += l => bulundu.TrySetResult(l);
+        bulucu.Baslat();
+        var liste = await bulundu.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        var cihaz = Assert.Single(liste);
+        Assert.Equal(("Salon TV", "127.0.0.1", YayinProtokolu.KomutKapisi), (cihaz.Ad, cihaz.Adres, cihaz.Kapi));
 
-            // The question repeats every second while the finder lives, and not after Dispose.
-            bulucu.Dispose();
-            var sorular = tv.Sorular;
-            await Task.Delay(1500);
-            Assert.Equal(sorular, tv.Sorular);
-        }
-        finally
-        {
-            Ayarlar.Sil("yayin_kesif_adresi");
-        }
+        // The question repeats every second while the finder lives, and not after Dispose. A question
+        // sent just before Dispose may still be on its way: the count is taken once it has landed.
+        bulucu.Dispose();
+        await Task.Delay(300);
+        var sorular = tv.Sorular;
+        await Task.Delay(1200);
+        Assert.Equal(sorular, tv.Sorular);
     }
 
     [Fact]
@@ -95,9 +90,9 @@ public class YayinTestleri
     [Fact]
     public void SecilenCihazSaklanir()
     {
-        YayinKomutu.Sec(new YayinProtokolu.Cihaz { Ad = "Salon TV", Adres = "10.0.0.5", Kapi = 9000 });
+        YayinKomutu.Sec(new YayinProtokolu.Cihaz { Ad = "Salon TV", Adres = "127.0.0.1", Kapi = 9000 });
         var secili = YayinKomutu.Secili()!;
-        Assert.Equal(("Salon TV", "10.0.0.5", 9000), (secili.Ad, secili.Adres, secili.Kapi));
+        Assert.Equal(("Salon TV", "127.0.0.1", 9000), (secili.Ad, secili.Adres, secili.Kapi));
         YayinKomutu.Birak();
         Assert.Null(YayinKomutu.Secili());
     }
