@@ -270,14 +270,18 @@ public static class TaniServisi
         }
         catch (Exception ex) { Gunluk.Uyari("Tani gonderilemedi: " + ex.GetType().Name); }
 
-        // Lines appended by Kaydet while the send was in flight are overwritten by this rewrite,
-        // since only the snapshot's remainder is written back.
+        // Only what went out or was refused leaves the queue, so lines that Kaydet appended while
+        // the send was in flight stay.
         lock (_kilit)
         {
             try
             {
-                if (kalan.Count == 0) File.Delete(KuyrukYolu);
-                else File.WriteAllLines(KuyrukYolu, kalan);
+                var giden = new List<string>(satirlar);
+                foreach (var satir in kalan) giden.Remove(satir);
+                var simdiki = File.Exists(KuyrukYolu) ? File.ReadAllLines(KuyrukYolu).ToList() : [];
+                foreach (var satir in giden) simdiki.Remove(satir);
+                if (simdiki.All(string.IsNullOrWhiteSpace)) File.Delete(KuyrukYolu);
+                else File.WriteAllLines(KuyrukYolu, simdiki);
             }
             catch { /* yazılamıyorsa bir sonraki gönderimde yinelenir */ }
         }

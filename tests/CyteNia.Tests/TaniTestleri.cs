@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using CyteNia.Servisler;
 using Sunucular;
@@ -13,8 +15,8 @@ public class TaniTestleri : IDisposable
 
     public TaniTestleri()
     {
-        // Bildir sends at most once per five seconds and its fire-and-forget send may rewrite the
-        // queue under a later line; holding the window shut lets the tests send when they choose.
+        // Bildir sends at most once per five seconds and does not return its send; holding the
+        // window shut lets the tests send when they choose.
         Alan("_sonGonderim", DateTime.MaxValue);
         // Nothing leaves this machine: a free port with no listener stands for an unreachable centre.
         Ayarlar.MetinYaz("tani_adresi", $"http://127.0.0.1:{Sunucu.BosKapi()}/api/player-hesap/hata");
@@ -71,6 +73,24 @@ public class TaniTestleri : IDisposable
         Assert.Equal(2, son.Count);
         Assert.Contains("hata · deneme · ikinci", son[0]);
         Assert.Contains("bilgi · deneme · birinci", son[1]);
+    }
+
+    [Fact]
+    public async Task GonderimSurerkenGelenSatirKuyruktaKalir()
+    {
+        // A centre that takes the request and never answers holds the send open.
+        var dinleyici = new TcpListener(IPAddress.Loopback, 0);
+        dinleyici.Start();
+        Ayarlar.MetinYaz("tani_adresi", $"http://127.0.0.1:{((IPEndPoint)dinleyici.LocalEndpoint).Port}/hata");
+        TaniServisi.Bildir("deneme", "once");
+        var gonderim = Gonder();
+        using (await dinleyici.AcceptTcpClientAsync())
+            TaniServisi.Bildir("deneme", "arada");
+        dinleyici.Stop();
+        await gonderim;
+        var satirlar = Satirlar();
+        Assert.Equal(2, satirlar.Length);
+        Assert.Contains("\"arada\"", satirlar[1]);
     }
 
     [Fact]
