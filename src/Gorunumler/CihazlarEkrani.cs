@@ -31,11 +31,10 @@ public class CihazlarEkrani : Ekran
     /// </summary>
     string _sonAfis = "";
     /// <summary>
-    /// This starts out true, so the first status reading with a non-live item counts as a change
-    /// and makes the seek buttons visible. A first reading that is live keeps the buttons at their
-    /// default visibility.
+    /// The live state the seek buttons were last set for. It starts false, matching their default
+    /// visibility, so a first reading that is live hides them.
     /// </summary>
-    bool _sonCanli = true;
+    bool _sonCanli;
 
     public CihazlarEkrani() : base(DilServisi.M("tvde_oynat"), true)
     {
