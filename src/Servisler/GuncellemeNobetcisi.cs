@@ -92,9 +92,9 @@ public static class GuncellemeNobetcisi
         // kept in SonSonuc.
         var onceden = (SonSonuc?.Var ?? false);
         var yeniVar = sonuc.Var;
-        // With no stored result, the old code counts as 0. So a new result with a nonzero code
-        // raises Degisti even when Var has not changed.
-        var arka = (SonSonuc?.YeniKod ?? 0) != sonuc.YeniKod;
+        // The code counts only while an update is offered: a result without one is not kept, so
+        // its code has nothing to be compared with.
+        var arka = sonuc.Var && (SonSonuc?.YeniKod ?? 0) != sonuc.YeniKod;
         SonSonuc = sonuc.Var ? sonuc : null;
         if (sonuc.Var)
         {

@@ -162,7 +162,7 @@ public static class HesapServisi
     public static void YereliTemizle()
     {
         foreach (var k in new[] { AnEposta, AnToken, AnAnahtar, AnSurum, AnAd, AnSinir, AnSayi,
-            AnBitis, AnKalan, AnAnahtarBekliyor, AnSaglayici, AnMusteriKodu })
+            AnBitis, AnKalan, AnAnahtarBekliyor, AnSaglayici, AnMusteriKodu, AnEmanetOzeti })
             Ayarlar.Sil(k);
         Degisti?.Invoke();
     }

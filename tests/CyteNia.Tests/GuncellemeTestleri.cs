@@ -91,6 +91,10 @@ public class GuncellemeTestleri : IDisposable
             await GuncellemeNobetcisi.TazeleAsync();
             Assert.Equal(3, sayac);
             Assert.Null(GuncellemeNobetcisi.SonSonuc);
+
+            // Still no offer: nothing changed, so nothing is told.
+            await GuncellemeNobetcisi.TazeleAsync();
+            Assert.Equal(3, sayac);
         }
         finally { GuncellemeNobetcisi.Degisti -= say; }
     }

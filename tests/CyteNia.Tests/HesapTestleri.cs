@@ -28,7 +28,6 @@ public abstract class MerkezTesti : IDisposable
         HesapServisi.YereliTemizle();
         File.Delete(Path.Combine(Gunluk.Klasor, "kaynaklar.json"));
         TestOrtami.YerelAdresler();
-        Ayarlar.Sil("emanet_ozeti");
         if (_tani.Length == 0) Ayarlar.Sil("tani_kapali"); else Ayarlar.MetinYaz("tani_kapali", _tani);
         Merkez.Dispose();
     }
@@ -139,6 +138,21 @@ public class HesapTestleri : MerkezTesti
         Assert.Equal(anahtar, HesapServisi.Anahtar());
         Assert.Equal(2, HesapServisi.PaketSurumu);
         Assert.Equal(["S1", "S2"], Adlar());
+    }
+
+    [Fact]
+    public async Task YenidenAcilanHesabaAnahtarYineEmanetEdilir()
+    {
+        await HesapServisi.KayitAsync(Eposta, Parola, "Ada");
+        new KaynakDeposu().Yaz([K("S1")]);
+        await Bekle(() => HesapServisi.PaketSurumu == 1);
+        Assert.True((await HesapServisi.HesapSilAsync()).ok);
+
+        // The same e-mail and password give the new account the same key; its escrow is still empty.
+        await HesapServisi.KayitAsync(Eposta, Parola, "Ada");
+        new KaynakDeposu().Yaz([K("S2")]);
+        await Bekle(() => HesapServisi.PaketSurumu == 1);
+        Assert.True((await HesapServisi.BilgiAsync())!.EmanetVar);
     }
 
     [Fact]
