@@ -73,6 +73,11 @@ public class KatalogTestleri : IDisposable
         Assert.Empty(await EsitleAsync(false));
         Assert.Equal(new[] { IcerikTuru.Film }, await EsitleAsync(true));
         Assert.Equal(new[] { 3, 3, 1 }, Sayilar(kaynak));
+
+        // A film that moves to another category keeps its id and name; the fingerprint still sees it.
+        _panel.Katalog.Filmler.Single(x => x.Kimlik == 203).KategoriKimlik = "11";
+        Assert.Equal(new[] { IcerikTuru.Film }, await EsitleAsync(true));
+        Assert.Equal("11", _katalog.Oku(kaynak.Kimlik, IcerikTuru.Film).Icerikler.Single(x => x.Kimlik == "203").KategoriKimlik);
     }
 
     [Fact]
