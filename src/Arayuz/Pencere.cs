@@ -100,6 +100,30 @@ public static class Pencere
     public enum KayitKipi { Sure, Aralik, Tamami }
     public readonly record struct KayitSecimi(KayitKipi Kip, int Dakika, DateTime Baslangic, DateTime Bitis);
 
+    /// <summary>
+    /// Plans a chosen range or starts the recording at once (a duration in minutes becomes the
+    /// target seconds, zero none), then tells the user; the recording's id, or null on failure.
+    /// </summary>
+    public static string? KayitBaslat(KayitIstegi istek, KayitSecimi secim)
+    {
+        string? kimlik, hata;
+        if (secim.Kip == KayitKipi.Aralik)
+        {
+            istek.PlanBaslangic = secim.Baslangic;
+            istek.PlanBitis = secim.Bitis;
+            (kimlik, hata) = KayitMotoru.Planla(istek);
+        }
+        else
+        {
+            istek.HedefSaniye = secim.Kip == KayitKipi.Sure ? secim.Dakika * 60 : 0;
+            (kimlik, hata) = KayitMotoru.Baslat(istek);
+        }
+        // On failure the second value names a message key.
+        Bilgi(DilServisi.M("kaydet_yayin"), DilServisi.M(kimlik == null ? hata ?? "kayit_hatasi"
+            : secim.Kip == KayitKipi.Aralik ? "kayit_planlandi" : "kayit_basladi"));
+        return kimlik;
+    }
+
     public static KayitSecimi? KayitSor(string baslik, bool sureSecilebilir, bool tamIcerikVar, bool aralikSecilebilir = true, int varsayilanSureDk = 30, int varsayilanAralikDk = 60)
     {
         // With no duration or range choice, the mode row and its selection are hidden. Only the

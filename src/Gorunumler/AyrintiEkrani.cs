@@ -149,26 +149,10 @@ public class AyrintiEkrani : Ekran
         var secim = Pencere.KayitSor(DilServisi.M("kaydet_yayin"),
             KayitMotoru.SureSecilebilir(adres, _film.ToplamSaniye), true, KayitMotoru.AralikSecilebilir(adres, false));
         if (secim == null) return;
-        var istek = new KayitIstegi
+        Pencere.KayitBaslat(new KayitIstegi
         {
             Ad = _film.Ad, Adres = adres, Tur = IcerikTuru.Film, KaynakKimlik = _kaynak.Kimlik,
             GorselAdres = _film.GorselAdres, Kunye = _film.Kunye(), ToplamSaniye = _film.ToplamSaniye
-        };
-        string? kimlik, hata;
-        if (secim.Value.Kip == Pencere.KayitKipi.Aralik)
-        {
-            istek.PlanBaslangic = secim.Value.Baslangic;
-            istek.PlanBitis = secim.Value.Bitis;
-            (kimlik, hata) = KayitMotoru.Planla(istek);
-        }
-        else
-        {
-            // Minutes to seconds; zero means no target length.
-            istek.HedefSaniye = secim.Value.Kip == Pencere.KayitKipi.Sure ? secim.Value.Dakika * 60 : 0;
-            (kimlik, hata) = KayitMotoru.Baslat(istek);
-        }
-        // On failure the second value names a message key.
-        Pencere.Bilgi(DilServisi.M("kaydet_yayin"), kimlik == null ? DilServisi.M(hata ?? "kayit_hatasi")
-            : DilServisi.M(secim.Value.Kip == Pencere.KayitKipi.Aralik ? "kayit_planlandi" : "kayit_basladi"));
+        }, secim.Value);
     }
 }

@@ -563,27 +563,12 @@ public class OynatimEkrani : UserControl
         var secim = Pencere.KayitSor(M("kaydet_yayin"), KayitMotoru.SureSecilebilir(i.Adres, Sure()), !Canli,
             KayitMotoru.AralikSecilebilir(i.Adres, Canli));
         if (secim is not { } s) return;
-        var istek = new KayitIstegi
+        var kimlik = Pencere.KayitBaslat(new KayitIstegi
         {
             Ad = i.Ad, Adres = i.Adres, Tur = i.Tur, KaynakKimlik = i.KaynakKimlik, GorselAdres = i.GorselAdres,
             Kunye = i.Kunye, ToplamSaniye = Sure(),
-        };
-        string? kimlik, hata;
-        if (s.Kip == Pencere.KayitKipi.Aralik)
-        {
-            istek.PlanBaslangic = s.Baslangic;
-            istek.PlanBitis = s.Bitis;
-            (kimlik, hata) = KayitMotoru.Planla(istek);
-        }
-        else
-        {
-            istek.HedefSaniye = s.Kip == Pencere.KayitKipi.Sure ? s.Dakika * 60 : 0;
-            (kimlik, hata) = KayitMotoru.Baslat(istek);
-            _kayitKimlik = kimlik;
-        }
-
-        Pencere.Bilgi(M("kaydet_yayin"), M(kimlik == null ? hata ?? "kayit_hatasi"
-            : s.Kip == Pencere.KayitKipi.Aralik ? "kayit_planlandi" : "kayit_basladi"));
+        }, s);
+        if (s.Kip != Pencere.KayitKipi.Aralik) _kayitKimlik = kimlik;
         Tazele();
     }
 
