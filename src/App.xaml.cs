@@ -79,10 +79,6 @@ public partial class App : System.Windows.Application
         // A background start comes from the sign-in entry, which the first run has already set.
         if (!ArkaplandaBaslat && IlkCalistirma.SoruGerekli() && KurulumSorusu())
         {
-            // The installed copy is starting and must find the single-instance name free.
-            _tekOrnek.ReleaseMutex();
-            _tekOrnek.Dispose();
-            _tekOrnek = null;
             StartupUri = null;
             Shutdown();
             return;
@@ -259,7 +255,13 @@ public partial class App : System.Windows.Application
             if (Pencere.Onay(DilServisi.M("uygulama_adi"), DilServisi.M("kurulum_arkaplan_soru"), null, null))
                 BaslangicAyari.Yaz(true, true, true);
 
-            return IlkCalistirma.KuruleniBaslat(kurulan);
+            // The installed copy must find the single-instance name free, so it is released first;
+            // if that copy does not start, this one runs on and takes the name back.
+            _tekOrnek?.ReleaseMutex();
+            _tekOrnek?.Dispose();
+            if (IlkCalistirma.KuruleniBaslat(kurulan)) return true;
+            _tekOrnek = new Mutex(true, @"Local\CyteNia", out _);
+            return false;
         }
         catch (Exception ex)
         {

@@ -119,14 +119,15 @@ public partial class AnaPencere : Window
 
     /// <summary>
     /// The running licence check's verdict, past the licence only (the menu is the root): on a
-    /// full lock, or when limited use has run out, playback closes and the licence screen replaces
-    /// everything.
+    /// decision that is neither granted nor usage-limited, as at the splash, or when limited use
+    /// has run out, playback closes and the licence screen replaces everything.
     /// </summary>
     internal static void LisansiUygula()
     {
         if (Ornek is not { MenudeMi: true }) return;
         // The limited countdown starts on its first call, so it is asked only once the app is open.
-        if (!LisansServisi.TamKilit && LisansServisi.SinirliKalanMs() > 0) return;
+        if (LisansServisi.SonDurum is { } d && (d.Izin || d.Durum == LisansDurumu.KullanimLimiti)
+            && LisansServisi.SinirliKalanMs() > 0) return;
         if (Oynatim != null) OynatimKapat();
         Degistir(new LisansEkrani(true, true));
     }

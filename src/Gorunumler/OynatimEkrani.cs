@@ -163,6 +163,8 @@ public class OynatimEkrani : UserControl
             AnaPencere.TamEkranaDon();
         }
 
+        // A cast is seen: nothing plays in a window hidden in the tray or minimized.
+        if (uzaktan && !AnaPencere.KucukMu) AnaPencere.OneCagir();
         o.Oynat(istek, uzaktan);
     }
 
