@@ -94,7 +94,7 @@ public partial class AnaPencere
         o.VideoTak();
         p.OynatimKatmani.Visibility = Visibility.Visible;
         if (!p.IsVisible) p.Show();
-        if (p.WindowState == WindowState.Minimized) p.WindowState = WindowState.Normal;
+        if (p.WindowState == WindowState.Minimized) p.WindowState = p._sonDurum;
         p.Activate();
         o.Focus();
     }

@@ -295,7 +295,7 @@ public class OynatimEkrani : UserControl
         else _video.Loaded += IlkYukleme;
     }
 
-    private void IlkYukleme(object sender, RoutedEventArgs e)
+    private void IlkYukleme(object gonderen, RoutedEventArgs e)
     {
         _video.Loaded -= IlkYukleme;
         if (_istek != null) Calistir();
@@ -569,6 +569,8 @@ public class OynatimEkrani : UserControl
         {
             Ad = i.Ad, Adres = i.Adres, Tur = i.Tur, KaynakKimlik = i.KaynakKimlik, GorselAdres = i.GorselAdres,
             Kunye = i.Kunye, ToplamSaniye = Sure(),
+            // A duration recording of a film or an episode starts where the viewer is.
+            BaslangicSaniye = s.Kip == Pencere.KayitKipi.Sure && !Canli ? Konum() : 0,
         }, s);
         if (s.Kip != Pencere.KayitKipi.Aralik) _kayitKimlik = kimlik;
         Tazele();
@@ -590,8 +592,11 @@ public class OynatimEkrani : UserControl
         }
 
         p.WindowStyle = _eskiStil;
-        // Simge durumundaki pencere küçültülmüş kalır.
-        if (p.WindowState != WindowState.Minimized) p.WindowState = _eskiDurum;
+        // Simge durumundaki pencere küçültülmüş kalır. A window still maximized from full screen
+        // takes Normal first, as on entering, so a maximized old state is applied again.
+        if (p.WindowState == WindowState.Minimized) return;
+        p.WindowState = WindowState.Normal;
+        p.WindowState = _eskiDurum;
     }
 
     private bool Tus(Key tus)

@@ -87,6 +87,8 @@ public sealed class YayinBulucu : IDisposable
                 _adresler.Remove(adres);
                 return;
             }
+            // This PC's own receiver answers the broadcast too; it is no TV to send to.
+            if (durum.CihazAdi == YayinAlicisi.CihazAdi) return;
             cihaz.Ad = durum.CihazAdi;
             _cihazlar.Add(cihaz);
             liste = [.. _cihazlar];

@@ -7,7 +7,6 @@ namespace System.Security.Cryptography;
 public enum DataProtectionScope
 {
     CurrentUser = 0,
-    LocalMachine = 1,
 }
 
 public static class ProtectedData

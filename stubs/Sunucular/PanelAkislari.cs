@@ -4,7 +4,8 @@
 //   /KIND/u/p/ID.m3u8         HLS master playlist; its variants ID/BANDWIDTH.m3u8 are media playlists
 //                             with one-packet segments ID/BANDWIDTH/N.ts: live under /live (a sliding
 //                             window, one new segment a second, no ENDLIST), VOD otherwise (#EXT-X-ENDLIST)
-// The id selects behaviour: "404" answers 404, "bos" an empty body, an id with "map" adds #EXT-X-MAP.
+// An id the catalogue does not hold answers 404; the switches BosGovde and HlsHaritasi give an empty
+// body and add #EXT-X-MAP.
 // All content is computed: file byte i is DosyaBayti(i); an HLS packet carries its label ("2500000/3", "2500000/init").
 using System.Net;
 using System.Text;
@@ -18,6 +19,12 @@ public sealed partial class PanelSunucusu
 
     /// <summary>Segments of a VOD media playlist, each <see cref="ParcaSuresi"/> seconds.</summary>
     public int VodParcaSayisi { get; set; } = 4;
+
+    /// <summary>Every stream answers 200 with an empty body.</summary>
+    public bool BosGovde { get; set; }
+
+    /// <summary>Media playlists carry an #EXT-X-MAP init segment.</summary>
+    public bool HlsHaritasi { get; set; }
 
     public const int ParcaSuresi = 1;
     public static readonly int[] Bantlar = { 800_000, 2_500_000, 1_200_000 };
@@ -43,13 +50,13 @@ public sealed partial class PanelSunucusu
         var canli = parca[0] == "live";
         var yanit = baglam.Response;
         var kimlik = parca[3].Split('.')[0];
-        if (kimlik == "404") { await YazAsync(yanit, 404, "", "text/plain"); return true; }
-        if (kimlik == "bos") { await YazAsync(yanit, 200, "", "video/mp2t"); return true; }
+        if (!Tutar(parca[0], kimlik)) { await YazAsync(yanit, 404, "", "text/plain"); return true; }
+        if (BosGovde) { await YazAsync(yanit, 200, "", "video/mp2t"); return true; }
         var son = parca[^1];
         if (son.EndsWith(".m3u8"))
         {
             // ID.m3u8 is the master playlist, ID/BANDWIDTH.m3u8 a variant's media playlist.
-            var liste = parca.Length == 4 ? AnaListe(kimlik) : MedyaListesi(canli, kimlik.Contains("map"), son[..^5]);
+            var liste = parca.Length == 4 ? AnaListe(kimlik) : MedyaListesi(canli, HlsHaritasi, son[..^5]);
             await YazAsync(yanit, 200, liste, "application/vnd.apple.mpegurl");
         }
         else if (parca.Length == 6)
@@ -58,6 +65,14 @@ public sealed partial class PanelSunucusu
         else await DosyaAsync(baglam);
         return true;
     }
+
+    /// <summary>Whether the catalogue holds the id among the address's kind: channels, films or episodes.</summary>
+    private bool Tutar(string tur, string kimlik) => (tur switch
+    {
+        "live" => Katalog.Kanallar.Select(x => x.Kimlik),
+        "movie" => Katalog.Filmler.Select(x => x.Kimlik),
+        _ => Katalog.Diziler.SelectMany(d => d.Bolumler).Select(b => b.Kimlik),
+    }).Any(x => x.ToString() == kimlik);
 
     private static string AnaListe(string kimlik) => "#EXTM3U\n" + string.Concat(Bantlar.Select(b =>
         $"#EXT-X-STREAM-INF:BANDWIDTH={b},CODECS=\"avc1.64001f,mp4a.40.2\",RESOLUTION=1280x720\n{kimlik}/{b}.m3u8\n"));

@@ -93,7 +93,7 @@ public sealed partial class PanelSunucusu : Sunucu
                 var dizi = k.Diziler.FirstOrDefault(x => x.Kimlik.ToString() == s["series_id"]);
                 // An unknown series gets empty parts, as panels answer.
                 if (dizi == null) return new { seasons = Array.Empty<object>(), info = Array.Empty<object>(), episodes = Array.Empty<object>() };
-                var sezonlar = dizi.Bolumler.GroupBy(b => b.Sezon).OrderBy(g => g.Key).ToList();
+                var sezonlar = dizi.Bolumler.GroupBy(b => b.Sezon).ToList();
                 return new
                 {
                     seasons = sezonlar.Select(g => new { season_number = g.Key, name = "Season " + g.Key, episode_count = g.Count() }),

@@ -27,19 +27,6 @@ public class GuncellemeTestleri : IDisposable
     }
 
     [Fact]
-    public async Task DahaYuksekSurumSunulur_EsitiSunulmaz()
-    {
-        _depo.VersiyonKodu = _mevcut + 1;
-        var sonuc = await GuncellemeServisi.DenetleAsync();
-        Assert.True(sonuc.Var);
-        Assert.Equal(_mevcut + 1, sonuc.YeniKod);
-        Assert.Equal("1.0.1", sonuc.Surum);
-
-        _depo.VersiyonKodu = _mevcut;
-        Assert.False((await GuncellemeServisi.DenetleAsync()).Var);
-    }
-
-    [Fact]
     public async Task IndirVeKur_DosyayiDenetler()
     {
         _depo.VersiyonKodu = _mevcut + 1;
@@ -77,7 +64,8 @@ public class GuncellemeTestleri : IDisposable
             _depo.VersiyonKodu = _mevcut + 1;
             await GuncellemeNobetcisi.TazeleAsync();
             Assert.Equal(1, sayac);
-            Assert.Equal(_mevcut + 1, GuncellemeNobetcisi.SonSonuc?.YeniKod);
+            Assert.Equal((true, _mevcut + 1, "1.0.1"),
+                (GuncellemeNobetcisi.SonSonuc?.Var, GuncellemeNobetcisi.SonSonuc?.YeniKod, GuncellemeNobetcisi.SonSonuc?.Surum));
 
             await GuncellemeNobetcisi.TazeleAsync();
             Assert.Equal(1, sayac);

@@ -114,7 +114,7 @@ public class KatalogTestleri : IDisposable
     [Fact]
     public async Task DizininSezonlariSiraliGelir()
     {
-        // Episodes out of order on the panel come back sorted within their season.
+        // Seasons and episodes out of order on the panel come back sorted.
         var bolumler = _panel.Katalog.Diziler[0].Bolumler;
         bolumler.Reverse();
         var istemci = new XtreamIstemcisi(Xtream());
@@ -149,13 +149,13 @@ public class KatalogTestleri : IDisposable
     [Fact]
     public void AramaAlakayaGoreSiralar()
     {
-        // As the list screen orders: rank, then where the match is, then the name.
-        var adlar = new[] { "Yıldırım", "Karaşimşek", "Kara Şimşek", "ŞİMŞEK", "Şimşekler", "Ak Şimşek" };
+        // The list screen orders by rank (whole name, prefix, word start, inside a word), then by
+        // where the match is; a name without the text gets no rank and is dropped.
         var aranan = AramaMetni.Sadelestir("şimşek");
-        var sira = adlar.Select(a => new Icerik { Ad = a })
-            .Where(x => AramaMetni.Alaka(x.AdSade, aranan) != int.MaxValue)
-            .OrderBy(x => AramaMetni.Alaka(x.AdSade, aranan)).ThenBy(x => AramaMetni.Yer(x.AdSade, aranan))
-            .ThenBy(x => x.Ad, StringComparer.CurrentCultureIgnoreCase).Select(x => x.Ad);
-        Assert.Equal(new[] { "ŞİMŞEK", "Şimşekler", "Ak Şimşek", "Kara Şimşek", "Karaşimşek" }, sira);
+        int Alaka(string ad) => AramaMetni.Alaka(new Icerik { Ad = ad }.AdSade, aranan);
+        Assert.Equal(new[] { 0, 1, 2, 3, int.MaxValue },
+            new[] { "ŞİMŞEK", "Şimşekler", "Kara Şimşek", "Karaşimşek", "Yıldırım" }.Select(Alaka));
+        Assert.Equal(new[] { 3, 5, int.MaxValue },
+            new[] { "Ak Şimşek", "Kara Şimşek", "Yıldırım" }.Select(a => AramaMetni.Yer(new Icerik { Ad = a }.AdSade, aranan)));
     }
 }

@@ -86,7 +86,7 @@ public sealed class KayitTestleri : IDisposable
         KayitMotoru.DurumDegisti += d;
         try
         {
-            var (kimlik, hata) = KayitMotoru.Baslat(Istek("/live/u/p/7.ts"));
+            var (kimlik, hata) = KayitMotoru.Baslat(Istek("/live/u/p/101.ts"));
             Assert.Null(hata);
             Assert.True(KayitMotoru.AktifMi(kimlik!));
             await Bekle(() => KayitMotoru.AktifKimlikle(kimlik!) is { Saniye: >= 1, Bayt: > 0 });
@@ -120,14 +120,14 @@ public sealed class KayitTestleri : IDisposable
     {
         await LisansKarari();
         // VOD: the master playlist gives way to its 2.5 Mb/s variant, and ENDLIST ends the recording.
-        var vod = await Bitmis(KayitMotoru.Baslat(Istek("/movie/u/p/9.m3u8", IcerikTuru.Film)).kimlik);
+        var vod = await Bitmis(KayitMotoru.Baslat(Istek("/movie/u/p/201.m3u8", IcerikTuru.Film)).kimlik);
         Assert.Equal(KayitDurumu.Tamam, vod.Durum);
         Assert.Equal(new[] { "2500000/0", "2500000/1", "2500000/2", "2500000/3" }, Etiketler(File.ReadAllBytes(vod.DosyaYolu)));
         Assert.Equal(4, vod.SureSaniye);
 
         // Live with #EXT-X-MAP: new segments follow after a refresh, the init segment only once.
-        using var canli = new PanelSunucusu(new PanelKatalogu());
-        var (kimlik, _) = KayitMotoru.Baslat(Istek("/live/u/p/map5.m3u8", panel: canli));
+        using var canli = new PanelSunucusu(new PanelKatalogu()) { HlsHaritasi = true };
+        var (kimlik, _) = KayitMotoru.Baslat(Istek("/live/u/p/102.m3u8", panel: canli));
         await Bekle(() => KayitMotoru.AktifKimlikle(kimlik!) is { Bayt: >= 4 * 188 });
         KayitMotoru.Durdur(kimlik!);
         var k = await Bitmis(kimlik);
@@ -141,7 +141,7 @@ public sealed class KayitTestleri : IDisposable
     public async Task FilmSureHedefiTsteAraliklaKesilirMp4teKesilemez()
     {
         await LisansKarari();
-        var ts = Istek("/movie/u/p/11.ts", IcerikTuru.Film);
+        var ts = Istek("/movie/u/p/201.ts", IcerikTuru.Film);
         (ts.ToplamSaniye, ts.BaslangicSaniye, ts.HedefSaniye) = (100, 20, 10);
         Assert.True(KayitMotoru.SureSecilebilir(ts.Adres, 100) && KayitMotoru.AralikSecilebilir(ts.Adres, false));
         var k = await Bitmis(KayitMotoru.Baslat(ts).kimlik);
@@ -152,7 +152,7 @@ public sealed class KayitTestleri : IDisposable
         Assert.Equal(_panel.DosyaBoyu / 10, dosya.Length);
         Assert.True(DosyaBaytlari(dosya, _panel.DosyaBoyu / 5));
 
-        var mp4 = Istek("/movie/u/p/12.mp4", IcerikTuru.Film);
+        var mp4 = Istek("/movie/u/p/202.mp4", IcerikTuru.Film);
         mp4.PlanBaslangic = DateTime.Now.AddHours(1);
         mp4.PlanBitis = DateTime.Now.AddHours(2);
         Assert.False(KayitMotoru.SureSecilebilir(mp4.Adres, 100));
@@ -165,11 +165,12 @@ public sealed class KayitTestleri : IDisposable
     public async Task Hata404HemenBosGovdeDosyasizBiter()
     {
         await LisansKarari();
-        // A 404 is not retried: well within the 5 s retry pause.
-        var yok = await Bitmis(KayitMotoru.Baslat(Istek("/live/u/p/404.ts")).kimlik, 3000);
+        // A 404 (a channel the panel does not hold) is not retried: well within the 5 s retry pause.
+        var yok = await Bitmis(KayitMotoru.Baslat(Istek("/live/u/p/999.ts")).kimlik, 3000);
         Assert.Equal((KayitDurumu.Hata, "http 404"), (yok.Durum, yok.HataAyrinti));
 
-        var (kimlik, _) = KayitMotoru.Baslat(Istek("/movie/u/p/bos.mkv", IcerikTuru.Film));
+        _panel.BosGovde = true;
+        var (kimlik, _) = KayitMotoru.Baslat(Istek("/movie/u/p/202.mkv", IcerikTuru.Film));
         var yol = KayitDeposu.Bul(kimlik!)!.DosyaYolu;
         var bos = await Bitmis(kimlik, 3000);
         Assert.Equal((KayitDurumu.Hata, "bos", ""), (bos.Durum, bos.HataAyrinti, bos.Dosya));
@@ -180,7 +181,7 @@ public sealed class KayitTestleri : IDisposable
     public async Task PlanZamanindaBaslarBitisteDurur()
     {
         await LisansKarari();
-        var istek = Istek("/live/u/p/3.ts");
+        var istek = Istek("/live/u/p/101.ts");
         (istek.PlanBaslangic, istek.PlanBitis) = (DateTime.Now.AddSeconds(0.5), DateTime.Now.AddSeconds(1.8));
         var (kimlik, hata) = KayitMotoru.Planla(istek);
         Assert.Null(hata);
@@ -194,11 +195,11 @@ public sealed class KayitTestleri : IDisposable
         Assert.True(k.BoyutBayt > 0 && k.Bitis > istek.PlanBitis.Value.AddMilliseconds(-100));
 
         // A window that has passed is missed; a plan not yet started is removed by Durdur.
-        var gecmis = Istek("/live/u/p/4.ts");
+        var gecmis = Istek("/live/u/p/102.ts");
         (gecmis.PlanBaslangic, gecmis.PlanBitis) = (DateTime.Now.AddHours(-2), DateTime.Now.AddHours(-1));
         var kacan = KayitDeposu.Bul(KayitMotoru.Planla(gecmis).kimlik!)!;
         Assert.Equal((KayitDurumu.Hata, "kacirildi"), (kacan.Durum, kacan.HataAyrinti));
-        var sonra = Istek("/live/u/p/5.ts");
+        var sonra = Istek("/live/u/p/103.ts");
         (sonra.PlanBaslangic, sonra.PlanBitis) = (DateTime.Now.AddHours(1), DateTime.Now.AddHours(2));
         var plan = KayitMotoru.Planla(sonra).kimlik!;
         KayitMotoru.Durdur(plan);

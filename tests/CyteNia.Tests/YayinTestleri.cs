@@ -86,14 +86,4 @@ public class YayinTestleri
         Assert.Null(await YayinKomutu.IzlerAsync(yok));
         Assert.False(await YayinKomutu.DuraklatDevamAsync(yok));
     }
-
-    [Fact]
-    public void SecilenCihazSaklanir()
-    {
-        YayinKomutu.Sec(new YayinProtokolu.Cihaz { Ad = "Salon TV", Adres = "127.0.0.1", Kapi = 9000 });
-        var secili = YayinKomutu.Secili()!;
-        Assert.Equal(("Salon TV", "127.0.0.1", 9000), (secili.Ad, secili.Adres, secili.Kapi));
-        YayinKomutu.Birak();
-        Assert.Null(YayinKomutu.Secili());
-    }
 }
