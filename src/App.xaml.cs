@@ -17,6 +17,7 @@ public partial class App : System.Windows.Application
     private static Mutex? _tekOrnek;
     private static EventWaitHandle? _oneGetirOlayi;
     private static RegisteredWaitHandle? _oneGetirKaydi;
+    private const string TekOrnekAdi = @"Local\CyteNia";
     private const string OneGetirOlayAdi = @"Local\CyteNiaOneGetir";
 
     private const int SwGoster = 5;
@@ -43,7 +44,7 @@ public partial class App : System.Windows.Application
     protected override void OnStartup(StartupEventArgs e)
     {
         TaniServisi.Baslat();
-        _tekOrnek = new Mutex(true, @"Local\CyteNia", out var yeniOrnek);
+        _tekOrnek = new Mutex(true, TekOrnekAdi, out var yeniOrnek);
         if (!yeniOrnek)
         {
             CalisaniOneGetir();
@@ -260,7 +261,7 @@ public partial class App : System.Windows.Application
             _tekOrnek?.ReleaseMutex();
             _tekOrnek?.Dispose();
             if (IlkCalistirma.KuruleniBaslat(kurulan)) return true;
-            _tekOrnek = new Mutex(true, @"Local\CyteNia", out _);
+            _tekOrnek = new Mutex(true, TekOrnekAdi, out _);
             return false;
         }
         catch (Exception ex)

@@ -93,9 +93,7 @@ public partial class AnaPencere
         k.Close();
         o.VideoTak();
         p.OynatimKatmani.Visibility = Visibility.Visible;
-        if (!p.IsVisible) p.Show();
-        if (p.WindowState == WindowState.Minimized) p.WindowState = p._sonDurum;
-        p.Activate();
+        p.OneGetir();
         o.Focus();
     }
 }

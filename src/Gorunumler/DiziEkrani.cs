@@ -191,35 +191,13 @@ public class DiziEkrani : Ekran
             true,
             CyteNia.Servisler.KayitMotoru.AralikSecilebilir(adres, false));
         if (secim == null) return;
-        var istek = new CyteNia.Servisler.KayitIstegi
+        Pencere.KayitBaslat(new CyteNia.Servisler.KayitIstegi
         {
             Ad = $"{_dizi.Ad} · {bolum.SezonNo}x{bolum.BolumNo:00}",
             Adres = adres, Tur = Modeller.IcerikTuru.Dizi,
             KaynakKimlik = _kaynak.Kimlik, GorselAdres = _dizi.GorselAdres, Kunye = _dizi.Kunye(),
             ToplamSaniye = bolum.ToplamSaniye
-        };
-        // A scheduled range stores start and end on the request and hands it to the planner; other
-        // modes start at once.
-        if (secim.Value.Kip == Pencere.KayitKipi.Aralik)
-        {
-            istek.PlanBaslangic = secim.Value.Baslangic;
-            istek.PlanBitis = secim.Value.Bitis;
-            var (h, b) = CyteNia.Servisler.KayitMotoru.Planla(istek);
-            // On failure the second tuple value names a message key, falling back to the generic
-            // recording error when it is null.
-            Pencere.Bilgi(DilServisi.M("kaydet_yayin"), h == null
-                ? DilServisi.M(b ?? "kayit_hatasi") : DilServisi.M("kayit_planlandi"));
-        }
-        else
-        {
-            // A duration choice is converted from minutes to seconds, for example 45 minutes gives
-            // 2700; zero means no target length.
-            istek.HedefSaniye = secim.Value.Kip == Pencere.KayitKipi.Sure
-                ? secim.Value.Dakika * 60 : 0;
-            var (hata, anahtar) = CyteNia.Servisler.KayitMotoru.Baslat(istek);
-            Pencere.Bilgi(DilServisi.M("kaydet_yayin"), hata == null
-                ? DilServisi.M(anahtar ?? "kayit_hatasi") : DilServisi.M("kayit_basladi"));
-        }
+        }, secim.Value);
     }
 
     private void Oynat(Bolum bolum, int baslangic)

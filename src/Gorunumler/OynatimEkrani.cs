@@ -592,8 +592,8 @@ public class OynatimEkrani : UserControl
         }
 
         p.WindowStyle = _eskiStil;
-        // Simge durumundaki pencere küçültülmüş kalır. A window still maximized from full screen
-        // takes Normal first, as on entering, so a maximized old state is applied again.
+        // Simge durumundaki pencere küçültülmüş kalır. Normal first, as on entering: the window is
+        // still maximized from full screen, so a maximized old state would otherwise change nothing.
         if (p.WindowState == WindowState.Minimized) return;
         p.WindowState = WindowState.Normal;
         p.WindowState = _eskiDurum;
