@@ -109,7 +109,7 @@ public class AcilisEkrani : UserControl
             await Task.Delay(500);
             // A usage-limit state still opens the main menu. Every other state without permission
             // goes to the licence screen.
-            if (lisans.Izin || lisans.Durum == LisansDurumu.KullanimLimiti)
+            if (lisans.MenuAcilir)
                 AnaPencere.Degistir(new AnaMenu());
             else
                 AnaPencere.Degistir(new LisansEkrani(true, false));
@@ -117,7 +117,7 @@ public class AcilisEkrani : UserControl
         catch (Exception ex)
         {
             TaniServisi.Bildir("lisans", ex, "hata");
-            if (lisans is { Izin: true } || lisans?.Durum == LisansDurumu.KullanimLimiti)
+            if (lisans is { MenuAcilir: true })
                 AnaPencere.Degistir(new AnaMenu());
             else
                 AnaPencere.Degistir(new LisansEkrani(true, false));

@@ -126,8 +126,7 @@ public partial class AnaPencere : Window
     {
         if (Ornek is not { MenudeMi: true }) return;
         // The limited countdown starts on its first call, so it is asked only once the app is open.
-        if (LisansServisi.SonDurum is { } d && (d.Izin || d.Durum == LisansDurumu.KullanimLimiti)
-            && LisansServisi.SinirliKalanMs() > 0) return;
+        if (LisansServisi.SonDurum is { MenuAcilir: true } && LisansServisi.SinirliKalanMs() > 0) return;
         if (Oynatim != null) OynatimKapat();
         Degistir(new LisansEkrani(true, true));
     }

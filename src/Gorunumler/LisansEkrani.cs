@@ -120,7 +120,7 @@ public class LisansEkrani : Ekran
             var d = await LisansServisi.DenetleAsync();
             // Only a granted or usage-limited decision opens the menu, and not once the limited
             // time has run out (the countdown is not reset by a new decision).
-            if (_acilis && (d.Izin || d.Durum == LisansDurumu.KullanimLimiti) && LisansServisi.SinirliKalanMs() > 0)
+            if (_acilis && d.MenuAcilir && LisansServisi.SinirliKalanMs() > 0)
             {
                 AnaPencere.Degistir(new AnaMenu());
                 return;

@@ -36,6 +36,8 @@ public record LisansDurumu(
     public bool SunucuDakikaBildirdi { get; init; }
     /// <summary>Kullanim sinirli kipin durum kodu; bu durumda izin yoksa da menu acilir.</summary>
     public const int KullanimLimiti = 3;
+    /// <summary>Izin ya da kullanim sinirli kip: menu acilir (sinirli surenin sonu ayrica denetlenir).</summary>
+    public bool MenuAcilir => Izin || Durum == KullanimLimiti;
 }
 
 public static class LisansServisi
