@@ -53,11 +53,7 @@ public sealed class GuncellemeSunucusu : Sunucu
         {
             var bayt = (byte[])Dosya.Clone();
             if (Bozuk && bayt.Length > 0) bayt[bayt.Length / 2] ^= 0xFF;
-            var yanit = baglam.Response;
-            yanit.ContentType = "application/octet-stream";
-            yanit.ContentLength64 = bayt.Length;
-            await yanit.OutputStream.WriteAsync(bayt);
-            yanit.Close();
+            await YazAsync(baglam.Response, 200, bayt, "application/octet-stream");
             return;
         }
         await YazAsync(baglam.Response, 404, "{}");

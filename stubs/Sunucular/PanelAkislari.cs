@@ -60,7 +60,7 @@ public sealed partial class PanelSunucusu
             await YazAsync(yanit, 200, liste, "application/vnd.apple.mpegurl");
         }
         else if (parca.Length == 6)
-            await GonderAsync(yanit, Paket(parca[4] + "/" + son.Split('.')[0]));
+            await YazAsync(yanit, 200, Paket(parca[4] + "/" + son.Split('.')[0]), "video/mp2t");
         else if (canli) await CanliAkisAsync(yanit);
         else await DosyaAsync(baglam);
         return true;
@@ -87,14 +87,6 @@ public sealed partial class PanelSunucusu
         for (var n = ilk; n <= sonParca; n++) s.Append($"#EXTINF:{ParcaSuresi}.0,\n{bant}/{n}.ts\n");
         if (!canli) s.Append("#EXT-X-ENDLIST\n");
         return s.ToString();
-    }
-
-    private static async Task GonderAsync(HttpListenerResponse yanit, byte[] govde)
-    {
-        yanit.ContentType = "video/mp2t";
-        yanit.ContentLength64 = govde.Length;
-        await yanit.OutputStream.WriteAsync(govde);
-        yanit.Close();
     }
 
     /// <summary>Ten packets every 10 ms (about 190 KB/s) until the client goes away.</summary>

@@ -32,14 +32,15 @@ public abstract class Sunucu : IDisposable
         return kapi;
     }
 
-    protected static async Task YazAsync(HttpListenerResponse yanit, int kod, string govde,
-        string tur = "application/json; charset=utf-8")
+    protected static Task YazAsync(HttpListenerResponse yanit, int kod, string govde,
+        string tur = "application/json; charset=utf-8") => YazAsync(yanit, kod, Encoding.UTF8.GetBytes(govde), tur);
+
+    protected static async Task YazAsync(HttpListenerResponse yanit, int kod, byte[] govde, string tur)
     {
-        var bayt = Encoding.UTF8.GetBytes(govde);
         yanit.StatusCode = kod;
         yanit.ContentType = tur;
-        yanit.ContentLength64 = bayt.Length;
-        await yanit.OutputStream.WriteAsync(bayt);
+        yanit.ContentLength64 = govde.Length;
+        await yanit.OutputStream.WriteAsync(govde);
         yanit.Close();
     }
 
