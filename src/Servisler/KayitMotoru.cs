@@ -726,10 +726,11 @@ public static class KayitMotoru
                     }
                     gorulen.Add(anahtar);
                     gorulenSira.Enqueue(anahtar);
-                    // For live lists, only the last 64 segment URIs are remembered, which bounds
-                    // memory. Lists marked with ENDLIST keep every URI because they are never
-                    // re-read for new segments.
-                    if (!bitti && gorulenSira.Count > HatirlananUri) gorulen.Remove(gorulenSira.Dequeue());
+                    // For live lists, only the last 64 segment URIs are remembered, or as many as
+                    // the list holds when it is longer, which bounds memory without forgetting a
+                    // segment the next refresh still lists. Lists marked with ENDLIST keep every
+                    // URI because they are never re-read for new segments.
+                    if (!bitti && gorulenSira.Count > Math.Max(HatirlananUri, parcalar.Count)) gorulen.Remove(gorulenSira.Dequeue());
                     if (c.HedefSaniye > 0 && c.IcerikSaniye >= c.HedefSaniye)
                     {
                         await dosya.FlushAsync(token);

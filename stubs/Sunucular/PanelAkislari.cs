@@ -3,7 +3,7 @@
 //   /movie|series/u/p/ID.ext  a file of DosyaBoyu bytes with byte ranges (Range, 206, Content-Range)
 //   /KIND/u/p/ID.m3u8         HLS master playlist; its variants ID/BANDWIDTH.m3u8 are media playlists
 //                             with one-packet segments ID/BANDWIDTH/N.ts: live under /live (a sliding
-//                             window, one new segment a second, no ENDLIST), VOD otherwise (#EXT-X-ENDLIST)
+//                             window of CanliPencere, one new segment a second, no ENDLIST), VOD otherwise (#EXT-X-ENDLIST)
 // An id the catalogue does not hold answers 404; the switches BosGovde and HlsHaritasi give an empty
 // body and add #EXT-X-MAP.
 // All content is computed: file byte i is DosyaBayti(i); an HLS packet carries its label ("2500000/3", "2500000/init").
@@ -26,10 +26,14 @@ public sealed partial class PanelSunucusu
     /// <summary>Media playlists carry an #EXT-X-MAP init segment.</summary>
     public bool HlsHaritasi { get; set; }
 
+    /// <summary>Segments a live media playlist shows at once.</summary>
+    public int CanliPencere { get; set; } = 5;
+
+    /// <summary>When live segment 0 began; live segment N exists from second N after it.</summary>
+    public DateTime Acilis { get; set; } = DateTime.UtcNow;
+
     public const int ParcaSuresi = 1;
     public static readonly int[] Bantlar = { 800_000, 2_500_000, 1_200_000 };
-
-    private readonly DateTime _acilis = DateTime.UtcNow;
 
     /// <summary>Byte i of a file: TS packets whose sync byte is followed by the packet number.</summary>
     public static byte DosyaBayti(long i) => i % 188 == 0 ? (byte)0x47 : (byte)(i / 188 + i % 188);
@@ -79,9 +83,9 @@ public sealed partial class PanelSunucusu
 
     private string MedyaListesi(bool canli, bool harita, string bant)
     {
-        // Live: segment N exists from second N after start; the list shows the last five.
-        var sonParca = canli ? (int)(DateTime.UtcNow - _acilis).TotalSeconds : VodParcaSayisi - 1;
-        var ilk = canli ? Math.Max(0, sonParca - 4) : 0;
+        // Live: segment N exists from second N after Acilis; the list shows the last CanliPencere.
+        var sonParca = canli ? (int)(DateTime.UtcNow - Acilis).TotalSeconds : VodParcaSayisi - 1;
+        var ilk = canli ? Math.Max(0, sonParca - CanliPencere + 1) : 0;
         var s = new StringBuilder($"#EXTM3U\n#EXT-X-VERSION:7\n#EXT-X-TARGETDURATION:{ParcaSuresi}\n#EXT-X-MEDIA-SEQUENCE:{ilk}\n");
         if (harita) s.Append($"#EXT-X-MAP:URI=\"{bant}/init.mp4\"\n");
         for (var n = ilk; n <= sonParca; n++) s.Append($"#EXTINF:{ParcaSuresi}.0,\n{bant}/{n}.ts\n");

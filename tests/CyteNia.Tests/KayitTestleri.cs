@@ -135,6 +135,15 @@ public sealed class KayitTestleri : IDisposable
         var etiketler = Etiketler(File.ReadAllBytes(k.DosyaYolu));
         Assert.Equal("2500000/init", etiketler[0]);
         Assert.Equal(Enumerable.Range(0, etiketler.Count - 1).Select(n => "2500000/" + n), etiketler.Skip(1));
+
+        // A live list longer than 64 segments: a refresh that still lists the first ones adds none twice.
+        using var uzun = new PanelSunucusu(new PanelKatalogu()) { CanliPencere = 70, Acilis = DateTime.UtcNow.AddSeconds(-100) };
+        (kimlik, _) = KayitMotoru.Baslat(Istek("/live/u/p/103.m3u8", panel: uzun));
+        await Bekle(() => KayitMotoru.AktifKimlikle(kimlik!) is { Bayt: >= 72 * 188 });
+        KayitMotoru.Durdur(kimlik!);
+        etiketler = Etiketler(File.ReadAllBytes((await Bitmis(kimlik)).DosyaYolu));
+        var ilk = int.Parse(etiketler[0].Split('/')[1]);
+        Assert.Equal(Enumerable.Range(ilk, etiketler.Count).Select(n => "2500000/" + n), etiketler);
     }
 
     [Fact]
