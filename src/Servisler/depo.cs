@@ -130,9 +130,10 @@ namespace CyteNia.Servisler
                 if (karsilastir)
                 {
                     Katalog eski = Oku(kaynakKimlik, tur);
-                    // The change check looks only at category count, not category contents. A
-                    // renamed category with the same count and the same items is not rewritten.
-                    if (!Degisti(eski.Icerikler, icerikler) && eski.Kategoriler.Count == kategoriler.Count)
+                    // Categories are compared by id and name, in order, so a renamed or replaced
+                    // category is written even when the count and the items stay the same.
+                    if (!Degisti(eski.Icerikler, icerikler)
+                        && eski.Kategoriler.Select(x => (x.Kimlik, x.Ad)).SequenceEqual(kategoriler.Select(x => (x.Kimlik, x.Ad))))
                     {
                         // When nothing changed, the timestamp and fingerprint are still refreshed,
                         // so Tazelik reports the data as fresh and the new fingerprint is kept.
@@ -196,8 +197,8 @@ namespace CyteNia.Servisler
 
         private static bool Degisti(List<Icerik> eski, List<Icerik> yeni)
         {
-            // Comparing counts first skips hashing when the lengths differ. Only Kimlik and Ad
-            // take part, so changes to other fields do not count as a change.
+            // Comparing counts first skips hashing when the lengths differ. Every stored field takes
+            // part, so a changed image, rating, year, summary or cast counts as a change.
             return eski.Count != yeni.Count || Ozet(eski) != Ozet(yeni);
         }
 
@@ -214,7 +215,8 @@ namespace CyteNia.Servisler
                 long h = 1469598103934665603L;
                 // The "|" separator keeps ("ab","c") and ("a","bc") from producing the same byte
                 // stream.
-                foreach (byte b in System.Text.Encoding.UTF8.GetBytes(i.Kimlik + "|" + i.Ad)) { h ^= b; h *= 1099511628211L; }
+                foreach (byte b in System.Text.Encoding.UTF8.GetBytes(string.Join("|", i.Kimlik, i.Ad, i.KategoriKimlik, i.GorselAdres, i.Uzanti,
+                    i.ToplamSaniye, i.Ozet, i.Puan, i.Yil, i.TurAdi, i.Oyuncular, i.Yonetmen, i.ArkaGorsel))) { h ^= b; h *= 1099511628211L; }
                 ozet += h;
             }
             return ozet;

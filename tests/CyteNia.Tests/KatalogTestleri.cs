@@ -109,6 +109,11 @@ public class KatalogTestleri : IDisposable
         Assert.True(_katalog.Tazelik(kaynak.Kimlik, IcerikTuru.Dizi).VarMi);
         Assert.Equal(new[] { "Haber", "Spor" }, _katalog.Oku(kaynak.Kimlik, IcerikTuru.Canli).Kategoriler.Select(x => x.Ad));
         Assert.Empty(await EsitleAsync(true));
+
+        // A channel that keeps its id and name but gets a new logo is written again.
+        _panel.Katalog.Kanallar[0].Gorsel = "http://127.0.0.1:9/yeni.png";
+        Assert.Equal(new[] { IcerikTuru.Canli }, await EsitleAsync(true));
+        Assert.Contains(_katalog.Oku(kaynak.Kimlik, IcerikTuru.Canli).Icerikler, x => x.GorselAdres == "http://127.0.0.1:9/yeni.png");
     }
 
     [Fact]
