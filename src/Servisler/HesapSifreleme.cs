@@ -52,17 +52,20 @@ public static class HesapSifreleme
     public static string QrIcerigi(string kod) => "NXP1:" + kod;
 
     /// <summary>
-    /// Hashes the normalized code, so a code typed with a dash, in lower case or with the QR prefix
-    /// gives the same digest.
+    /// Stretches the normalized code, so a code typed with a dash, in lower case or with the QR prefix
+    /// gives the same digest. The code has only 40 bits, so it goes through the same slow derivation
+    /// as the password: a single hash could be tried for every code from the digest alone.
     /// </summary>
     public static string KodOzeti(string kod)
-        => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(EslestirmeTuzu + KodDuzelt(kod))));
+        => Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(KodDuzelt(kod)),
+            Encoding.UTF8.GetBytes(EslestirmeTuzu), Tur, HashAlgorithmName.SHA256, 32));
 
     /// <summary>
-    /// The "zarf:" prefix keeps this key separate from the digest above, even though both hash the
-    /// same code.
+    /// The "zarf:" salt keeps this key separate from the digest above, even though both derive from
+    /// the same code.
     /// </summary>
-    public static byte[] KodAnahtari(string kod) => SHA256.HashData(Encoding.UTF8.GetBytes("zarf:" + KodDuzelt(kod)));
+    public static byte[] KodAnahtari(string kod)
+        => Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(KodDuzelt(kod)), Encoding.UTF8.GetBytes("zarf:"), Tur, HashAlgorithmName.SHA256, 32);
 
     public static string Sifrele(byte[] anahtar, string acikMetin)
     {
