@@ -26,11 +26,6 @@ public class XtreamIstemcisi : IIcerikIstemcisi
         var istemci = new HttpClient(new SocketsHttpHandler
         {
             AllowAutoRedirect = true,
-            // Panellerin cogu gecersiz ya da kendinden imzali sertifika kullanir; sertifika dogrulanmaz.
-            SslOptions = new System.Net.Security.SslClientAuthenticationOptions
-            {
-                RemoteCertificateValidationCallback = delegate { return true; }
-            }
         })
         {
             Timeout = System.TimeSpan.FromSeconds(40),
