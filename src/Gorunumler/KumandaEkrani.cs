@@ -30,6 +30,7 @@ public class KumandaEkrani : Ekran
     readonly Button _oynatDugme;
     string _sonGorsel = "";
     bool _surukleniyor;
+    bool _cubukYaziliyor;
     int _sonSure;
     bool _ulasilamadiBildirildi;
 
@@ -131,11 +132,17 @@ public class KumandaEkrani : Ekran
                 await YayinKomutu.KonumaAsync(_cihaz, (int)(_cubuk.Value / 1000 * _sonSure));
             await Tazele();
         }));
-        _cubuk.ValueChanged += (_, _) =>
+        _cubuk.ValueChanged += async (_, _) =>
         {
-            // Only a user drag updates the labels here; when Tazele sets Value the labels are
-            // written from the device state.
-            if (!_surukleniyor || _sonSure <= 0) return;
+            if (_cubukYaziliyor || _sonSure <= 0) return;
+            // A click on the track or an arrow key moves the value without a drag: that seeks at
+            // once. When Tazele sets Value the labels are written from the device state.
+            if (!_surukleniyor)
+            {
+                await YayinKomutu.KonumaAsync(_cihaz, (int)(_cubuk.Value / 1000 * _sonSure));
+                await Tazele();
+                return;
+            }
             int saniye = (int)(_cubuk.Value / 1000 * _sonSure);
             _zaman.Text = Duzen.SureyiYaz(saniye);
             // The remaining time is clamped at zero so a rounding past the end never shows a
@@ -328,6 +335,7 @@ public class KumandaEkrani : Ekran
         {
             // A live stream, or a duration of zero or less, has no position to show, so the bar is
             // disabled and parked at zero.
+            _cubukYaziliyor = true;
             if (durum.Canli || durum.Sure <= 0)
             {
                 _cubuk.Value = 0;
@@ -342,6 +350,7 @@ public class KumandaEkrani : Ekran
                 _zaman.Text = Duzen.SureyiYaz(durum.Konum);
                 _kalan.Text = M("kalan_sure", Duzen.SureyiYaz(Math.Max(0, durum.Sure - durum.Konum)));
             }
+            _cubukYaziliyor = false;
         }
 
         // A negative system volume means the device does not report one; the system row is hidden
