@@ -258,6 +258,9 @@ namespace CyteNia.Servisler
                 string[] satirlar =
                 {
                     "@echo off",
+                    // The script is written as UTF-8: cmd reads the lines after this one in that code
+                    // page, so a path with non-ASCII letters (a Turkish user name) stays whole.
+                    "chcp 65001 >nul",
                     "setlocal",
                     ":bekle",
                     $"tasklist /FI \"PID eq {pid}\" | find \"{pid}\" >nul",
