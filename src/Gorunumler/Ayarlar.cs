@@ -87,10 +87,9 @@ public class EslestirmeEkrani : Ekran
         {
             if (!Pencere.Onay(DilServisi.M("eslestirmeyi_kopar"), HesapServisi.Eposta, DilServisi.M("eslestirmeyi_kopar"), DilServisi.M("vazgec"))) return;
             _durum.Text = DilServisi.M("islem_suruyor");
-            // If unlinking fails, the error is shown, but Ciz still runs and draws whatever state
-            // the account service now reports.
+            // If unlinking fails, the error is shown and the redraw is skipped, so it stays visible.
             try { await HesapServisi.CikisAsync(); }
-            catch (Exception ex) { TaniServisi.Bildir("eslestirme", ex, "hata"); _durum.Text = DilServisi.M("hata_bilinmeyen"); }
+            catch (Exception ex) { TaniServisi.Bildir("eslestirme", ex, "hata"); _durum.Text = DilServisi.M("hata_bilinmeyen"); return; }
             Ciz();
         }, false);
         son.MinWidth = 260; son.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; son.Margin = new Thickness(0, 0, 0, 0);
@@ -148,13 +147,17 @@ public class EslestirmeEkrani : Ekran
             // _kod is set only after the server accepts the code. Until then Sor skips, so an
             // unregistered code is never polled.
             var kod = HesapSifreleme.KodUret();
+            var qr = _qr;
             var (tamam, hata) = await HesapServisi.EslestirmeBaslatAsync(kod);
+            // A newer request drew its own code meanwhile: this older answer is dropped.
+            if (qr != _qr) return;
             if (!tamam) { _durum.Text = hata; return; }
             _kod = kod;
             _durum.Text = DilServisi.M("eslestirme_kodu");
             _kodYazi!.Text = HesapSifreleme.KodGoster(kod);
             _qr!.Source = Karekod.Ciz(HesapSifreleme.QrIcerigi(kod), 300);
-            _nobet.Start();
+            // A screen left while the request was pending is not polled; coming back draws a new code.
+            if (IsLoaded) _nobet.Start();
         }
         catch (Exception ex) { TaniServisi.Bildir("eslestirme", ex, "hata"); _durum.Text = DilServisi.M("hata_bilinmeyen"); }
     }
