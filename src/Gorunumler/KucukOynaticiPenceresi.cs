@@ -166,10 +166,12 @@ namespace CyteNia.Gorunumler
 
             double sol = Ayarlar.Sayi(AyarSol, int.MinValue);
             double ust = Ayarlar.Sayi(AyarUst, int.MinValue);
-            Rect tumEkran = new(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
+            DpiScale dpi = VisualTreeHelper.GetDpi(ana);
             // A saved position counts only if both values were saved and the window center lies on
-            // some current monitor, so a window left on a disconnected screen is moved back.
-            bool kaydedilmis = sol != int.MinValue && ust != int.MinValue && tumEkran.Contains(new Point(sol + genislik / 2, ust + yukseklik / 2));
+            // some current monitor, so a window left on a disconnected screen is moved back. Screen
+            // reports device pixels, so the center is scaled by the main window's DPI.
+            bool kaydedilmis = sol != int.MinValue && ust != int.MinValue && System.Windows.Forms.Screen.AllScreens.Any(e =>
+                e.Bounds.Contains((int)((sol + genislik / 2) * dpi.DpiScaleX), (int)((ust + yukseklik / 2) * dpi.DpiScaleY)));
             if (!kaydedilmis)
             {
                 // Default spot: the bottom right of the main window's monitor, 20 DIP in from the
