@@ -7,6 +7,8 @@ public static class Ayarlar
     private static readonly object _kilit = new();
     private static Dictionary<string, string>? _veri;
     private static bool _okunamadi;
+    // Values set while the file cannot be read: they last for this session, until a read succeeds.
+    private static Dictionary<string, string>? _oturumluk;
 
     private static string Dosya => Path.Combine(Gunluk.Klasor, "ayarlar.json");
 
@@ -84,7 +86,7 @@ public static class Ayarlar
             JsonKurtarma.Yedekle(Dosya, "ayar");
             Kaydet();
         }
-        return _veri ?? bos;
+        return _veri ?? (_oturumluk ??= bos);
     }
 
     /// <summary>

@@ -148,7 +148,8 @@ public static class GorselOnbellegi
 
         lock (_kilit)
         {
-            if (_bellek.TryGetValue(adres, out var hazir))
+            // A bitmap decoded narrower than this request (a thumbnail) is not reused for it.
+            if (_bellek.TryGetValue(adres, out var hazir) && hazir.PixelWidth >= enPx)
             {
                 _sayacBellek++;
                 Onceliklendir(adres);
@@ -168,6 +169,8 @@ public static class GorselOnbellegi
         }
 
         var gorsel = await GetirAsync(adres, enPx, boyPx);
+        // A shared request for a smaller width gave a narrower bitmap: this width is decoded anew.
+        if (gorsel != null && gorsel.PixelWidth < enPx) gorsel = await GetirIcAsync(adres, enPx, boyPx);
         if (gorsel == null)
         {
             _sayacDusen++;
@@ -461,7 +464,7 @@ public static class GorselOnbellegi
                     System.Windows.FontStyles.Normal, System.Windows.FontWeights.SemiBold,
                     System.Windows.FontStretches.Normal),
                 Math.Max(11, Math.Min(enPx, boyPx) * 0.34),
-                Tema.Firca(Tema.Yazi), 96);
+                Tema.Firca(Tema.Yazi), 1.0);
             baglam.DrawText(yazi, new System.Windows.Point((enPx - yazi.Width) / 2, (boyPx - yazi.Height) / 2));
         }
 

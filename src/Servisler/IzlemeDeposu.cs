@@ -96,6 +96,8 @@ public class IzlemeDeposu
 
     public void KonumYaz(IzlemeKaydi kayit)
     {
+        // The read and the write are one step, so a clear or delete in between is not undone.
+        lock (_kilit)
         try
         {
             var liste = Oku(_gecmisYol);

@@ -161,9 +161,10 @@ public static class YayinKomutu
     private static int Sayi(JsonElement j, string ad)
     {
         if (!j.TryGetProperty(ad, out var e)) return 0;
+        // A fractional number is cut to its whole part; a boolean or an object gives 0.
         return e.ValueKind == JsonValueKind.Number
-            ? e.GetInt32()
-            : int.TryParse(e.GetString(), out var n) ? n : 0;
+            ? (int)e.GetDouble()
+            : e.ValueKind == JsonValueKind.String && int.TryParse(e.GetString(), out var n) ? n : 0;
     }
 
     private static async Task<bool> GonderAsync(YayinProtokolu.Cihaz cihaz, string yol, string govde)
