@@ -333,9 +333,9 @@ public class KumandaEkrani : Ekran
         // During a drag the poll must not move the thumb out from under the user.
         if (!_surukleniyor)
         {
+            _cubukYaziliyor = true;
             // A live stream, or a duration of zero or less, has no position to show, so the bar is
             // disabled and parked at zero.
-            _cubukYaziliyor = true;
             if (durum.Canli || durum.Sure <= 0)
             {
                 _cubuk.Value = 0;

@@ -101,8 +101,8 @@ public static class SenkronServisi
             Gunluk.Uyari($"Katalog bos geldi, eskisi korundu ({tur})");
             return false;
         }
-        // A fingerprint that differs from the stored one already says the list changed (the store's
-        // own check sees only ids, names and the category count), so it is written as it came. An
+        // A fingerprint that differs from the stored one already says the list changed, so it is
+        // written as it came, without the store's own comparison. An
         // empty catalogue is written once even though nothing "changed", so the list screen can
         // tell "synced and empty" from "never synced".
         return depo.Yaz(kimlik, tur, kategoriler, icerikler, iz, iz == null && (icerikler.Count > 0 || depo.Tazelik(kimlik, tur).VarMi));
