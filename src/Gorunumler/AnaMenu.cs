@@ -24,7 +24,7 @@ public class AnaMenu : Ekran
         Satir("kaydedilenler", () => new KaydedilenlerEkrani());
         Satir("kaynaklar_baslik", () => new KaynaklarEkrani());
         Satir("tvde_oynat", () => new CihazlarEkrani());
-        // The pairing screen's own texts name this row "eslestir" (Ayarlar.cs, oteki_cihazda).
+        // The pairing screen's own texts name this row "eslestir" (EslestirmeVeHakkindaEkranlari.cs, oteki_cihazda).
         Satir("eslestir", () => new EslestirmeEkrani());
         Satir("program_ayarlari", () => new ProgramAyarlariEkrani());
         Satir("hakkinda", () => new HakkindaEkrani());
