@@ -209,22 +209,22 @@ public class IzlemeDeposu
             try
             {
                 var sonuc = new List<IzlemeKaydi>(satirlar.Count);
-                foreach (var l in satirlar)
+                foreach (var satir in satirlar)
                 {
                     // An out-of-range tur is cast without checking. An unparsable zaman falls back
                     // to the current time, which moves that record to the top of the sorted
                     // history.
                     sonuc.Add(new IzlemeKaydi
                     {
-                        Anahtar = l.anahtar,
-                        KaynakKimlik = l.kaynak,
-                        Tur = (IcerikTuru)l.tur,
-                        Ad = l.ad,
-                        GorselAdres = l.gorsel,
-                        KonumSaniye = l.konum,
-                        ToplamSaniye = l.toplam,
-                        OynatmaAdresi = l.adres,
-                        Zaman = DateTime.TryParse(l.zaman, null, System.Globalization.DateTimeStyles.RoundtripKind, out var dt)
+                        Anahtar = satir.anahtar,
+                        KaynakKimlik = satir.kaynak,
+                        Tur = (IcerikTuru)satir.tur,
+                        Ad = satir.ad,
+                        GorselAdres = satir.gorsel,
+                        KonumSaniye = satir.konum,
+                        ToplamSaniye = satir.toplam,
+                        OynatmaAdresi = satir.adres,
+                        Zaman = DateTime.TryParse(satir.zaman, null, System.Globalization.DateTimeStyles.RoundtripKind, out var dt)
                             ? dt : DateTime.UtcNow
                     });
                 }

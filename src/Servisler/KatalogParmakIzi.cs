@@ -31,7 +31,7 @@ namespace CyteNia.Servisler
                 while (r.Read() && r.TokenType != JsonTokenType.EndArray)
                 {
                     if (r.TokenType != JsonTokenType.StartObject) { r.Skip(); continue; }
-                    ulong id = 0, ad = 0, cat = 0, ex = 0;
+                    ulong id = 0, ad = 0, kategori = 0, uzanti = 0;
                     bool idVar = false;
                     while (r.Read() && r.TokenType == JsonTokenType.PropertyName)
                     {
@@ -55,8 +55,8 @@ namespace CyteNia.Servisler
                         {
                             case 1: id = h; idVar = r.TokenType != JsonTokenType.Null && r.ValueSpan.Length > 0; break;
                             case 2: ad = h; break;
-                            case 3: cat = h; break;
-                            default: ex = h; break;
+                            case 3: kategori = h; break;
+                            default: uzanti = h; break;
                         }
                     }
                     // Objects with no id, an empty id, or a JSON null id are left out of the sum
@@ -64,7 +64,7 @@ namespace CyteNia.Servisler
                     if (!idVar) continue;
                     // Odd 64-bit constants spread each field differently, so swapping the name and
                     // category values changes the result.
-                    ulong birlesik = id * 11400714819323198485UL + ad * 14029467366897019727UL + cat * 1609587929392839161UL + ex * 2870177450012600261UL;
+                    ulong birlesik = id * 11400714819323198485UL + ad * 14029467366897019727UL + kategori * 1609587929392839161UL + uzanti * 2870177450012600261UL;
                     // Mixed per-item values are summed, so the fingerprint ignores element order.
                     // The count n goes into the "j<n>:" prefix.
                     ozet += Karistir(birlesik);

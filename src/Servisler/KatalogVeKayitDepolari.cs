@@ -59,11 +59,11 @@ namespace CyteNia.Servisler
                 // With no catalog file, the age is TimeSpan.MaxValue, so any maximum-age check
                 // treats the entry as stale.
                 if (!File.Exists(dosya)) return (false, TimeSpan.MaxValue);
-                string zaman = ZamanYolu(kaynakKimlik, tur);
+                string zamanYolu = ZamanYolu(kaynakKimlik, tur);
                 DateTime zt;
                 // The timestamp file holds a round-trip ("O") UTC string. If it is missing or
                 // unparseable, the JSON file's last-write time is used as the age source.
-                if (File.Exists(zaman) && DateTime.TryParse(File.ReadAllText(zaman).Trim(), null, System.Globalization.DateTimeStyles.RoundtripKind, out zt))
+                if (File.Exists(zamanYolu) && DateTime.TryParse(File.ReadAllText(zamanYolu).Trim(), null, System.Globalization.DateTimeStyles.RoundtripKind, out zt))
                     return (true, DateTime.UtcNow - zt);
                 return (true, DateTime.UtcNow - File.GetLastWriteTimeUtc(dosya));
             }
@@ -81,15 +81,15 @@ namespace CyteNia.Servisler
                 if (!File.Exists(yol)) return bos;
                 // A file that deserializes to JSON null gives the same empty catalog as a missing
                 // file.
-                KDosya? k = JsonSerializer.Deserialize<KDosya>(File.ReadAllText(yol));
-                if (k == null) return bos;
+                KDosya? dosya = JsonSerializer.Deserialize<KDosya>(File.ReadAllText(yol));
+                if (dosya == null) return bos;
                 // An unparseable or missing "zaman" gives DateTime.MinValue, and the catalog still
                 // loads.
-                DateTime zaman = DateTime.TryParse(k.zaman, null, System.Globalization.DateTimeStyles.RoundtripKind, out var z) ? z : DateTime.MinValue;
-                var kats = new List<Kategori>(k.kategoriler.Count);
-                foreach (KKat x in k.kategoriler) kats.Add(new Kategori { Kimlik = x.k, Ad = x.a, Tur = tur });
-                var icerikler = new List<Icerik>(k.icerikler.Count);
-                foreach (KIcerik x in k.icerikler)
+                DateTime zaman = DateTime.TryParse(dosya.zaman, null, System.Globalization.DateTimeStyles.RoundtripKind, out var z) ? z : DateTime.MinValue;
+                var kats = new List<Kategori>(dosya.kategoriler.Count);
+                foreach (KKat x in dosya.kategoriler) kats.Add(new Kategori { Kimlik = x.k, Ad = x.a, Tur = tur });
+                var icerikler = new List<Icerik>(dosya.icerikler.Count);
+                foreach (KIcerik x in dosya.icerikler)
                     icerikler.Add(new Icerik
                     {
                         Kimlik = x.k,
@@ -142,10 +142,10 @@ namespace CyteNia.Servisler
                         return false;
                     }
                 }
-                var k = new KDosya { zaman = DateTime.UtcNow.ToString("O") };
-                foreach (Kategori x in kategoriler) k.kategoriler.Add(new KKat { k = x.Kimlik, a = x.Ad });
+                var dosya = new KDosya { zaman = DateTime.UtcNow.ToString("O") };
+                foreach (Kategori x in kategoriler) dosya.kategoriler.Add(new KKat { k = x.Kimlik, a = x.Ad });
                 foreach (Icerik x in icerikler)
-                    k.icerikler.Add(new KIcerik
+                    dosya.icerikler.Add(new KIcerik
                     {
                         k = x.Kimlik,
                         a = x.Ad,
@@ -165,7 +165,7 @@ namespace CyteNia.Servisler
                 // The JSON is written to a temporary ".yeni" file and then moved over the target,
                 // so a crash never leaves a half-written catalog behind.
                 string gecici = yol + ".yeni";
-                File.WriteAllText(gecici, JsonSerializer.Serialize(k, _secenek));
+                File.WriteAllText(gecici, JsonSerializer.Serialize(dosya, _secenek));
                 File.Move(gecici, yol, true);
                 // A failure to write the timestamp does not fail the save. Tazelik then falls back
                 // to the file's last-write time.
@@ -304,7 +304,7 @@ namespace CyteNia.Servisler
                 catch { return false; }
             }
         }
-        public string Anahtar => "kayit:" + Kimlik;
+        public string Anahtar => KayitDeposu.AnahtarOneki + Kimlik;
     }
 
     public static class KayitDeposu
@@ -324,21 +324,21 @@ namespace CyteNia.Servisler
                 // The folder is resolved once and cached. Later changes to the Videos folder are
                 // ignored until restart.
                 if (_klasor != null) return _klasor;
-                string k;
+                string hedefKlasor;
                 try
                 {
                     string klasor = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
                     // When the Videos folder cannot be found, recordings go under the log folder
                     // in "Kayitlar".
-                    k = string.IsNullOrEmpty(klasor) ? Path.Combine(Gunluk.Klasor, "Kayitlar") : Path.Combine(klasor, "CyteNia");
-                    Directory.CreateDirectory(k);
+                    hedefKlasor = string.IsNullOrEmpty(klasor) ? Path.Combine(Gunluk.Klasor, "Kayitlar") : Path.Combine(klasor, "CyteNia");
+                    Directory.CreateDirectory(hedefKlasor);
                 }
                 catch
                 {
-                    k = Path.Combine(Gunluk.Klasor, "Kayitlar");
-                    try { Directory.CreateDirectory(k); } catch { }
+                    hedefKlasor = Path.Combine(Gunluk.Klasor, "Kayitlar");
+                    try { Directory.CreateDirectory(hedefKlasor); } catch { }
                 }
-                return _klasor = k;
+                return _klasor = hedefKlasor;
             }
         }
 

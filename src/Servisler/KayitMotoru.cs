@@ -21,7 +21,7 @@ public static class KayitMotoru
     private const int ParcaBoyu = 64 * 1024;
     private const int YenidenDenemeUst = 3;
     private const int YenidenDenemeSn = 5;
-    private const int HatirlananUri = 64;
+    private const int HatirlananUriSayisi = 64;
     private const int OkumaZamanAsimiMs = 30000;
     private const int ListeZamanAsimiMs = 20000;
     private const int KatalogYazAraligiSn = 10;
@@ -338,9 +338,9 @@ public static class KayitMotoru
         int gercek = c.SaniyeGoster;
         // The stored duration is capped at the requested target only when the byte range was
         // actually applied.
-        int dibe = c.HedefSaniye > 0 && !c.AralikKurulamadi ? Math.Min(gercek, c.HedefSaniye) : gercek;
+        int sinirli = c.HedefSaniye > 0 && !c.AralikKurulamadi ? Math.Min(gercek, c.HedefSaniye) : gercek;
         // If no content-based duration is available, the time elapsed since start is used instead.
-        return dibe > 0 ? dibe : c.GecenSaniye;
+        return sinirli > 0 ? sinirli : c.GecenSaniye;
     }
 
     private static void Yazildi(Calisan c, int n)
@@ -367,12 +367,11 @@ public static class KayitMotoru
         }
     }
 
-    private static bool KesinHttpHatasi(System.Net.HttpStatusCode kod)
+    private static bool KesinHttpHatasi(int kod)
     {
-        int k = (int)kod;
         // 4xx responses end the recording without retries. The exceptions are 408 and 429, which
         // are temporary and go through the retry path.
-        return k >= 400 && k < 500 && k != 408 && k != 429;
+        return kod >= 400 && kod < 500 && kod != 408 && kod != 429;
     }
 
     private static async Task<HttpResponseMessage> IstekAsync(Uri adres, long? baslangicBayt, long? bitisBayt, CancellationToken token)
@@ -387,7 +386,7 @@ public static class KayitMotoru
         {
             int kod = (int)yanit.StatusCode;
             yanit.Dispose();
-            if (KesinHttpHatasi((System.Net.HttpStatusCode)kod)) throw new KayitHatasi("http " + kod);
+            if (KesinHttpHatasi(kod)) throw new KayitHatasi("http " + kod);
             throw new HttpRequestException("http " + kod);
         }
         return yanit;
@@ -680,8 +679,7 @@ public static class KayitMotoru
         // variant must itself start with #EXTM3U.
         if (liste.Contains("#EXT-X-STREAM-INF", StringComparison.OrdinalIgnoreCase))
         {
-            Uri cozulmusListe = EnYuksekBant(liste, listeAdresi) ?? throw new KayitHatasi("hls bicim");
-            listeAdresi = cozulmusListe;
+            listeAdresi = EnYuksekBant(liste, listeAdresi) ?? throw new KayitHatasi("hls bicim");
             liste = await ListeIndirAsync(listeAdresi, token);
             if (!liste.TrimStart().StartsWith("#EXTM3U", StringComparison.OrdinalIgnoreCase))
                 throw new KayitHatasi("hls bicim");
@@ -730,7 +728,7 @@ public static class KayitMotoru
                     // the list holds when it is longer, which bounds memory without forgetting a
                     // segment the next refresh still lists. Lists marked with ENDLIST keep every
                     // URI because they are never re-read for new segments.
-                    if (!bitti && gorulenSira.Count > Math.Max(HatirlananUri, parcalar.Count)) gorulen.Remove(gorulenSira.Dequeue());
+                    if (!bitti && gorulenSira.Count > Math.Max(HatirlananUriSayisi, parcalar.Count)) gorulen.Remove(gorulenSira.Dequeue());
                     if (c.HedefSaniye > 0 && c.IcerikSaniye >= c.HedefSaniye)
                     {
                         await dosya.FlushAsync(token);

@@ -12,7 +12,7 @@ namespace CyteNia.Servisler;
 public class KaynakDeposu
 {
     private const string DosyaAdi = "kaynaklar.json";
-    private readonly string _yol = Path.Combine(Gunluk.Klasor, "kaynaklar.json");
+    private readonly string _yol = Path.Combine(Gunluk.Klasor, DosyaAdi);
     private static readonly object _kilit = new();
 
     private class Satir
