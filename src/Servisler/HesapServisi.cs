@@ -228,12 +228,12 @@ public static class HesapServisi
         // kaynak listesi boşalır, izleme geçmişi temizlenir. Ayarlar/tercihler kalır.
         try
         {
-            var deponat = new KaynakDeposu();
+            var kaynakDeposu = new KaynakDeposu();
             var onbellek = new KatalogDeposu();
             // Cached catalogs are cleared by source id before the source list is emptied.
             // Reversing these steps would leave no ids to clean up with.
-            foreach (var kaynak in deponat.Listele()) onbellek.Temizle(kaynak.Kimlik);
-            deponat.Yaz([]);
+            foreach (var kaynak in kaynakDeposu.Listele()) onbellek.Temizle(kaynak.Kimlik);
+            kaynakDeposu.Yaz([]);
             new IzlemeDeposu().GecmisiTemizle();
         }
         catch (Exception e) { TaniServisi.Bildir("hesap", "cikis temizlik " + e.GetType().Name, "hata"); }
@@ -342,7 +342,7 @@ public static class HesapServisi
     /// <returns>(sunucu paket sürümü, şifreli paket ya da null, sunucu yanıtı alındı mı).
     /// Bulut anahtar özeti yerelinkiyle uyuşmazsa emanet bir kez denenir; yine
     /// uyuşmazsa paket verilmez ve bekleyiş bayrağı kurulur.</returns>
-    public static async Task<(long surum, string? sifreliVeri, bool anahtarUyusmuyor)> KaynaklariAlAsync(bool emanetDenendi = false)
+    public static async Task<(long surum, string? sifreliVeri, bool yanitAlindi)> KaynaklariAlAsync(bool emanetDenendi = false)
     {
         // The version sent is the locally stored package version; a version of 0 is what makes the
         // server treat this device as having nothing yet.

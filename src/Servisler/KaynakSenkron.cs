@@ -61,12 +61,12 @@ namespace CyteNia.Servisler
                     if (n is not JsonObject o) continue;
                     liste.Add(new Kaynak
                     {
-                        Ad = S(o, "ad"),
+                        Ad = Metin(o, "ad"),
                         Tur = (KaynakTuru)(int)(o["tur"]?.GetValue<long>() ?? 0),
-                        Adres = S(o, "adres"),
-                        KullaniciAdi = S(o, "kullanici"),
-                        Parola = S(o, "parola"),
-                        SonDurumOzeti = S(o, "durum")
+                        Adres = Metin(o, "adres"),
+                        KullaniciAdi = Metin(o, "kullanici"),
+                        Parola = Metin(o, "parola"),
+                        SonDurumOzeti = Metin(o, "durum")
                     });
                 }
             }
@@ -83,7 +83,7 @@ namespace CyteNia.Servisler
         /// A missing or null field gives an empty string. A field that is not a string throws, and
         /// that makes the whole package fail in Coz.
         /// </summary>
-        private static string S(JsonObject o, string ad) => o[ad]?.GetValue<string>() ?? "";
+        private static string Metin(JsonObject o, string ad) => o[ad]?.GetValue<string>() ?? "";
 
         /// <summary>Ayni hesap: tur + adres + kullanici adi. Parola degismis olabilir.</summary>
         private static bool AyniHesap(Kaynak a, Kaynak b)
@@ -135,13 +135,13 @@ namespace CyteNia.Servisler
             {
                 // An incoming entry takes local-only fields from the first matching account.
                 // Entries with no match keep what came with them.
-                var e = yerel.FirstOrDefault(y => AyniHesap(y, g));
-                if (e != null)
+                var eslesen = yerel.FirstOrDefault(y => AyniHesap(y, g));
+                if (eslesen != null)
                 {
-                    g.Kimlik = e.Kimlik;
-                    g.Secili = e.Secili;
-                    g.EklenmeTarihi = e.EklenmeTarihi;
-                    g.SonKullanim = e.SonKullanim;
+                    g.Kimlik = eslesen.Kimlik;
+                    g.Secili = eslesen.Secili;
+                    g.EklenmeTarihi = eslesen.EklenmeTarihi;
+                    g.SonKullanim = eslesen.SonKullanim;
                 }
                 birlesik.Add(g);
             }
@@ -262,9 +262,9 @@ namespace CyteNia.Servisler
                 List<Kaynak>? sunucu = duz == null ? null : Coz(duz);
                 // If the server package cannot be opened or parsed, only the local list is
                 // reapplied, and the next pass overwrites the server copy.
-                Uygula(sunucu == null ? yerel : Birlestir(sunucu, yerel), out bool yazildi2);
+                Uygula(sunucu == null ? yerel : Birlestir(sunucu, yerel), out bool yerelYazildi);
                 // Yazilmadi (disk hatasi): surum guncellenmez.
-                if (!yazildi2) return;
+                if (!yerelYazildi) return;
                 HesapServisi.PaketSurumuYaz(yeniSurum);
                 Degisti?.Invoke();
                 Gunluk.Yaz($"SENKRON cakisma cozuldu surum={yeniSurum}");
