@@ -9,20 +9,20 @@ public static class AramaMetni
     {
         if (string.IsNullOrEmpty(metin)) return "";
 
-        var siret = new StringBuilder(metin.Length);
+        var eslenen = new StringBuilder(metin.Length);
         foreach (var c in metin)
             switch (c)
             {
-                case 'I': case 'i': case 'İ': case 'ı': siret.Append('i'); break;
-                case 'Ş': case 'ş': siret.Append('s');                    break;
-                case 'Ğ': case 'ğ': siret.Append('g');                    break;
-                case 'Ü': case 'ü': siret.Append('u');                    break;
-                case 'Ö': case 'ö': siret.Append('o');                    break;
-                case 'Ç': case 'ç': siret.Append('c');                    break;
-                default:            siret.Append(c);                      break;
+                case 'I': case 'i': case 'İ': case 'ı': eslenen.Append('i'); break;
+                case 'Ş': case 'ş': eslenen.Append('s');                    break;
+                case 'Ğ': case 'ğ': eslenen.Append('g');                    break;
+                case 'Ü': case 'ü': eslenen.Append('u');                    break;
+                case 'Ö': case 'ö': eslenen.Append('o');                    break;
+                case 'Ç': case 'ç': eslenen.Append('c');                    break;
+                default:            eslenen.Append(c);                      break;
             }
 
-        var ayrik    = siret.ToString().Normalize(NormalizationForm.FormD);
+        var ayrik    = eslenen.ToString().Normalize(NormalizationForm.FormD);
         var sadelesen = new StringBuilder(ayrik.Length);
         foreach (var c in ayrik)
             if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)

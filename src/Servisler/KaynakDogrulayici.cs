@@ -62,7 +62,7 @@ namespace CyteNia.Servisler
             // With no query, or a '?' as the last character, the result is two empty strings
             // rather than null.
             if (soru < 0 || soru == t.Length - 1) return ("", "");
-            string k = "", p = "";
+            string kullanici = "", parola = "";
             foreach (var parca in t[(soru + 1)..].Split('&'))
             {
                 // The pair is split only at the first '=', so a password that contains '=' stays
@@ -72,10 +72,10 @@ namespace CyteNia.Servisler
                 // Parameter names are matched without regard to case or surrounding spaces. If a
                 // name repeats, the last value wins.
                 var ad = Uri.UnescapeDataString(cift[0]).Trim().ToLowerInvariant();
-                if (ad == "username") k = Uri.UnescapeDataString(cift[1]);
-                else if (ad == "password") p = Uri.UnescapeDataString(cift[1]);
+                if (ad == "username") kullanici = Uri.UnescapeDataString(cift[1]);
+                else if (ad == "password") parola = Uri.UnescapeDataString(cift[1]);
             }
-            return (k, p);
+            return (kullanici, parola);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace CyteNia.Servisler
             using var istemci = YeniIstemci();
             // Taban icin tum Xtream panel API yollarini dene; 404 = yol yok,
             // baskasi (basari ya da hata kodu) kesin cevaptir.
-            HttpResponseMessage? _cevapSahibi = null;
+            HttpResponseMessage? cevapSahibi = null;
             try
             {
                 HttpResponseMessage? cevap = null;
@@ -185,7 +185,7 @@ namespace CyteNia.Servisler
                 foreach (var aday in XtreamAdayAdresler(kaynak.Adres))
                 {
                     // Every response except the last one is disposed here. The last one is
-                    // disposed in the finally block through _cevapSahibi.
+                    // disposed in the finally block through cevapSahibi.
                     cevap?.Dispose();
                     cevap = await istemci.GetAsync(aday + sorgu);
                     kod = (int)cevap.StatusCode;
@@ -194,7 +194,7 @@ namespace CyteNia.Servisler
                     // other status is taken as the portal's answer.
                     if (kod != 404) break;
                 }
-                _cevapSahibi = cevap;
+                cevapSahibi = cevap;
                 // The candidate list always yields at least two entries, so cevap is never null
                 // after the loop.
                 if (!cevap!.IsSuccessStatusCode)
@@ -255,7 +255,7 @@ namespace CyteNia.Servisler
             }
             finally
             {
-                _cevapSahibi?.Dispose();
+                cevapSahibi?.Dispose();
             }
         }
 
@@ -284,23 +284,23 @@ namespace CyteNia.Servisler
             }
 
             // Sadece ilk birkac satiri say; tam liste acmak dogrulamayi yavaslatir.
-            int girdi = 0, satir = 0;
-            string? l;
+            int girdiSayisi = 0, satirSayisi = 0;
+            string? satir;
             // At most 4000 lines after the header are read, which caps the time and data spent on
             // large lists.
-            while (satir < 4000 && (l = await okuyucu.ReadLineAsync()) != null)
+            while (satirSayisi < 4000 && (satir = await okuyucu.ReadLineAsync()) != null)
             {
-                satir++;
-                if (l.StartsWith("#EXTINF", StringComparison.OrdinalIgnoreCase)) girdi++;
+                satirSayisi++;
+                if (satir.StartsWith("#EXTINF", StringComparison.OrdinalIgnoreCase)) girdiSayisi++;
             }
-            if (girdi == 0)
+            if (girdiSayisi == 0)
             {
                 TaniServisi.Bildir("kaynak-dogrulama", "m3u girdi-yok", "bilgi");
                 return new DogrulamaSonucu(false, DilServisi.M("hata_m3u_bos"), "", "");
             }
             // Hitting the cap adds a "+" because the count is a lower bound. Example: 1200 entries
             // in the first 4000 lines shows "1200+".
-            var ozet = satir >= 4000 ? DilServisi.M("ozet_girdi") + ": " + girdi + "+" : DilServisi.M("ozet_girdi") + ": " + girdi;
+            var ozet = satirSayisi >= 4000 ? DilServisi.M("ozet_girdi") + ": " + girdiSayisi + "+" : DilServisi.M("ozet_girdi") + ": " + girdiSayisi;
             return new DogrulamaSonucu(true, DilServisi.M("dogrulama_tamam"), ozet, "");
         }
 

@@ -35,13 +35,12 @@ public class M3uIstemcisi : IIcerikIstemcisi
 
     private static HttpClient YeniIstemciYerel()
     {
-        var apayri = new HttpClientHandler
+        var isleyici = new HttpClientHandler
         {
             AllowAutoRedirect = true,
             AutomaticDecompression = DecompressionMethods.All,
         };
-        var istemci = new HttpClient(apayri) { Timeout = TimeSpan.FromSeconds(60) };
-        return istemci;
+        return new HttpClient(isleyici) { Timeout = TimeSpan.FromSeconds(60) };
     }
 
     private async Task<List<Icerik>> GirdilerAsync()

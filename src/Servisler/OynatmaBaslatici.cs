@@ -32,15 +32,15 @@ public static class OynatmaBaslatici
     {
         YayinProtokolu.Cihaz? cihaz = YayinKomutu.Secili();
         // A key starting with "kayit:" always plays locally, even when a device is selected.
-        if (cihaz is null || istek.Anahtar.StartsWith("kayit:", StringComparison.Ordinal))
+        if (cihaz is null || istek.Anahtar.StartsWith(KayitDeposu.AnahtarOneki, StringComparison.Ordinal))
         {
             OynatimEkrani.Ac(istek, false);
             SirayiTamamla(istek);
             return;
         }
 
-        YayinProtokolu.Durum? d = await YayinKomutu.DurumAsync(cihaz);
-        if (d is null)
+        YayinProtokolu.Durum? durum = await YayinKomutu.DurumAsync(cihaz);
+        if (durum is null)
         {
             // Choice 0 plays locally and keeps the device. Choice 1 releases the device and then
             // plays locally. Any other choice cancels.
@@ -64,9 +64,9 @@ public static class OynatmaBaslatici
 
         // The user confirms before something already playing on the TV is replaced. Any answer
         // other than the first cancels.
-        if (d.IcerikVar && !string.IsNullOrEmpty(d.Ad))
+        if (durum.IcerikVar && !string.IsNullOrEmpty(durum.Ad))
         {
-            string metin = DilServisi.M("tvde_yayin_var_metin", d.Ad, istek.Ad);
+            string metin = DilServisi.M("tvde_yayin_var_metin", durum.Ad, istek.Ad);
             if (Pencere.Sor(DilServisi.M("tvde_yayin_var"), metin,
                     [DilServisi.M("durdur_ve_ac"), DilServisi.M("vazgec")], 0) != 0)
             {

@@ -224,11 +224,11 @@ public class XtreamIstemcisi : IIcerikIstemcisi
             foreach (var sk in bolumler.EnumerateObject())
                 if (int.TryParse(sk.Name, out var s)) anahtarlar.Add(s);
             anahtarlar.Sort();
-            foreach (var s in anahtarlar)
+            foreach (var sezonNo in anahtarlar)
             {
-                if (!bolumler.TryGetProperty(s.ToString(), out var bs) || bs.ValueKind != JsonValueKind.Array) continue;
-                var sezon = new Sezon { Numara = s };
-                foreach (var b in bs.EnumerateArray())
+                if (!bolumler.TryGetProperty(sezonNo.ToString(), out var sezonBolumleri) || sezonBolumleri.ValueKind != JsonValueKind.Array) continue;
+                var sezon = new Sezon { Numara = sezonNo };
+                foreach (var b in sezonBolumleri.EnumerateArray())
                 {
                     // Bolum suresi "info.duration" alanindan okunur.
                     int sure = 0;
@@ -238,7 +238,7 @@ public class XtreamIstemcisi : IIcerikIstemcisi
                     {
                         Kimlik = Metin(b, "id"),
                         Ad = Metin(b, "title"),
-                        SezonNo = s,
+                        SezonNo = sezonNo,
                         BolumNo = Sayi(b, "episode_num"),
                         Uzanti = Metin(b, "container_extension"),
                         ToplamSaniye = sure

@@ -207,8 +207,8 @@ public static class YayinAlicisi
     private static int Sayi(JsonElement j, string ad, int varsayilan = 0)
         => int.TryParse(KaynakDogrulayici.Metin(j, ad), out var n) ? n : varsayilan;
 
-    private static T Arayuzde<T>(Func<T> is_)
-        => System.Windows.Application.Current.Dispatcher.Invoke(is_);
+    private static T Arayuzde<T>(Func<T> islem)
+        => System.Windows.Application.Current.Dispatcher.Invoke(islem);
 
     private static void Oynaticida(Action<OynatimEkrani> eylem)
         => System.Windows.Application.Current.Dispatcher.Invoke(() =>

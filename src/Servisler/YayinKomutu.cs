@@ -38,7 +38,7 @@ public static class YayinKomutu
         {
             Ad = Ayarlar.Metin(AnahtarAd, adres),
             Adres = adres,
-            Kapi = Ayarlar.Sayi(AnahtarKapi, 8787),
+            Kapi = Ayarlar.Sayi(AnahtarKapi, YayinProtokolu.KomutKapisi),
         };
     }
 
@@ -174,16 +174,16 @@ public static class YayinKomutu
             using var icerik = new StringContent(govde, Encoding.UTF8);
             icerik.Headers.ContentType =
                 new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-            using var isteme = await _istemci.PostAsync(cihaz.Kok + yol, icerik);
+            using var cevap = await _istemci.PostAsync(cihaz.Kok + yol, icerik);
             // A failure is reported only once per path and status code pair, so a device that
             // keeps failing does not flood diagnostics.
-            if (!isteme.IsSuccessStatusCode)
+            if (!cevap.IsSuccessStatusCode)
             {
-                var kod = ((int)isteme.StatusCode).ToString();
+                var kod = ((int)cevap.StatusCode).ToString();
                 if (TaniServisi.BirKez("yayin-gonder komut " + yol + " " + kod))
                     TaniServisi.Bildir("yayin-gonder", "komut-basarisiz " + kod, "bilgi");
             }
-            return isteme.IsSuccessStatusCode;
+            return cevap.IsSuccessStatusCode;
         }
         catch
         {
