@@ -237,8 +237,7 @@ public partial class App : System.Windows.Application
         try
         {
             IlkCalistirma.SorulduIsaretle();
-            var baslik = DilServisi.M("uygulama_adi");
-            if (!Pencere.Onay(baslik, DilServisi.M("kurulum_soru"),
+            if (!Pencere.Onay(DilServisi.M("uygulama_adi"), DilServisi.M("kurulum_soru"),
                     DilServisi.M("kurulum_kur"), DilServisi.M("kurulum_calistir")))
                 return false;
 

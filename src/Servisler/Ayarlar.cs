@@ -22,7 +22,7 @@ public static class Ayarlar
         string? okumaHatasi = null;
         string? cozmeHatasi = null;
         var kurtarildi = false;
-        var bos = new Dictionary<string, string>();
+        var okunan = new Dictionary<string, string>();
 
         lock (_kilit)
         {
@@ -48,26 +48,26 @@ public static class Ayarlar
             {
                 if (string.IsNullOrWhiteSpace(metin))
                 {
-                    _veri = bos;
+                    _veri = okunan;
                 }
                 else
                 {
                     try
                     {
-                        bos = JsonSerializer.Deserialize<Dictionary<string, string>>(metin) ?? new();
-                        _veri = bos;
+                        okunan = JsonSerializer.Deserialize<Dictionary<string, string>>(metin) ?? new();
+                        _veri = okunan;
                     }
                     catch (Exception ex)
                     {
                         cozmeHatasi = ex.GetType().Name;
-                        bos = Kurtar(metin);
+                        okunan = Kurtar(metin);
                         // If recovery finds nothing, writes are blocked and the damaged file is
                         // left untouched.
-                        if (bos.Count == 0)
+                        if (okunan.Count == 0)
                             _okunamadi = true;
                         else
                         {
-                            _veri     = bos;
+                            _veri     = okunan;
                             kurtarildi = true;
                         }
                     }
@@ -81,12 +81,12 @@ public static class Ayarlar
             TaniServisi.Bildir("depo", "ayar coz " + cozmeHatasi, "hata");
         if (kurtarildi)
         {
-            Gunluk.Yaz($"KURTARMA (ayarlar): {bos.Count} saglam ayar kurtarildi");
+            Gunluk.Yaz($"KURTARMA (ayarlar): {okunan.Count} saglam ayar kurtarildi");
             // The damaged file is backed up before Kaydet replaces it with the recovered keys.
             JsonKurtarma.Yedekle(Dosya, "ayar");
             Kaydet();
         }
-        return _veri ?? (_oturumluk ??= bos);
+        return _veri ?? (_oturumluk ??= okunan);
     }
 
     /// <summary>
@@ -197,8 +197,8 @@ public static class Ayarlar
     /// </summary>
     private static int Kelepce(int deger, int enAz, int enCok, int adim)
     {
-        var kipkirpik = Math.Clamp(deger, enAz, enCok);
-        return kipkirpik - kipkirpik % adim;
+        var kirpilmis = Math.Clamp(deger, enAz, enCok);
+        return kirpilmis - kirpilmis % adim;
     }
 
     public static int AltyaziKonum =>

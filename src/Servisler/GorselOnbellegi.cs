@@ -91,7 +91,7 @@ public static class GorselOnbellegi
                 return;
             }
 
-            var n = 0;
+            var sayi = 0;
             foreach (var satir in File.ReadAllLines(yol))
             {
                 if (satir.Length == 0)
@@ -104,10 +104,10 @@ public static class GorselOnbellegi
                     _olu.Add(satir);
                 }
 
-                n++;
+                sayi++;
             }
 
-            Gunluk.Yaz("GORSEL KESIN-YOK listesi=" + n);
+            Gunluk.Yaz("GORSEL KESIN-YOK listesi=" + sayi);
         }
         catch
         {
@@ -246,11 +246,11 @@ public static class GorselOnbellegi
 
             var basla = Environment.TickCount64;
             byte[]? ham = null;
-            foreach (var siniri in Adaylar(adres))
+            foreach (var aday in Adaylar(adres))
             {
                 try
                 {
-                    using var cevap = await _istemci.GetAsync(siniri);
+                    using var cevap = await _istemci.GetAsync(aday);
                     if (!cevap.IsSuccessStatusCode)
                     {
                         var code = (int)cevap.StatusCode;
@@ -315,9 +315,9 @@ public static class GorselOnbellegi
 
             return gorsel;
         }
-        catch (Exception exDown)
+        catch (Exception ex)
         {
-            Gunluk.Uyari("Gorsel alinamadi: " + exDown.GetType().Name);
+            Gunluk.Uyari("Gorsel alinamadi: " + ex.GetType().Name);
             return null;
         }
         finally
@@ -468,10 +468,10 @@ public static class GorselOnbellegi
             baglam.DrawText(yazi, new System.Windows.Point((enPx - yazi.Width) / 2, (boyPx - yazi.Height) / 2));
         }
 
-        var png = new RenderTargetBitmap(enPx, boyPx, 96, 96, PixelFormats.Pbgra32);
-        png.Render(gorsel);
-        png.Freeze();
-        return png;
+        var sonuc = new RenderTargetBitmap(enPx, boyPx, 96, 96, PixelFormats.Pbgra32);
+        sonuc.Render(gorsel);
+        sonuc.Freeze();
+        return sonuc;
     }
 
     private static string BasHarfler(string ad)

@@ -98,7 +98,7 @@ namespace CyteNia.Servisler
                 string ham = await http.GetStringAsync(Uc(mevcut));
                 using JsonDocument belge = JsonDocument.Parse(ham);
                 JsonElement n = belge.RootElement;
-                bool var = n.TryGetProperty("guncellemeVar", out JsonElement gv)
+                bool guncellemeVar = n.TryGetProperty("guncellemeVar", out JsonElement gv)
                            && gv.ValueKind == JsonValueKind.True;
                 long kod = Uzun(n, "versiyonKodu");
                 string surum = KaynakDogrulayici.Metin(n, "versiyonAdi");
@@ -107,7 +107,7 @@ namespace CyteNia.Servisler
                 _sonDenetimImzasi = null; // ulasildi - sonraki hatada yeniden bildir
                 // The device is only told to update when the server says so and the offered code
                 // is strictly higher; an equal or lower code counts as current.
-                if (!var || kod <= mevcut)
+                if (!guncellemeVar || kod <= mevcut)
                     return new GuncellemeSonucu(false, kod, surum, $"guncel (cihaz={mevcut}, depo={kod})");
                 return new GuncellemeSonucu(true, kod, surum, "");
             }
@@ -168,12 +168,12 @@ namespace CyteNia.Servisler
                     string ham = await http.GetStringAsync(Uc(mevcut));
                     using var belge = JsonDocument.Parse(ham);
                     n = belge.RootElement;
-                    bool var = n.TryGetProperty("guncellemeVar", out JsonElement gv)
+                    bool guncellemeVar = n.TryGetProperty("guncellemeVar", out JsonElement gv)
                                && gv.ValueKind == JsonValueKind.True;
                     long yeniKod = Uzun(n, "versiyonKodu");
                     indirmeUrl = KaynakDogrulayici.Metin(n, "indirmeUrl");
                     string sha256 = KaynakDogrulayici.Metin(n, "sha256");
-                    if (!var || yeniKod <= mevcut || string.IsNullOrEmpty(indirmeUrl))
+                    if (!guncellemeVar || yeniKod <= mevcut || string.IsNullOrEmpty(indirmeUrl))
                         return "guncelleme gerekmiyor";
 
                     bildir?.Invoke($"Yeni sürüm indiriliyor ({yeniKod})...");

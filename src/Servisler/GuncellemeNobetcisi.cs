@@ -94,14 +94,14 @@ public static class GuncellemeNobetcisi
         var yeniVar = sonuc.Var;
         // The code counts only while an update is offered: a result without one is not kept, so
         // its code has nothing to be compared with.
-        var arka = sonuc.Var && (SonSonuc?.YeniKod ?? 0) != sonuc.YeniKod;
+        var kodDegisti = sonuc.Var && (SonSonuc?.YeniKod ?? 0) != sonuc.YeniKod;
         SonSonuc = sonuc.Var ? sonuc : null;
         if (sonuc.Var)
         {
             Gunluk.Yaz($"GUNCELLEME hazir: {sonuc.Surum} (kod {sonuc.YeniKod})");
         }
 
-        if (onceden != yeniVar || arka)
+        if (onceden != yeniVar || kodDegisti)
         {
             // This is raised on the thread that ran the check, which for the periodic loop is a
             // thread-pool thread.

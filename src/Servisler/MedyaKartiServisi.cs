@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Shell;
 using System.Windows.Media;
-using Ikonlar = CyteNia.Arayuz.Ikonlar.Simge;
+using Simge = CyteNia.Arayuz.Ikonlar.Simge;
 
 namespace CyteNia.Servisler;
 
@@ -19,7 +19,7 @@ public static class MedyaKartiServisi
     private const uint VkMediaNext = 0xB0;
     private const uint VkMediaPrev = 0xB1;
     private const uint VkMediaStop = 0xB2;
-    private const uint VkMediaOynatDurdur = 0xB3;
+    private const uint VkMediaPlayPause = 0xB3;
     private const int KimlikOynatDurdur = 9301;
     private const int KimlikDurdur = 9302;
     private const int KimlikOnceki = 9303;
@@ -91,7 +91,7 @@ public static class MedyaKartiServisi
                 { Width = 0, Height = 0, PositionX = 0, PositionY = 0, WindowStyle = 0 });
             _mesajPenceresi.AddHook(IletiGeldi);
             nint h = _mesajPenceresi.Handle;
-            RegisterHotKey(h, KimlikOynatDurdur, 0, VkMediaOynatDurdur);
+            RegisterHotKey(h, KimlikOynatDurdur, 0, VkMediaPlayPause);
             RegisterHotKey(h, KimlikDurdur, 0, VkMediaStop);
             RegisterHotKey(h, KimlikOnceki, 0, VkMediaPrev);
             RegisterHotKey(h, KimlikSonraki, 0, VkMediaNext);
@@ -168,9 +168,9 @@ public static class MedyaKartiServisi
     }
 
     /// <summary>Oynatıcı durumunu görev çubuğuna yazar. Aynı durumda düğmeleri tekrar kurmaz.</summary>
-    public static void Bildir(object sahip, YayinProtokolu.Durum d, bool oncekiVar, bool sonrakiVar)
+    public static void Bildir(object sahip, YayinProtokolu.Durum durum, bool oncekiVar, bool sonrakiVar)
     {
-        if (_sahip != sahip || d is null)
+        if (_sahip != sahip || durum is null)
         {
             return;
         }
@@ -194,14 +194,14 @@ public static class MedyaKartiServisi
             // play state, neighbours, or the system theme that sets the icon colour. Progress is
             // written on every call.
             string imza = string.Join("|",
-                d.Ad, d.Canli, d.Oynuyor, oncekiVar, sonrakiVar, SistemAcik());
+                durum.Ad, durum.Canli, durum.Oynuyor, oncekiVar, sonrakiVar, SistemAcik());
             if (imza != _sonImza)
             {
                 _sonImza = imza;
-                DugmeleriKur(d, oncekiVar, sonrakiVar);
+                DugmeleriKur(durum, oncekiVar, sonrakiVar);
             }
 
-            IlerlemeyiYaz(d);
+            IlerlemeyiYaz(durum);
         }
         catch (Exception hata)
         {
@@ -210,7 +210,7 @@ public static class MedyaKartiServisi
         }
     }
 
-    private static void DugmeleriKur(YayinProtokolu.Durum d, bool oncekiVar, bool sonrakiVar)
+    private static void DugmeleriKur(YayinProtokolu.Durum durum, bool oncekiVar, bool sonrakiVar)
     {
         if (_pencere is null)
         {
@@ -221,36 +221,36 @@ public static class MedyaKartiServisi
         var dugmeler = new ThumbButtonInfoCollection();
         // Live streams get only play/pause and stop. Seek and neighbour buttons appear only for
         // non-live content, and neighbour buttons only when that neighbour exists.
-        if (d.Canli)
+        if (durum.Canli)
         {
-            dugmeler.Add(Dugme(Ikonlar.Oynat, Ikonlar.Duraklat, d.Oynuyor,
-                DilServisi.M(d.Oynuyor ? "duraklat" : "oynat"), () => _duraklatDevam?.Invoke()));
-            dugmeler.Add(Dugme(Ikonlar.Kaldir, Ikonlar.Kaldir, true,
+            dugmeler.Add(Dugme(Simge.Oynat, Simge.Duraklat, durum.Oynuyor,
+                DilServisi.M(durum.Oynuyor ? "duraklat" : "oynat"), () => _duraklatDevam?.Invoke()));
+            dugmeler.Add(Dugme(Simge.Kaldir, Simge.Kaldir, true,
                 DilServisi.M("oynatmayi_durdur"), () => _kapat?.Invoke()));
         }
         else
         {
             if (oncekiVar)
             {
-                dugmeler.Add(Dugme(Ikonlar.OncekiOge, Ikonlar.OncekiOge, true,
+                dugmeler.Add(Dugme(Simge.OncekiOge, Simge.OncekiOge, true,
                     DilServisi.M("onceki_bolum"), () => _komsuyaGec?.Invoke(-1)));
             }
 
-            dugmeler.Add(Dugme(Ikonlar.GeriSar, Ikonlar.GeriSar, true,
+            dugmeler.Add(Dugme(Simge.GeriSar, Simge.GeriSar, true,
                 DilServisi.M("sar_geri", _geriSn), () => _atla?.Invoke(-_geriSn)));
-            dugmeler.Add(Dugme(Ikonlar.Oynat, Ikonlar.Duraklat, d.Oynuyor,
-                DilServisi.M(d.Oynuyor ? "duraklat" : "oynat"), () => _duraklatDevam?.Invoke()));
-            dugmeler.Add(Dugme(Ikonlar.IleriSar, Ikonlar.IleriSar, true,
+            dugmeler.Add(Dugme(Simge.Oynat, Simge.Duraklat, durum.Oynuyor,
+                DilServisi.M(durum.Oynuyor ? "duraklat" : "oynat"), () => _duraklatDevam?.Invoke()));
+            dugmeler.Add(Dugme(Simge.IleriSar, Simge.IleriSar, true,
                 DilServisi.M("sar_ileri", _ileriSn), () => _atla?.Invoke(_ileriSn)));
             if (sonrakiVar)
             {
-                dugmeler.Add(Dugme(Ikonlar.SonrakiOge, Ikonlar.SonrakiOge, true,
+                dugmeler.Add(Dugme(Simge.SonrakiOge, Simge.SonrakiOge, true,
                     DilServisi.M("sonraki_bolum"), () => _komsuyaGec?.Invoke(1)));
             }
         }
 
         gorev.ThumbButtonInfos = dugmeler;
-        gorev.Description = d.Ad ?? "";
+        gorev.Description = durum.Ad ?? "";
     }
 
     /// <summary>Güncel tema simge rengini belirlemek içindir; kullanıcı tercihi değişene kadar önbellekten verir.</summary>
@@ -271,7 +271,7 @@ public static class MedyaKartiServisi
         return acik;
     }
 
-    private static ThumbButtonInfo Dugme(Ikonlar duran, Ikonlar oynayan, bool oynuyor, string ad, Action tiklama)
+    private static ThumbButtonInfo Dugme(Simge duran, Simge oynayan, bool oynuyor, string ad, Action tiklama)
     {
         var dugme = new ThumbButtonInfo
         {
@@ -294,7 +294,7 @@ public static class MedyaKartiServisi
         return dugme;
     }
 
-    private static void IlerlemeyiYaz(YayinProtokolu.Durum d)
+    private static void IlerlemeyiYaz(YayinProtokolu.Durum durum)
     {
         TaskbarItemInfo? gorev = _pencere?.TaskbarItemInfo;
         if (gorev is null)
@@ -304,16 +304,16 @@ public static class MedyaKartiServisi
 
         // Live content or an unknown duration removes the progress bar. A paused player shows the
         // paused state.
-        if (d.Canli || d.Sure <= 0)
+        if (durum.Canli || durum.Sure <= 0)
         {
             gorev.ProgressState = TaskbarItemProgressState.None;
             return;
         }
 
-        gorev.ProgressState = d.Oynuyor ? TaskbarItemProgressState.Normal : TaskbarItemProgressState.Paused;
+        gorev.ProgressState = durum.Oynuyor ? TaskbarItemProgressState.Normal : TaskbarItemProgressState.Paused;
         // The position is clamped to the range 0 to 1. For example, Konum = 90 and Sure = 60 gives
         // 1.
-        gorev.ProgressValue = Math.Clamp((double)d.Konum / d.Sure, 0, 1);
+        gorev.ProgressValue = Math.Clamp((double)durum.Konum / durum.Sure, 0, 1);
     }
 
     /// <summary>Oynatıcı kapandığında görev çubuğu düğmelerini, ilerlemeyi ve açıklamayı temizler.</summary>

@@ -210,7 +210,7 @@ public static class TaniServisi
                 // writers and the sender never interleave lines.
                 var satirlar = File.Exists(yol) ? File.ReadAllLines(yol).ToList() : new List<string>();
                 satirlar.Add(satir);
-                Budak(satirlar);
+                Buda(satirlar);
                 File.WriteAllLines(yol, satirlar);
             }
         }
@@ -218,7 +218,7 @@ public static class TaniServisi
     }
 
     /// <summary>Kuyruk üst sınırı aşılınca önce bilgi seviyesindeki, yoksa en eski satır atılır.</summary>
-    private static void Budak(List<string> satirlar)
+    private static void Buda(List<string> satirlar)
     {
         while (satirlar.Count > KuyrukUst)
         {
