@@ -268,8 +268,8 @@ public class IcerikListesi : Grid
 
         // This warms the images for roughly the first six rows. With 4 columns, that is the first
         // 24 items; items without an image address are skipped.
-        var dokulenecek = _ogeler.Take(_sutun * 6).Select(o => o.GorselAdres).Where(a => !string.IsNullOrEmpty(a));
-        GorselOnbellegi.Isit(dokulenecek!, _bicim == Bicim.Satir ? LogoEn : AfisEn, _bicim == Bicim.Satir ? LogoBoy : AfisBoy);
+        var isitilacak = _ogeler.Take(_sutun * 6).Select(o => o.GorselAdres).Where(a => !string.IsNullOrEmpty(a));
+        GorselOnbellegi.Isit(isitilacak!, _bicim == Bicim.Satir ? LogoEn : AfisEn, _bicim == Bicim.Satir ? LogoBoy : AfisBoy);
     }
 
     private UIElement SatirKur(List<Icerik> satir)
@@ -321,8 +321,8 @@ public class IcerikListesi : Grid
 
         // The card is 150 wide with padding of 10 on each side, leaving 130 for the poster. The
         // clip rounds its corners to match.
-        var afis = new Image { Width = 130, Height = 222, Stretch = Stretch.UniformToFill };
-        afis.Clip = new RectangleGeometry(new Rect(0, 0, 130, 222), 4, 4);
+        var afis = new Image { Width = 130, Height = AfisBoy, Stretch = Stretch.UniformToFill };
+        afis.Clip = new RectangleGeometry(new Rect(0, 0, 130, AfisBoy), 4, 4);
         GorselOnbellegi.Uygula(afis, oge.GorselAdres, oge.Ad, 130, AfisBoy);
 
         // Yıldız afişin sağ üst köşesinde, afişin üstünde durur.
@@ -389,8 +389,8 @@ public class IcerikListesi : Grid
 
         var logo = new Image
         {
-            Width = 78,
-            Height = 52,
+            Width = LogoEn,
+            Height = LogoBoy,
             Stretch = Stretch.Uniform,
             Margin = new Thickness(0, 0, 14, 0),
         };

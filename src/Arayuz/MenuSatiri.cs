@@ -37,7 +37,7 @@ namespace CyteNia.Arayuz
             _blok = new LevhaBlogu(sira, 62, 46) { Margin = new System.Windows.Thickness(0, 0, 4, 0) };
             g.Children.Add(_blok);
 
-            System.Windows.Controls.Canvas kz = new()
+            System.Windows.Controls.Canvas baglantiAlani = new()
             {
                 Width  = 46, Height = 46,
                 VerticalAlignment = VerticalAlignment.Center
@@ -45,15 +45,15 @@ namespace CyteNia.Arayuz
             // The connector line runs from x 0 to 30 at y 23, the vertical middle of the 46-pixel
             // canvas; the 12-pixel square placed at left 30, top 17 starts where the line ends and
             // is centred on it (17 + 6 = 23).
-            Line k = new()
+            Line cizgi = new()
             {
                 X1 = 0, Y1 = 23, X2 = 30, Y2 = 23,
                 Stroke = Tema.Firca(Tema.Celik),
                 StrokeThickness = 1.6,
                 SnapsToDevicePixels = true
             };
-            kz.Children.Add(k);
-            System.Windows.Shapes.Rectangle kr = new()
+            baglantiAlani.Children.Add(cizgi);
+            _kare = new()
             {
                 Width = 12, Height = 12,
                 StrokeThickness = 1.6,
@@ -61,13 +61,12 @@ namespace CyteNia.Arayuz
                 Fill      = Tema.Firca(Tema.KoyuMu
                               ? Color.FromArgb(102, 0, 0, 0) : Color.FromArgb(140, 255, 255, 255))
             };
-            _kare = kr;
             System.Windows.Controls.Canvas.SetLeft(_kare, 30);
             System.Windows.Controls.Canvas.SetTop(_kare, 17);
-            kz.Children.Add(_kare);
-            _baglanti = kz;
-            System.Windows.Controls.Grid.SetColumn(kz, 1);
-            g.Children.Add(kz);
+            baglantiAlani.Children.Add(_kare);
+            _baglanti = baglantiAlani;
+            System.Windows.Controls.Grid.SetColumn(baglantiAlani, 1);
+            g.Children.Add(baglantiAlani);
 
             // Sığmayan satır çerçeveden taşmaz; yalnız biter.
             _yazi = new System.Windows.Controls.TextBlock

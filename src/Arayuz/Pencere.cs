@@ -231,7 +231,7 @@ public static class Pencere
 
         void Ozetle()
         {
-            var (gecerli, baslangic, dk, bitis) = Aralik();
+            var (gecerli, baslangic, dk, bitisHatali) = Aralik();
             hesapYazi.Text = gecerli ? dk.ToString() : "—";
             // A length over 360 minutes is shown in the error colour only as a caution. Dogrula
             // still accepts anything up to 1440.
@@ -310,13 +310,13 @@ public static class Pencere
                 return true;
             }
 
-            var (gecerli, baslangic, dakika, bitis) = Aralik();
+            var (gecerli, baslangic, dakika, bitisHatali) = Aralik();
             if (!gecerli)
             {
                 Ozetle();
                 // The field to highlight depends on the flag from Aralik: the end field for a bad
                 // end or length, otherwise the start field.
-                Uyari(bitis ? bitisAlani : baslangicAlani);
+                Uyari(bitisHatali ? bitisAlani : baslangicAlani);
                 return false;
             }
             sonuc = new KayitSecimi(KayitKipi.Aralik, dakika, baslangic, baslangic.AddMinutes(dakika));
@@ -347,15 +347,15 @@ public static class Pencere
 
         // Enter in any field validates like the save button. It is marked handled even on failure,
         // so that the dialog stays open.
-        KeyEventHandler sureye = (_, e) =>
+        KeyEventHandler enterdaDogrula = (_, e) =>
         {
             if (e.Key != Key.Enter) return;
             if (Dogrula()) kabuk.DialogResult = true;
             e.Handled = true;
         };
-        sureAlani.KeyDown += sureye;
-        baslangicAlani.KeyDown += sureye;
-        bitisAlani.KeyDown += sureye;
+        sureAlani.KeyDown += enterdaDogrula;
+        baslangicAlani.KeyDown += enterdaDogrula;
+        bitisAlani.KeyDown += enterdaDogrula;
         kabuk.Loaded += (_, _) =>
         {
             // Full-broadcast-only mode has no text field to focus.
@@ -491,7 +491,6 @@ public static class Pencere
                 new System.Windows.Shapes.Rectangle { Height = 4, Fill = Tema.Firca(p.Vurgu), VerticalAlignment = VerticalAlignment.Top }
             }
         };
-        var dis = govdeEl;
 
         var kabuk = new Window
         {
@@ -502,7 +501,7 @@ public static class Pencere
             MaxWidth = 620,
             ShowInTaskbar = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Content = dis,
+            Content = govdeEl,
             FontFamily = Tema.GovdeYazi
         };
         kabuk.Owner = Sahip();

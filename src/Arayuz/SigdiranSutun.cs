@@ -111,13 +111,13 @@ public class SigdiranSutun : Panel
         {
             // Adding one gap to the width counts n columns with n-1 gaps. Example: width 630 with
             // 200 columns and 10 gaps gives floor(640/210) = 3.
-            int enAzSutun = (int)Math.Floor((kullanilabilir.Width + SutunArasi) / (EnAzSutunEn + SutunArasi));
-            if (enAzSutun < 1)
-                enAzSutun = 1;
+            int enFazlaSutun = (int)Math.Floor((kullanilabilir.Width + SutunArasi) / (EnAzSutunEn + SutunArasi));
+            if (enFazlaSutun < 1)
+                enFazlaSutun = 1;
             // The width cap can force fewer columns than the height needs, and the panel then
             // grows taller than the space it was given.
-            if (_sutunSayisi > enAzSutun)
-                _sutunSayisi = enAzSutun;
+            if (_sutunSayisi > enFazlaSutun)
+                _sutunSayisi = enFazlaSutun;
         }
 
         // The requested column width is the base width or the widest item, whichever is larger.

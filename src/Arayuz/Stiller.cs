@@ -21,16 +21,16 @@ internal static class Stiller
         dugme.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(16, 9, 16, 10)));
         dugme.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Left));
         dugme.Setters.Add(new Setter(Control.TemplateProperty, Sablon(typeof(Button), true)));
-        dugme.Triggers.Add(Tetik(UIElement.IsMouseOverProperty, D(Control.BackgroundProperty, "PanelAcik")));
+        dugme.Triggers.Add(Tetik(UIElement.IsMouseOverProperty, DinamikAyar(Control.BackgroundProperty, "PanelAcik")));
         dugme.Triggers.Add(Tetik(ButtonBase.IsPressedProperty, new Setter(UIElement.OpacityProperty, 0.8)));
         dugme.Triggers.Add(Kapali());
         kaynaklar["NoxDugme"] = dugme;
 
         var birincil = new Style(typeof(Button), dugme);
-        birincil.Setters.Add(D(Control.BackgroundProperty, "Vurgu"));
-        birincil.Setters.Add(D(Control.ForegroundProperty, "VurguUstu"));
-        birincil.Setters.Add(D(Control.BorderBrushProperty, "VurguCizgi"));
-        birincil.Triggers.Add(Tetik(UIElement.IsMouseOverProperty, D(Control.BackgroundProperty, "VurguCizgi")));
+        birincil.Setters.Add(DinamikAyar(Control.BackgroundProperty, "Vurgu"));
+        birincil.Setters.Add(DinamikAyar(Control.ForegroundProperty, "VurguUstu"));
+        birincil.Setters.Add(DinamikAyar(Control.BorderBrushProperty, "VurguCizgi"));
+        birincil.Triggers.Add(Tetik(UIElement.IsMouseOverProperty, DinamikAyar(Control.BackgroundProperty, "VurguCizgi")));
         kaynaklar["NoxDugmeBirincil"] = birincil;
 
         var ikon = Stil(typeof(Button), "Panel", "Yazi", "Hairline");
@@ -38,7 +38,7 @@ internal static class Stiller
         ikon.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Center));
         ikon.Setters.Add(new Setter(Control.TemplateProperty, Sablon(typeof(Button), true)));
         ikon.Triggers.Add(Tetik(UIElement.IsMouseOverProperty,
-            D(Control.BackgroundProperty, "PanelAcik"), D(Control.BorderBrushProperty, "Celik")));
+            DinamikAyar(Control.BackgroundProperty, "PanelAcik"), DinamikAyar(Control.BorderBrushProperty, "Celik")));
         ikon.Triggers.Add(Tetik(ButtonBase.IsPressedProperty, new Setter(UIElement.OpacityProperty, 0.8)));
         ikon.Triggers.Add(Kapali());
         kaynaklar["NoxIkonDugme"] = ikon;
@@ -52,10 +52,10 @@ internal static class Stiller
         satir.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0, 0, 0, 2)));
         satir.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Left));
         satir.Setters.Add(new Setter(Control.TemplateProperty, Sablon(typeof(ListBoxItem), true)));
-        satir.Triggers.Add(Tetik(UIElement.IsMouseOverProperty, D(Control.BackgroundProperty, "PanelAcik")));
+        satir.Triggers.Add(Tetik(UIElement.IsMouseOverProperty, DinamikAyar(Control.BackgroundProperty, "PanelAcik")));
         // Listed after hover, so a selected row keeps the accent under the mouse.
         satir.Triggers.Add(Tetik(ListBoxItem.IsSelectedProperty,
-            D(Control.BackgroundProperty, "Vurgu"), D(Control.ForegroundProperty, "VurguUstu")));
+            DinamikAyar(Control.BackgroundProperty, "Vurgu"), DinamikAyar(Control.ForegroundProperty, "VurguUstu")));
         kaynaklar["NoxSatir"] = satir;
 
         // Menu rows draw their own focus (label colour, plate), so the template has no focus ring.
@@ -75,11 +75,11 @@ internal static class Stiller
     private static Style Stil(Type tur, string? zemin, string yazi, string? kenar)
     {
         var stil = new Style(tur);
-        if (zemin != null) stil.Setters.Add(D(Control.BackgroundProperty, zemin));
-        stil.Setters.Add(D(Control.ForegroundProperty, yazi));
+        if (zemin != null) stil.Setters.Add(DinamikAyar(Control.BackgroundProperty, zemin));
+        stil.Setters.Add(DinamikAyar(Control.ForegroundProperty, yazi));
         if (kenar != null)
         {
-            stil.Setters.Add(D(Control.BorderBrushProperty, kenar));
+            stil.Setters.Add(DinamikAyar(Control.BorderBrushProperty, kenar));
             stil.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1)));
         }
         stil.Setters.Add(new Setter(Control.FontFamilyProperty, Tema.GovdeYazi));
@@ -94,11 +94,11 @@ internal static class Stiller
     private static Style AlanStili(Type tur, DependencyProperty imlec, DependencyProperty secim)
     {
         var stil = new Style(tur);
-        stil.Setters.Add(D(Control.BackgroundProperty, "Panel"));
-        stil.Setters.Add(D(Control.ForegroundProperty, "YaziParlak"));
-        stil.Setters.Add(D(Control.BorderBrushProperty, "Hairline"));
-        stil.Setters.Add(D(imlec, "YaziParlak"));
-        stil.Setters.Add(D(secim, "Vurgu"));
+        stil.Setters.Add(DinamikAyar(Control.BackgroundProperty, "Panel"));
+        stil.Setters.Add(DinamikAyar(Control.ForegroundProperty, "YaziParlak"));
+        stil.Setters.Add(DinamikAyar(Control.BorderBrushProperty, "Hairline"));
+        stil.Setters.Add(DinamikAyar(imlec, "YaziParlak"));
+        stil.Setters.Add(DinamikAyar(secim, "Vurgu"));
         stil.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(1)));
         stil.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(10, 7, 10, 7)));
         stil.Setters.Add(new Setter(Control.FontFamilyProperty, Tema.GovdeYazi));
@@ -118,7 +118,7 @@ internal static class Stiller
         icerik.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Hidden);
         kenar.AppendChild(icerik);
         stil.Setters.Add(new Setter(Control.TemplateProperty, new ControlTemplate(tur) { VisualTree = kenar }));
-        stil.Triggers.Add(Tetik(UIElement.IsKeyboardFocusedProperty, D(Control.BorderBrushProperty, "Vurgu")));
+        stil.Triggers.Add(Tetik(UIElement.IsKeyboardFocusedProperty, DinamikAyar(Control.BorderBrushProperty, "Vurgu")));
         return stil;
     }
 
@@ -168,5 +168,5 @@ internal static class Stiller
         Setters = { new Setter(UIElement.OpacityProperty, 0.45) },
     };
 
-    internal static Setter D(DependencyProperty ozellik, string anahtar) => new(ozellik, new DynamicResourceExtension(anahtar));
+    internal static Setter DinamikAyar(DependencyProperty ozellik, string anahtar) => new(ozellik, new DynamicResourceExtension(anahtar));
 }

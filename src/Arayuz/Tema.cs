@@ -23,23 +23,23 @@ public static class Tema
     public static Palet Acik { get; } = new()
     {
         Ad = "acik",
-        Zemin = R(0xFFF4F5F7), ZeminAlt = R(0xFFE9EBEF), OdaOrta = R(0xFFFFFFFF),
-        Panel = R(0xFFFFFFFF), PanelAcik = R(0xFFE8EEF6), Kutu = R(0xFFDDE3EB), KutuYazi = R(0xFF1B2129),
-        Metin = R(0xFF2A2F36), MetinGuclu = R(0xFF0F1216), YaziSoft = R(0xFF5B6470), Celik = R(0xFF4A6480),
-        Vurgu = R(0xFF9A6200), VurguUstu = R(0xFFFFFFFF), VurguCizgi = R(0xFF7A4D00), Hata = R(0xFFC0262D),
-        Hairline = R(0x24000000), HairlineAcik = R(0x14000000), KenarBelirgin = R(0x8C000000),
-        Kenar = R(0x1F000000), IlerlemeIzi = R(0x26000000),
+        Zemin = Argb(0xFFF4F5F7), ZeminAlt = Argb(0xFFE9EBEF), OdaOrta = Argb(0xFFFFFFFF),
+        Panel = Argb(0xFFFFFFFF), PanelAcik = Argb(0xFFE8EEF6), Kutu = Argb(0xFFDDE3EB), KutuYazi = Argb(0xFF1B2129),
+        Metin = Argb(0xFF2A2F36), MetinGuclu = Argb(0xFF0F1216), YaziSoft = Argb(0xFF5B6470), Celik = Argb(0xFF4A6480),
+        Vurgu = Argb(0xFF9A6200), VurguUstu = Argb(0xFFFFFFFF), VurguCizgi = Argb(0xFF7A4D00), Hata = Argb(0xFFC0262D),
+        Hairline = Argb(0x24000000), HairlineAcik = Argb(0x14000000), KenarBelirgin = Argb(0x8C000000),
+        Kenar = Argb(0x1F000000), IlerlemeIzi = Argb(0x26000000),
     };
 
     public static Palet Koyu { get; } = new()
     {
         Ad = "koyu",
-        Zemin = R(0xFF131519), ZeminAlt = R(0xFF0D0F12), OdaOrta = R(0xFF1D2026),
-        Panel = R(0xFF1A1D22), PanelAcik = R(0xFF262A31), Kutu = R(0xFF2C313A), KutuYazi = R(0xFFEEF0F3),
-        Metin = R(0xFFD6D9DE), MetinGuclu = R(0xFFF5F6F8), YaziSoft = R(0xFF9BA3AE), Celik = R(0xFF8EA4BC),
-        Vurgu = R(0xFFF2B233), VurguUstu = R(0xFF16181C), VurguCizgi = R(0xFFFFC95C), Hata = R(0xFFFF7A7A),
-        Hairline = R(0x2EFFFFFF), HairlineAcik = R(0x1AFFFFFF), KenarBelirgin = R(0x80FFFFFF),
-        Kenar = R(0x24FFFFFF), IlerlemeIzi = R(0x33FFFFFF),
+        Zemin = Argb(0xFF131519), ZeminAlt = Argb(0xFF0D0F12), OdaOrta = Argb(0xFF1D2026),
+        Panel = Argb(0xFF1A1D22), PanelAcik = Argb(0xFF262A31), Kutu = Argb(0xFF2C313A), KutuYazi = Argb(0xFFEEF0F3),
+        Metin = Argb(0xFFD6D9DE), MetinGuclu = Argb(0xFFF5F6F8), YaziSoft = Argb(0xFF9BA3AE), Celik = Argb(0xFF8EA4BC),
+        Vurgu = Argb(0xFFF2B233), VurguUstu = Argb(0xFF16181C), VurguCizgi = Argb(0xFFFFC95C), Hata = Argb(0xFFFF7A7A),
+        Hairline = Argb(0x2EFFFFFF), HairlineAcik = Argb(0x1AFFFFFF), KenarBelirgin = Argb(0x80FFFFFF),
+        Kenar = Argb(0x24FFFFFF), IlerlemeIzi = Argb(0x33FFFFFF),
     };
 
     public static Palet Aktif { get; private set; } = Koyu;
@@ -89,9 +89,9 @@ public static class Tema
         foreach (var tur in new[] { typeof(ContextMenu), typeof(ToolTip) })
         {
             var stil = new Style(tur);
-            stil.Setters.Add(Stiller.D(Control.BackgroundProperty, "OdaOrta"));
-            stil.Setters.Add(Stiller.D(Control.ForegroundProperty, "Yazi"));
-            stil.Setters.Add(Stiller.D(Control.BorderBrushProperty, "KenarBelirgin"));
+            stil.Setters.Add(Stiller.DinamikAyar(Control.BackgroundProperty, "OdaOrta"));
+            stil.Setters.Add(Stiller.DinamikAyar(Control.ForegroundProperty, "Yazi"));
+            stil.Setters.Add(Stiller.DinamikAyar(Control.BorderBrushProperty, "KenarBelirgin"));
             stil.Setters.Add(new Setter(Control.FontFamilyProperty, GovdeYazi));
             uygulama.Resources[tur] = stil;
         }
@@ -173,7 +173,7 @@ public static class Tema
             kaynaklar[ad] = Firca(renk);
     }
 
-    private static Color R(uint argb) =>
+    private static Color Argb(uint argb) =>
         Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
 
     public static class Denetim
