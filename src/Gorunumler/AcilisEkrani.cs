@@ -150,10 +150,10 @@ public class AcilisEkrani : UserControl
 
         // The staggered start times (0, 260 and 460 ms) bring in the emblem, then the wordmark,
         // then the status line.
-        var geciksme = TimeSpan.FromMilliseconds(260);
-        _yazi.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, suren) { BeginTime = geciksme });
+        var gecikme = TimeSpan.FromMilliseconds(260);
+        _yazi.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, suren) { BeginTime = gecikme });
         ((TranslateTransform)_yazi.RenderTransform).BeginAnimation(TranslateTransform.YProperty,
-            new DoubleAnimation(18, 0, suren) { BeginTime = geciksme, EasingFunction = esneme });
+            new DoubleAnimation(18, 0, suren) { BeginTime = gecikme, EasingFunction = esneme });
 
         _durum.BeginAnimation(OpacityProperty,
             new DoubleAnimation(0, 1, suren) { BeginTime = TimeSpan.FromMilliseconds(460) });

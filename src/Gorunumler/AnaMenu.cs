@@ -28,7 +28,7 @@ public class AnaMenu : Ekran
         Satir("eslestir", () => new EslestirmeEkrani());
         Satir("program_ayarlari", () => new ProgramAyarlariEkrani());
         Satir("hakkinda", () => new HakkindaEkrani());
-        IlkOdak = (IInputElement)_satirlar.Children[0];
+        IlkOdak = _satirlar.Children[0];
 
         _durum.TextWrapping = TextWrapping.Wrap;
         _durum.Margin = new Thickness(0, 10, 0, 0);

@@ -164,10 +164,10 @@ public class CihazlarEkrani : Ekran
         _simdiOynat = IkonDugme(Simge.Duraklat, DilServisi.M("kumanda"),
             async (_, _) => await Komut(YayinKomutu.DuraklatDevamAsync));
         denetim.Children.Add(_simdiOynat);
-        var leri = SarmaDugmesi(ileri: true, async (_, _) =>
+        var ileri = SarmaDugmesi(ileri: true, async (_, _) =>
             await Komut(c => YayinKomutu.AtlaAsync(c, 30)));
-        denetim.Children.Add(leri);
-        _sarmaDugmeleri.Add(leri);
+        denetim.Children.Add(ileri);
+        _sarmaDugmeleri.Add(ileri);
         denetim.Bosluk(14);
         denetim.Children.Add(IkonDugme(Simge.SesAzalt, DilServisi.M("ses_seviyesi"),
             async (_, _) => await Komut(c => YayinKomutu.SesAsync(
@@ -205,20 +205,20 @@ public class CihazlarEkrani : Ekran
     /// nothing when no receiver is selected. A false result shows an unreachable message, and
     /// success triggers an immediate refresh so the screen does not wait for the next tick.
     /// </summary>
-    async Task Komut(Func<YayinProtokolu.Cihaz, Task<bool>> is_)
+    async Task Komut(Func<YayinProtokolu.Cihaz, Task<bool>> islem)
     {
         var c = YayinKomutu.Secili();
         if (c == null) return;
-        if (!await is_(c)) _simdiAlt.Text = DilServisi.M("cihaza_ulasilamadi");
+        if (!await islem(c)) _simdiAlt.Text = DilServisi.M("cihaza_ulasilamadi");
         else await DurumuTazele(c);
     }
 
     async Task DurumuTazele(YayinProtokolu.Cihaz cihaz)
     {
-        var d = await YayinKomutu.DurumAsync(cihaz);
+        var durum = await YayinKomutu.DurumAsync(cihaz);
         // A null status means the receiver did not answer. Only the two text lines are updated, so
         // the poster, play icon and seek buttons keep their last state.
-        if (d == null)
+        if (durum == null)
         {
             _simdiAd.Text = DilServisi.M("cihaza_ulasilamadi");
             _simdiAlt.Text = "";
@@ -226,48 +226,48 @@ public class CihazlarEkrani : Ekran
         }
 
         // İçerik yoksa afiş de yok; içeriğin varsa düz başlık.
-        _simdiAfis.Visibility = d.IcerikVar && !string.IsNullOrWhiteSpace(d.Ad)
+        _simdiAfis.Visibility = durum.IcerikVar && !string.IsNullOrWhiteSpace(durum.Ad)
             ? Visibility.Visible : Visibility.Collapsed;
 
-        if (!d.IcerikVar || string.IsNullOrWhiteSpace(d.Ad))
+        if (!durum.IcerikVar || string.IsNullOrWhiteSpace(durum.Ad))
         {
             _simdiAd.Text = DilServisi.M("oynayan_yok");
             _simdiAlt.Text = "";
         }
         else
         {
-            _simdiAd.Text = d.Ad;
+            _simdiAd.Text = durum.Ad;
             // Live content shows a label instead of a position. When the length is unknown (zero
             // or less), only the position is shown, for example "1:05" instead of "1:05 / 42:00".
-            _simdiAlt.Text = d.Canli
+            _simdiAlt.Text = durum.Canli
                 ? DilServisi.M("canli_yayin")
-                : d.Sure > 0
-                    ? Duzen.SureyiYaz(d.Konum) + " / " + Duzen.SureyiYaz(d.Sure)
-                    : Duzen.SureyiYaz(d.Konum);
+                : durum.Sure > 0
+                    ? Duzen.SureyiYaz(durum.Konum) + " / " + Duzen.SureyiYaz(durum.Sure)
+                    : Duzen.SureyiYaz(durum.Konum);
         }
 
-        if (d.Gorsel != _sonAfis)
+        if (durum.Gorsel != _sonAfis)
         {
-            _sonAfis = d.Gorsel;
-            GorselOnbellegi.Uygula(_simdiAfis, d.Gorsel, d.Ad, 64, 64);
+            _sonAfis = durum.Gorsel;
+            GorselOnbellegi.Uygula(_simdiAfis, durum.Gorsel, durum.Ad, 64, 64);
         }
         if (_simdiOynat != null)
-            _simdiOynat.Content = Ikonlar.Gorsel(d.Oynuyor ? Simge.Duraklat : Simge.Oynat, 22);
+            _simdiOynat.Content = Ikonlar.Gorsel(durum.Oynuyor ? Simge.Duraklat : Simge.Oynat, 22);
 
         // Sarma düğmelerinin görünürlüğü yalnız canlı durumu değişince güncellenir.
-        if (d.Canli != _sonCanli)
+        if (durum.Canli != _sonCanli)
         {
-            _sonCanli = d.Canli;
+            _sonCanli = durum.Canli;
             foreach (var b in _sarmaDugmeleri)
-                b.Visibility = d.Canli ? Visibility.Collapsed : Visibility.Visible;
+                b.Visibility = durum.Canli ? Visibility.Collapsed : Visibility.Visible;
         }
 
         // A muted player is shown as 0% whatever the stored level is.
-        var ses = d.Sessiz ? "0" : d.SesYuzde.ToString();
+        var ses = durum.Sessiz ? "0" : durum.SesYuzde.ToString();
         // A negative system volume means it is not reported. In that case only the player's volume
         // is shown; otherwise the player and system volumes appear side by side.
-        _simdiSes.Text = d.SistemSesYuzde >= 0
-            ? DilServisi.M("oynatici_sesi") + " %" + ses + "   ·   " + DilServisi.M("windows_sesi") + " %" + (d.SistemSessiz ? "0" : d.SistemSesYuzde.ToString())
+        _simdiSes.Text = durum.SistemSesYuzde >= 0
+            ? DilServisi.M("oynatici_sesi") + " %" + ses + "   ·   " + DilServisi.M("windows_sesi") + " %" + (durum.SistemSessiz ? "0" : durum.SistemSesYuzde.ToString())
             : DilServisi.M("ses_seviyesi") + " %" + ses;
     }
 

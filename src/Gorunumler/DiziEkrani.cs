@@ -162,9 +162,7 @@ public class DiziEkrani : Ekran
             satir.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             satir.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             satir.Children.Add(dugme);
-            // Copies the loop variable for the record button's closure.
-            var b = bolum;
-            var kayitDugme = Duzen.Dugme(DilServisi.M("kaydet_yayin"), (_, _) => Kaydet(b));
+            var kayitDugme = Duzen.Dugme(DilServisi.M("kaydet_yayin"), (_, _) => Kaydet(bolum));
             kayitDugme.Margin = new Thickness(8, 0, 0, 8);
             kayitDugme.MinWidth = 0;
             kayitDugme.FontSize = 13;

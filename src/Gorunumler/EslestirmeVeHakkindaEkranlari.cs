@@ -83,7 +83,7 @@ public class EslestirmeEkrani : Ekran
         kutu.Margin = new Thickness(0, 0, 0, 18);
         _govde.Children.Add(kutu);
 
-        var son = Duzen.Dugme(DilServisi.M("eslestirmeyi_kopar"), async (_, _) =>
+        var kopar = Duzen.Dugme(DilServisi.M("eslestirmeyi_kopar"), async (_, _) =>
         {
             if (!Pencere.Onay(DilServisi.M("eslestirmeyi_kopar"), HesapServisi.Eposta, DilServisi.M("eslestirmeyi_kopar"), DilServisi.M("vazgec"))) return;
             _durum.Text = DilServisi.M("islem_suruyor");
@@ -92,16 +92,16 @@ public class EslestirmeEkrani : Ekran
             catch (Exception ex) { TaniServisi.Bildir("eslestirme", ex, "hata"); _durum.Text = DilServisi.M("hata_bilinmeyen"); return; }
             Ciz();
         }, false);
-        son.MinWidth = 260; son.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; son.Margin = new Thickness(0, 0, 0, 0);
-        _govde.Children.Add(son);
+        kopar.MinWidth = 260; kopar.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; kopar.Margin = new Thickness(0, 0, 0, 0);
+        _govde.Children.Add(kopar);
 
         // İlk odak başka cihaz bölümünün düğmesinde; o yoksa koparma düğmesinde.
         var baskasi = BaskaCihazBolumu();
         // Focus goes to the other-device button if one exists, otherwise to the unlink button.
         // Keyboard.Focus only runs when loaded, and IlkOdak covers the later load.
-        var etki = baskasi ?? son;
-        IlkOdak = etki;
-        if (IsLoaded) Keyboard.Focus(etki);
+        var odak = baskasi ?? kopar;
+        IlkOdak = odak;
+        if (IsLoaded) Keyboard.Focus(odak);
     }
 
     async Task KodUret()
@@ -127,9 +127,9 @@ public class EslestirmeEkrani : Ekran
         _kodYazi = new TextBlock { Text = "", Foreground = Tema.Firca(Tema.YaziParlak), FontSize = 40, FontWeight = FontWeights.Bold,
                                    FontFamily = new System.Windows.Media.FontFamily("Consolas, Courier New, monospace"), Margin = new Thickness(0, 16, 0, 8) };
         _govde.Children.Add(_kodYazi);
-        var geri = Duzen.Etiket(DilServisi.M("eslestirme_bekleniyor", KodDakika));
-        geri.TextWrapping = TextWrapping.Wrap;
-        _govde.Children.Add(geri);
+        var yonerge = Duzen.Etiket(DilServisi.M("eslestirme_bekleniyor", KodDakika));
+        yonerge.TextWrapping = TextWrapping.Wrap;
+        _govde.Children.Add(yonerge);
 
         // A new code can be requested at any time. The stop-and-clear steps in KodUret make the
         // previous code harmless.
@@ -187,9 +187,9 @@ public class EslestirmeEkrani : Ekran
         _govde.Children.Add(anlat);
         // Names of other linked devices, empty names excluded, duplicates dropped. With no summary
         // or no names, a generic hint naming the menu path is shown instead.
-        var ad = HesapServisi.SonOzet()?.Cihazlar.Where(c => !c.BuCihaz && !string.IsNullOrWhiteSpace(c.Ad))
+        var adlar = HesapServisi.SonOzet()?.Cihazlar.Where(c => !c.BuCihaz && !string.IsNullOrWhiteSpace(c.Ad))
                                            .Select(c => c.Ad).Distinct().ToList();
-        var bilgi = Duzen.Etiket(ad is { Count: > 0 } ? DilServisi.M("kodu_su_cihazlardan", string.Join(", ", ad))
+        var bilgi = Duzen.Etiket(adlar is { Count: > 0 } ? DilServisi.M("kodu_su_cihazlardan", string.Join(", ", adlar))
                                                       : DilServisi.M("oteki_cihazda", DilServisi.M("eslestir") + " · " + DilServisi.M("baska_cihazi_esle")));
         bilgi.TextWrapping = TextWrapping.Wrap;
         bilgi.Margin = new Thickness(0, 4, 0, 0);

@@ -84,7 +84,7 @@ public class KaydedilenlerEkrani : Ekran
         // screen has no row to focus.
         var kayitlar = KayitDeposu.Listele().Where(k => k.Durum != KayitDurumu.Iptal).ToList();
         var planli = kayitlar.Where(k => k.Durum == KayitDurumu.Planli).ToList();
-        var bunlar = kayitlar.Where(k => k.Durum != KayitDurumu.Planli).ToList();
+        var planlanmamis = kayitlar.Where(k => k.Durum != KayitDurumu.Planli).ToList();
 
         if (kayitlar.Count == 0)
         {
@@ -109,7 +109,7 @@ public class KaydedilenlerEkrani : Ekran
             _liste.Children.Add(new Border { Height = 14 });
         }
 
-        foreach (var k in bunlar)
+        foreach (var k in planlanmamis)
         {
             var (satir, dugme) = Satir(k);
             _liste.Children.Add(satir);
@@ -281,13 +281,13 @@ public class KaydedilenlerEkrani : Ekran
         sag.KabaSigdir(satir);
         satir.Children.Add(sag);
 
-        var kutum = Duzen.Kutu(satir, 14);
-        kutum.Margin = new Thickness(0, 0, 0, 10);
+        var kutu = Duzen.Kutu(satir, 14);
+        kutu.Margin = new Thickness(0, 0, 0, 10);
         // Sağ tuş, kayıt sürmüyorsa silme için kestirme.
         if (k.Durum != KayitDurumu.Kaydediliyor)
-            kutum.MouseRightButtonUp += (_, _) => Sil(k);
+            kutu.MouseRightButtonUp += (_, _) => Sil(k);
 
-        return (kutum, dugme);
+        return (kutu, dugme);
     }
 
     /// <summary>Kaydedilen filmin canlı satırındaki anlık boyut ve kaydedilen süre.</summary>

@@ -202,15 +202,15 @@ namespace CyteNia.Gorunumler
             // Bağlantıdaki hesabı doğrudan çıkar — ayrı girişle uğraşmasın.
             if (_tur == KaynakTuru.Xtream)
             {
-                var (c, p) = KaynakDogrulayici.BaglantidakiHesap(adres);
-                if (_kullanici.Text.Trim().Length == 0 && c.Length > 0) _kullanici.Text = c;
+                var (kullanici, parola) = KaynakDogrulayici.BaglantidakiHesap(adres);
+                if (_kullanici.Text.Trim().Length == 0 && kullanici.Length > 0) _kullanici.Text = kullanici;
                 // Fill credentials parsed from the pasted link only into empty fields, so values
                 // the user typed always win. Write into whichever password control is currently
                 // visible, otherwise the hidden one would be overwritten the next time the
                 // checkbox toggles.
-                if (ParolaMetni().Length == 0 && p.Length > 0)
+                if (ParolaMetni().Length == 0 && parola.Length > 0)
                 {
-                    if (_parolaGoster.IsChecked == true) _parolaAcik.Text = p; else _parola.Password = p;
+                    if (_parolaGoster.IsChecked == true) _parolaAcik.Text = parola; else _parola.Password = parola;
                 }
             }
 

@@ -290,16 +290,16 @@ namespace CyteNia.Gorunumler
                 DpiScale dpi = VisualTreeHelper.GetDpi(this);
                 // Both sides of the resize border, converted to device pixels. At 150% scale that
                 // is 18 px.
-                int olgu = (int)Math.Round(KenarKalinligi * 2 * dpi.DpiScaleX);
-                int olguY = (int)Math.Round(KenarKalinligi * 2 * dpi.DpiScaleY);
+                int kenarPayiX = (int)Math.Round(KenarKalinligi * 2 * dpi.DpiScaleX);
+                int kenarPayiY = (int)Math.Round(KenarKalinligi * 2 * dpi.DpiScaleY);
                 int minG = (int)Math.Round(EnAzGenislik * dpi.DpiScaleX);
-                int genislik = r.Right - r.Left - olgu;
-                int yukseklik = r.Bottom - r.Top - olguY;
+                int genislik = r.Right - r.Left - kenarPayiX;
+                int yukseklik = r.Bottom - r.Top - kenarPayiY;
                 int kenar = wParam.ToInt32();
                 // Top and bottom edges drive the height and derive the width from it. Every other
                 // edge or corner drives the width.
-                bool yataykilit = kenar is WMSZ_TOP or WMSZ_BOTTOM;
-                if (yataykilit)
+                bool yatayKenar = kenar is WMSZ_TOP or WMSZ_BOTTOM;
+                if (yatayKenar)
                 {
                     if (yukseklik < minG * Oran)
                     {
@@ -321,21 +321,21 @@ namespace CyteNia.Gorunumler
                 {
                     case WMSZ_LEFT:
                     case WMSZ_BOTTOMLEFT:
-                        r.Left = r.Right - genislik - olgu;
-                        r.Bottom = r.Top + yukseklik + olguY;
+                        r.Left = r.Right - genislik - kenarPayiX;
+                        r.Bottom = r.Top + yukseklik + kenarPayiY;
                         break;
                     case WMSZ_TOPLEFT:
-                        r.Left = r.Right - genislik - olgu;
-                        r.Top = r.Bottom - yukseklik - olguY;
+                        r.Left = r.Right - genislik - kenarPayiX;
+                        r.Top = r.Bottom - yukseklik - kenarPayiY;
                         break;
                     case WMSZ_TOP:
                     case WMSZ_TOPRIGHT:
-                        r.Top = r.Bottom - yukseklik - olguY;
-                        r.Right = r.Left + genislik + olgu;
+                        r.Top = r.Bottom - yukseklik - kenarPayiY;
+                        r.Right = r.Left + genislik + kenarPayiX;
                         break;
                     default:
-                        r.Right = r.Left + genislik + olgu;
-                        r.Bottom = r.Top + yukseklik + olguY;
+                        r.Right = r.Left + genislik + kenarPayiX;
+                        r.Bottom = r.Top + yukseklik + kenarPayiY;
                         break;
                 }
                 Marshal.StructureToPtr(r, lParam, false);

@@ -234,11 +234,11 @@ public class KumandaEkrani : Ekran
     // Basılı tutunca tekrarlı tıklama. Tek tık bir adım: basılı tutunca önce gecikmeli,
     // sonra daha kısa periyotla tekrarlayan adım. Uzaktan her adım bir çağrı; biri
     // sürerken ya da çok yakın aralıkla yenisi gönderilmez.
-    Button BasiliTekrar(Button d, Func<Task<bool>> adim)
+    Button BasiliTekrar(Button dugme, Func<Task<bool>> adim)
     {
         // Press mode fires Click on mouse-down, so the repeat timer can be started while the
         // button is still held; with the default release mode IsPressed would already be false.
-        d.ClickMode = ClickMode.Press;
+        dugme.ClickMode = ClickMode.Press;
         bool gonderiliyor = false;
         long son = 0;
         DispatcherTimer? zaman = null;
@@ -262,10 +262,10 @@ public class KumandaEkrani : Ekran
             // Fire-and-forget: Durdur runs from timer ticks and capture loss, which cannot await.
             _ = Tazele();   // gerçeğe dön, iyimser çizimi düzelt
         }
-        d.Click += async (_, _) =>
+        dugme.Click += async (_, _) =>
         {
             // Zamanlayıcı yalnız düğme basılıyken ve henüz kurulmamışsa kurulur.
-            if (zaman is null && d.IsPressed)
+            if (zaman is null && dugme.IsPressed)
             {
                 // The first repeat waits 400 ms so a single tap stays a single step; after that
                 // the tick shortens the interval to 180 ms, matching the throttle in Bir.
@@ -274,7 +274,7 @@ public class KumandaEkrani : Ekran
                 {
                     // The timer stops itself when the button is released or hidden, because a
                     // release outside the button may not raise any event here.
-                    if (!d.IsPressed || !d.IsVisible) { Durdur(); return; }
+                    if (!dugme.IsPressed || !dugme.IsVisible) { Durdur(); return; }
                     if (zaman is not null) zaman.Interval = TimeSpan.FromMilliseconds(180);
                     _ = Bir();
                 };
@@ -285,8 +285,8 @@ public class KumandaEkrani : Ekran
             if (zaman is null) await Tazele();
         };
         // Losing mouse capture while not pressed ends the hold even if the next tick never comes.
-        d.LostMouseCapture += (_, _) => { if (zaman is not null && !d.IsPressed) Durdur(); };
-        return d;
+        dugme.LostMouseCapture += (_, _) => { if (zaman is not null && !dugme.IsPressed) Durdur(); };
+        return dugme;
     }
 
     async Task Tazele()
@@ -380,11 +380,11 @@ public class KumandaEkrani : Ekran
         var etiketler = liste.Select(i => string.IsNullOrWhiteSpace(i.Etiket) ? i.Dil : i.Etiket).ToList();
         // Altyazıda başta "Kapalı" seçeneği, sonrasında cihazın izleri.
         if (tur == "altyazi") etiketler.Insert(0, M("altyazi_kapali"));
-        int su = liste.FindIndex(i => i.Secili);
+        int seciliSira = liste.FindIndex(i => i.Secili);
         // For subtitles the list is shifted by one for the "off" entry, so the current track at
         // index 2 preselects entry 3; with no track selected, "off" or the first audio track is
         // preselected.
-        int ilk = tur == "altyazi" ? (su < 0 ? 0 : su + 1) : (su < 0 ? 0 : su);
+        int ilk = tur == "altyazi" ? (seciliSira < 0 ? 0 : seciliSira + 1) : (seciliSira < 0 ? 0 : seciliSira);
         int sec = Pencere.Sec(tur == "ses" ? M("ses_izi") : M("altyazi"), etiketler, ilk);
         // A negative choice means the picker was dismissed and nothing is sent.
         if (sec < 0) return;

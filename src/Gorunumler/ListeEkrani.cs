@@ -185,11 +185,11 @@ namespace CyteNia.Gorunumler
             _kategoriler = katalog.Kategoriler;
             KategorileriCiz();
 
-            bool tazelik = _depo.Tazelik(_kaynak.Kimlik, _tur).Item1;
+            bool varMi = _depo.Tazelik(_kaynak.Kimlik, _tur).VarMi;
             // The empty notice needs both a finished sync and an empty catalog. An empty catalog
             // that was never synced shows "loading" and starts a sync instead.
-            _esitlendiBos = tazelik && _hepsi.Count == 0;
-            if (_hepsi.Count == 0 && !tazelik)
+            _esitlendiBos = varMi && _hepsi.Count == 0;
+            if (_hepsi.Count == 0 && !varMi)
             {
                 _durum.Text = DilServisi.M("yukleniyor");
                 SenkronServisi.Baslat(false);
@@ -284,7 +284,7 @@ namespace CyteNia.Gorunumler
             var istemci = IcerikIstemcileri.Olustur(_kaynak);
 
             // Oynatma sırası ekrandaki sırayla kurulur; diziler atlanır.
-            var adresler = new List<OynatmaIstegi>(_gosterilen.Count);
+            var istekler = new List<OynatmaIstegi>(_gosterilen.Count);
             int sira = -1;
             foreach (var x in _gosterilen)
             {
@@ -292,8 +292,8 @@ namespace CyteNia.Gorunumler
                 // sira counts only the entries that were added, because series are skipped, so it
                 // is the chosen item's position in the queue and not in _gosterilen. If the item
                 // is not in the visible list, it stays -1.
-                if (ReferenceEquals(x, oge)) sira = adresler.Count;
-                adresler.Add(new OynatmaIstegi
+                if (ReferenceEquals(x, oge)) sira = istekler.Count;
+                istekler.Add(new OynatmaIstegi
                 {
                     Ad = x.Ad,
                     Adres = x.Tur == IcerikTuru.Film
@@ -307,7 +307,7 @@ namespace CyteNia.Gorunumler
                 });
             }
 
-            OynatmaSirasi.Kur(adresler, sira);
+            OynatmaSirasi.Kur(istekler, sira);
             // Playback always starts from the chosen item as a live stream, since films and series
             // returned earlier. The queue built above also takes the film address form for any
             // films in the visible list.

@@ -288,7 +288,7 @@ public class OynatimEkrani : UserControl
         _ad.Text = string.IsNullOrWhiteSpace(istek.Kunye) ? istek.Ad : istek.Ad + "   ·   " + istek.Kunye;
         _geriSar.Visibility = _ileriSar.Visibility = Canli ? Visibility.Collapsed : Visibility.Visible;
         // Bir kayıt yerel dosyadır; yeniden kaydedilmez.
-        _kayit.Visibility = istek.Anahtar.StartsWith("kayit:", StringComparison.Ordinal) ? Visibility.Collapsed : Visibility.Visible;
+        _kayit.Visibility = istek.Anahtar.StartsWith(KayitDeposu.AnahtarOneki, StringComparison.Ordinal) ? Visibility.Collapsed : Visibility.Visible;
         // libVLC draws into the panel's handle, which is final only once the host has loaded in the window.
         _video.Loaded -= IlkYukleme;
         if (_video.IsLoaded) Calistir();
@@ -452,20 +452,20 @@ public class OynatimEkrani : UserControl
     private void Tazele()
     {
         if (_mp is null || _istek is null) return;
-        var d = Durum();
-        _oynat.Content = Ikonlar.Gorsel(d.Oynuyor ? Ikonlar.Simge.Duraklat : Ikonlar.Simge.Oynat, 22, 2);
-        var oynatAd = M(d.Oynuyor ? "duraklat" : "oynat");
+        var durum = Durum();
+        _oynat.Content = Ikonlar.Gorsel(durum.Oynuyor ? Ikonlar.Simge.Duraklat : Ikonlar.Simge.Oynat, 22, 2);
+        var oynatAd = M(durum.Oynuyor ? "duraklat" : "oynat");
         _oynat.ToolTip = oynatAd;
         AutomationProperties.SetName(_oynat, oynatAd);
-        _cubuk.IsEnabled = !d.Canli && d.Sure > 0;
+        _cubuk.IsEnabled = !durum.Canli && durum.Sure > 0;
         if (!_surukleniyor)
         {
-            _cubuk.Value = d.Sure > 0 ? Math.Clamp(d.Konum * 1000.0 / d.Sure, 0, 1000) : 0;
-            _zaman.Text = d.Canli ? M("canli_yayin") : Duzen.SureyiYaz(d.Konum);
+            _cubuk.Value = durum.Sure > 0 ? Math.Clamp(durum.Konum * 1000.0 / durum.Sure, 0, 1000) : 0;
+            _zaman.Text = durum.Canli ? M("canli_yayin") : Duzen.SureyiYaz(durum.Konum);
         }
 
-        _sure.Text = d.Sure > 0 ? Duzen.SureyiYaz(d.Sure) : "";
-        _ses.Text = M("ses_seviyesi") + " %" + (d.Sessiz ? 0 : d.SesYuzde);
+        _sure.Text = durum.Sure > 0 ? Duzen.SureyiYaz(durum.Sure) : "";
+        _ses.Text = M("ses_seviyesi") + " %" + (durum.Sessiz ? 0 : durum.SesYuzde);
         _kayit.Content = SurenKayit() is { } k ? M("kaydi_durdur") + "  " + Duzen.SureyiYaz(k.Saniye) : M("kaydet_yayin");
         SirayiTazele();
         uint en = 0, boy = 0;
@@ -482,7 +482,7 @@ public class OynatimEkrani : UserControl
         if (_mp is null) return liste;
         var tur = ses ? TrackType.Audio : TrackType.Text;
         var diller = (_medya?.Tracks ?? []).Where(t => t.TrackType == tur).DistinctBy(t => t.Id)
-            .ToDictionary(t => (int)t.Id, t => t.Language ?? "");
+            .ToDictionary(t => t.Id, t => t.Language ?? "");
         int secili = ses ? _mp.AudioTrack : _mp.Spu;
         foreach (var t in ses ? _mp.AudioTrackDescription : _mp.SpuDescription)
         {
@@ -507,14 +507,14 @@ public class OynatimEkrani : UserControl
         }
 
         var etiketler = liste.Select(i => string.IsNullOrWhiteSpace(i.Etiket) ? i.Dil : i.Etiket).ToList();
-        int su = liste.FindIndex(i => i.Secili);
+        int seciliSira = liste.FindIndex(i => i.Secili);
         if (!ses)
         {
             etiketler.Insert(0, M("altyazi_kapali"));
-            su++;
+            seciliSira++;
         }
 
-        int sec = Pencere.Sec(baslik, etiketler, Math.Max(su, 0));
+        int sec = Pencere.Sec(baslik, etiketler, Math.Max(seciliSira, 0));
         if (sec < 0) return;
         if (!ses && sec == 0) IzSec("altyazi", "", true);
         else IzSec(ses ? "ses" : "altyazi", liste[ses ? sec : sec - 1].Dil, false);
