@@ -38,14 +38,13 @@ public sealed class GuncellemeSunucusu : Sunucu
                 await YazAsync(baglam.Response, 400, "{\"mesaj\":\"mevcut gecersiz\"}");
                 return;
             }
-            var dosya = Dosya;
             await YazAsync(baglam.Response, 200, JsonSerializer.Serialize(new
             {
                 guncellemeVar = VersiyonKodu > mevcut,
                 versiyonKodu = VersiyonKodu,
                 versiyonAdi = VersiyonAdi,
                 indirmeUrl = $"{Kok}/indir/CyteNia-{VersiyonKodu}.exe",
-                sha256 = Convert.ToHexString(SHA256.HashData(dosya)).ToLowerInvariant()
+                sha256 = Convert.ToHexString(SHA256.HashData(Dosya)).ToLowerInvariant()
             }));
             return;
         }

@@ -66,91 +66,91 @@ public sealed class MerkezSunucusu : Sunucu
         await YazAsync(baglam.Response, yanit == null ? 404 : 200, yanit?.ToJsonString() ?? "");
     }
 
-    private JsonObject? Isle(string uc, JsonObject g)
+    private JsonObject? Isle(string uc, JsonObject govde)
     {
         switch (uc)
         {
-            case "kayit": return Kayit(g);
-            case "giris": return Giris(g);
-            case "eslestirme-baslat": return EslestirmeBaslat(g);
-            case "eslestirme-durum": return EslestirmeDurum(g);
+            case "kayit": return Kayit(govde);
+            case "giris": return Giris(govde);
+            case "eslestirme-baslat": return EslestirmeBaslat(govde);
+            case "eslestirme-durum": return EslestirmeDurum(govde);
         }
         // Every other call is made with a device token.
-        var cihaz = _cihazlar.FirstOrDefault(c => c.Token == S(g, "cihazToken") && c.Token.Length > 0);
+        var cihaz = _cihazlar.FirstOrDefault(c => c.Token == Metin(govde, "cihazToken") && c.Token.Length > 0);
         if (cihaz == null) return Hata("oturum_gecersiz", "Oturum geçersiz");
         cihaz.SonGorulme = DateTime.UtcNow;
-        var h = cihaz.Hesap;
+        var hesap = cihaz.Hesap;
         switch (uc)
         {
             case "bilgi": return Tamam(Ozet(cihaz));
             case "cihaz-sil":
             {
                 // Without an id the calling device removes itself (sign-out).
-                var id = g["cihazId"] == null ? cihaz.Id : (int)N(g, "cihazId");
-                var silinen = _cihazlar.FirstOrDefault(c => c.Id == id && c.Hesap == h);
+                var id = govde["cihazId"] == null ? cihaz.Id : (int)Sayi(govde, "cihazId");
+                var silinen = _cihazlar.FirstOrDefault(c => c.Id == id && c.Hesap == hesap);
                 if (silinen == null) return Hata("cihaz_bulunamadi", "Cihaz bulunamadı");
                 _cihazlar.Remove(silinen);
                 return Tamam(new JsonObject { ["kendisi"] = silinen == cihaz });
             }
             case "hesap-sil":
-                _hesaplar.Remove(h);
-                _cihazlar.RemoveAll(c => c.Hesap == h);
+                _hesaplar.Remove(hesap);
+                _cihazlar.RemoveAll(c => c.Hesap == hesap);
                 return Tamam([]);
-            case "eslestirme-tamamla": return EslestirmeTamamla(h, g);
+            case "eslestirme-tamamla": return EslestirmeTamamla(hesap, govde);
             case "kaynaklar-al":
             {
-                var veri = new JsonObject { ["surum"] = h.Surum, ["anahtarOzeti"] = h.AnahtarOzeti };
+                var veri = new JsonObject { ["surum"] = hesap.Surum, ["anahtarOzeti"] = hesap.AnahtarOzeti };
                 // The package goes only to a device behind the server's version.
-                if (N(g, "surum") < h.Surum) veri["sifreliVeri"] = h.Paket;
+                if (Sayi(govde, "surum") < hesap.Surum) veri["sifreliVeri"] = hesap.Paket;
                 return Tamam(veri);
             }
             case "kaynaklar-yaz":
             {
-                if (h.AnahtarOzeti.Length > 0 && S(g, "anahtarOzeti") != h.AnahtarOzeti)
+                if (hesap.AnahtarOzeti.Length > 0 && Metin(govde, "anahtarOzeti") != hesap.AnahtarOzeti)
                     return Tamam(new JsonObject { ["anahtarUyumsuz"] = true });
                 // A base older than the stored version means another device wrote in between.
-                if (N(g, "tabanSurum") < h.Surum)
-                    return Tamam(new JsonObject { ["cakisma"] = true, ["surum"] = h.Surum, ["sifreliVeri"] = h.Paket });
-                h.Paket = S(g, "sifreliVeri");
-                h.AnahtarOzeti = S(g, "anahtarOzeti");
-                return Tamam(new JsonObject { ["surum"] = ++h.Surum });
+                if (Sayi(govde, "tabanSurum") < hesap.Surum)
+                    return Tamam(new JsonObject { ["cakisma"] = true, ["surum"] = hesap.Surum, ["sifreliVeri"] = hesap.Paket });
+                hesap.Paket = Metin(govde, "sifreliVeri");
+                hesap.AnahtarOzeti = Metin(govde, "anahtarOzeti");
+                return Tamam(new JsonObject { ["surum"] = ++hesap.Surum });
             }
             case "anahtar-emaneti-yaz":
             {
-                var ozet = S(g, "anahtarOzeti");
-                if (Ozet(S(g, "anahtar")) != ozet) return Hata("anahtar_bicim", "Anahtar özeti tutmuyor");
+                var ozet = Metin(govde, "anahtarOzeti");
+                if (AnahtarOzeti(Metin(govde, "anahtar")) != ozet) return Hata("anahtar_bicim", "Anahtar özeti tutmuyor");
                 // Only the key the account's package is under is kept, and an escrowed key is not replaced.
-                if ((h.AnahtarOzeti.Length > 0 && ozet != h.AnahtarOzeti) || (h.Emanet != null && h.EmanetOzeti != ozet))
+                if ((hesap.AnahtarOzeti.Length > 0 && ozet != hesap.AnahtarOzeti) || (hesap.Emanet != null && hesap.EmanetOzeti != ozet))
                     return Hata("anahtar_uyusmuyor", "Emanetteki anahtar farklı");
-                h.Emanet = S(g, "anahtar");
-                h.EmanetOzeti = ozet;
+                hesap.Emanet = Metin(govde, "anahtar");
+                hesap.EmanetOzeti = ozet;
                 return Tamam(new JsonObject { ["emanetVar"] = true });
             }
             case "anahtar-emaneti-al":
-                return Tamam(h.Emanet == null ? new JsonObject { ["emanetVar"] = false }
-                    : new JsonObject { ["emanetVar"] = true, ["anahtar"] = h.Emanet, ["anahtarOzeti"] = h.EmanetOzeti });
+                return Tamam(hesap.Emanet == null ? new JsonObject { ["emanetVar"] = false }
+                    : new JsonObject { ["emanetVar"] = true, ["anahtar"] = hesap.Emanet, ["anahtarOzeti"] = hesap.EmanetOzeti });
             case "anahtar-sifirla":
             {
                 // The caller names the key it replaces; another device may have reset it first.
-                if (S(g, "eskiOzeti") != h.AnahtarOzeti) return Hata("anahtar_degisti", "Anahtar başka cihazda değişti");
+                if (Metin(govde, "eskiOzeti") != hesap.AnahtarOzeti) return Hata("anahtar_degisti", "Anahtar başka cihazda değişti");
                 // A reset is for a lost key: an escrowed one is taken instead.
-                if (h.Emanet != null) return Hata("emanet_var", "Anahtar emanette");
-                var ozet = S(g, "anahtarOzeti");
-                if (Ozet(S(g, "anahtar")) != ozet) return Hata("anahtar_bicim", "Anahtar özeti tutmuyor");
-                (h.Emanet, h.EmanetOzeti, h.AnahtarOzeti, h.Paket) = (S(g, "anahtar"), ozet, ozet, S(g, "sifreliVeri"));
-                return Tamam(new JsonObject { ["surum"] = ++h.Surum });
+                if (hesap.Emanet != null) return Hata("emanet_var", "Anahtar emanette");
+                var ozet = Metin(govde, "anahtarOzeti");
+                if (AnahtarOzeti(Metin(govde, "anahtar")) != ozet) return Hata("anahtar_bicim", "Anahtar özeti tutmuyor");
+                (hesap.Emanet, hesap.EmanetOzeti, hesap.AnahtarOzeti, hesap.Paket) = (Metin(govde, "anahtar"), ozet, ozet, Metin(govde, "sifreliVeri"));
+                return Tamam(new JsonObject { ["surum"] = ++hesap.Surum });
             }
             case "destek-talepler":
             {
                 var dizi = new JsonArray();
-                foreach (var t in h.Talepler.OrderByDescending(t => t.Guncelleme))
+                foreach (var t in hesap.Talepler.OrderByDescending(t => t.Guncelleme))
                     dizi.Add(new JsonObject { ["id"] = t.Id, ["talepNo"] = t.TalepNo, ["konu"] = t.Konu, ["durum"] = t.Durum,
                                               ["tarih"] = t.Tarih, ["guncelleme"] = t.Guncelleme });
                 return Tamam(new JsonObject { ["talepler"] = dizi });
             }
             case "destek-talep":
             {
-                var t = h.Talepler.FirstOrDefault(x => x.Id == N(g, "id"));
+                var t = hesap.Talepler.FirstOrDefault(x => x.Id == Sayi(govde, "id"));
                 if (t == null) return Hata("talep_bulunamadi", "Talep bulunamadı");
                 var dizi = new JsonArray();
                 foreach (var m in t.Mesajlar)
@@ -159,88 +159,88 @@ public sealed class MerkezSunucusu : Sunucu
             }
             case "destek-talep-ac":
             {
-                if (S(g, "konu").Trim().Length == 0 || S(g, "metin").Trim().Length == 0)
+                if (Metin(govde, "konu").Trim().Length == 0 || Metin(govde, "metin").Trim().Length == 0)
                     return Hata("zorunlu_alan", "Konu ve metin gerekli");
-                var t = new Talep { Id = ++_sonTalep, Konu = S(g, "konu"), Tarih = DateTime.UtcNow, Guncelleme = DateTime.UtcNow };
+                var t = new Talep { Id = ++_sonTalep, Konu = Metin(govde, "konu"), Tarih = DateTime.UtcNow, Guncelleme = DateTime.UtcNow };
                 t.TalepNo = "T" + t.Id.ToString("D6");
-                t.Mesajlar.Add((true, Gonderen(h), S(g, "metin"), t.Tarih));
-                h.Talepler.Add(t);
+                t.Mesajlar.Add((true, Gonderen(hesap), Metin(govde, "metin"), t.Tarih));
+                hesap.Talepler.Add(t);
                 return Tamam(new JsonObject { ["id"] = t.Id, ["talepNo"] = t.TalepNo });
             }
             case "destek-yanitla":
             {
-                var t = h.Talepler.FirstOrDefault(x => x.Id == N(g, "id"));
+                var t = hesap.Talepler.FirstOrDefault(x => x.Id == Sayi(govde, "id"));
                 if (t == null) return Hata("talep_bulunamadi", "Talep bulunamadı");
-                if (S(g, "metin").Trim().Length == 0) return Hata("zorunlu_alan", "Metin gerekli");
+                if (Metin(govde, "metin").Trim().Length == 0) return Hata("zorunlu_alan", "Metin gerekli");
                 t.Guncelleme = DateTime.UtcNow;
                 t.Durum = 0;                              // awaiting support again
-                t.Mesajlar.Add((true, Gonderen(h), S(g, "metin"), t.Guncelleme));
+                t.Mesajlar.Add((true, Gonderen(hesap), Metin(govde, "metin"), t.Guncelleme));
                 return Tamam([]);
             }
         }
         return null;
     }
 
-    private JsonObject Kayit(JsonObject g)
+    private JsonObject Kayit(JsonObject govde)
     {
-        var eposta = S(g, "eposta").Trim().ToLowerInvariant();
-        if (eposta.Length == 0 || S(g, "dogrulayici").Length == 0) return Hata("zorunlu_alan", "E-posta ve parola gerekli");
+        var eposta = Metin(govde, "eposta").Trim().ToLowerInvariant();
+        if (eposta.Length == 0 || Metin(govde, "dogrulayici").Length == 0) return Hata("zorunlu_alan", "E-posta ve parola gerekli");
         if (_hesaplar.Any(h => h.Eposta == eposta)) return Hata("eposta_kayitli", "Bu e-posta kayıtlı");
-        var hesap = new Hesap { Eposta = eposta, Dogrulayici = S(g, "dogrulayici"), Ad = S(g, "ad"),
+        var hesap = new Hesap { Eposta = eposta, Dogrulayici = Metin(govde, "dogrulayici"), Ad = Metin(govde, "ad"),
                                 MusteriKodu = RandomNumberGenerator.GetInt32(100000, 1000000).ToString() };
         _hesaplar.Add(hesap);
-        return Tamam(Ozet(YeniCihaz(hesap, S(g, "donanimKimligi"), S(g, "cihazAdi"), S(g, "platform"))));
+        return Tamam(Ozet(YeniCihaz(hesap, Metin(govde, "donanimKimligi"), Metin(govde, "cihazAdi"), Metin(govde, "platform"))));
     }
 
-    private JsonObject Giris(JsonObject g)
+    private JsonObject Giris(JsonObject govde)
     {
-        var hesap = _hesaplar.FirstOrDefault(h => h.Eposta == S(g, "eposta").Trim().ToLowerInvariant());
+        var hesap = _hesaplar.FirstOrDefault(h => h.Eposta == Metin(govde, "eposta").Trim().ToLowerInvariant());
         // The verifier is compared as stored at sign-up; the password itself never arrives.
         if (hesap == null || !CryptographicOperations.FixedTimeEquals(
-                Encoding.UTF8.GetBytes(hesap.Dogrulayici), Encoding.UTF8.GetBytes(S(g, "dogrulayici"))))
+                Encoding.UTF8.GetBytes(hesap.Dogrulayici), Encoding.UTF8.GetBytes(Metin(govde, "dogrulayici"))))
             return Hata("giris_hatali", "E-posta ya da parola hatalı");
-        if (Sayi(hesap) >= CihazSiniri) return Hata("cihaz_siniri", "Cihaz sınırı doldu");
-        return Tamam(Ozet(YeniCihaz(hesap, S(g, "donanimKimligi"), S(g, "cihazAdi"), S(g, "platform"))));
+        if (CihazSayisi(hesap) >= CihazSiniri) return Hata("cihaz_siniri", "Cihaz sınırı doldu");
+        return Tamam(Ozet(YeniCihaz(hesap, Metin(govde, "donanimKimligi"), Metin(govde, "cihazAdi"), Metin(govde, "platform"))));
     }
 
-    private JsonObject EslestirmeBaslat(JsonObject g)
+    private JsonObject EslestirmeBaslat(JsonObject govde)
     {
-        var kod = S(g, "kodOzeti");
-        if (kod.Length == 0 || S(g, "donanimKimligi").Length == 0) return Hata("zorunlu_alan", "Kod gerekli");
-        _kodlar[kod] = new Eslestirme { DonanimKimligi = S(g, "donanimKimligi"), CihazAdi = S(g, "cihazAdi"),
-                                        Platform = S(g, "platform"), Bitis = DateTime.UtcNow + KodSuresi };
+        var kod = Metin(govde, "kodOzeti");
+        if (kod.Length == 0 || Metin(govde, "donanimKimligi").Length == 0) return Hata("zorunlu_alan", "Kod gerekli");
+        _kodlar[kod] = new Eslestirme { DonanimKimligi = Metin(govde, "donanimKimligi"), CihazAdi = Metin(govde, "cihazAdi"),
+                                        Platform = Metin(govde, "platform"), Bitis = DateTime.UtcNow + KodSuresi };
         return Tamam([]);
     }
 
-    private JsonObject EslestirmeDurum(JsonObject g)
+    private JsonObject EslestirmeDurum(JsonObject govde)
     {
         // Only the device that started the code learns its result.
-        if (!_kodlar.TryGetValue(S(g, "kodOzeti"), out var e) || e.DonanimKimligi != S(g, "donanimKimligi"))
+        if (!_kodlar.TryGetValue(Metin(govde, "kodOzeti"), out var e) || e.DonanimKimligi != Metin(govde, "donanimKimligi"))
             return Tamam(new JsonObject { ["tamam"] = false, ["gecersiz"] = true, ["neden"] = "bulunamadi" });
         if (e.Hesap == null)
         {
             if (DateTime.UtcNow < e.Bitis) return Tamam(new JsonObject { ["tamam"] = false, ["gecersiz"] = false });
-            _kodlar.Remove(S(g, "kodOzeti"));
+            _kodlar.Remove(Metin(govde, "kodOzeti"));
             return Tamam(new JsonObject { ["tamam"] = false, ["gecersiz"] = true, ["neden"] = "suresi_doldu" });
         }
         // A completed code is handed out once, with the new device's token.
-        _kodlar.Remove(S(g, "kodOzeti"));
+        _kodlar.Remove(Metin(govde, "kodOzeti"));
         var cihaz = YeniCihaz(e.Hesap, e.DonanimKimligi, e.CihazAdi, e.Platform);
         return Tamam(new JsonObject { ["tamam"] = true, ["sifreliAnahtar"] = e.SifreliAnahtar,
                                       ["eposta"] = e.Hesap.Eposta, ["cihazToken"] = cihaz.Token });
     }
 
-    private JsonObject EslestirmeTamamla(Hesap h, JsonObject g)
+    private JsonObject EslestirmeTamamla(Hesap h, JsonObject govde)
     {
-        if (!_kodlar.TryGetValue(S(g, "kodOzeti"), out var e) || e.Hesap != null || DateTime.UtcNow >= e.Bitis)
+        if (!_kodlar.TryGetValue(Metin(govde, "kodOzeti"), out var e) || e.Hesap != null || DateTime.UtcNow >= e.Bitis)
             return Hata("eslestirme_kod_gecersiz", "Kod geçersiz ya da süresi dolmuş");
         // The wrapped key must be the one the account's package is under.
-        if (h.AnahtarOzeti.Length > 0 && S(g, "anahtarOzeti") != h.AnahtarOzeti)
+        if (h.AnahtarOzeti.Length > 0 && Metin(govde, "anahtarOzeti") != h.AnahtarOzeti)
             return Hata("anahtar_uyusmuyor", "Bu cihazın anahtarı hesabınkiyle uyuşmuyor");
-        if (Sayi(h) >= CihazSiniri) return Hata("cihaz_siniri", "Cihaz sınırı doldu");
-        if (h.AnahtarOzeti.Length == 0) h.AnahtarOzeti = S(g, "anahtarOzeti");
+        if (CihazSayisi(h) >= CihazSiniri) return Hata("cihaz_siniri", "Cihaz sınırı doldu");
+        if (h.AnahtarOzeti.Length == 0) h.AnahtarOzeti = Metin(govde, "anahtarOzeti");
         e.Hesap = h;
-        e.SifreliAnahtar = S(g, "sifreliAnahtar");
+        e.SifreliAnahtar = Metin(govde, "sifreliAnahtar");
         return Tamam(new JsonObject { ["cihazAdi"] = e.CihazAdi });
     }
 
@@ -252,7 +252,7 @@ public sealed class MerkezSunucusu : Sunucu
         return c;
     }
 
-    private int Sayi(Hesap h) => _cihazlar.Count(c => c.Hesap == h);
+    private int CihazSayisi(Hesap h) => _cihazlar.Count(c => c.Hesap == h);
 
     private static string Gonderen(Hesap h) => h.Ad.Length > 0 ? h.Ad : h.Eposta;
 
@@ -270,14 +270,14 @@ public sealed class MerkezSunucusu : Sunucu
             ["hesap"] = new JsonObject
             {
                 ["eposta"] = h.Eposta, ["ad"] = h.Ad, ["musteriKodu"] = h.MusteriKodu, ["durum"] = 1,
-                ["cihazSiniri"] = CihazSiniri, ["cihazSayisi"] = Sayi(h),
+                ["cihazSiniri"] = CihazSiniri, ["cihazSayisi"] = CihazSayisi(h),
                 ["emanetVar"] = h.Emanet != null, ["anahtarOzeti"] = h.AnahtarOzeti,
             },
             ["cihazlar"] = cihazlar,
         };
     }
 
-    private static string Ozet(string anahtarB64)
+    private static string AnahtarOzeti(string anahtarB64)
     {
         try { return Convert.ToBase64String(SHA256.HashData(Convert.FromBase64String(anahtarB64))); }
         catch (FormatException) { return ""; }
@@ -285,6 +285,6 @@ public sealed class MerkezSunucusu : Sunucu
 
     private static JsonObject Tamam(JsonObject veri) => new() { ["ok"] = true, ["kod"] = "", ["mesaj"] = "", ["veri"] = veri };
     private static JsonObject Hata(string kod, string mesaj) => new() { ["ok"] = false, ["kod"] = kod, ["mesaj"] = mesaj };
-    private static string S(JsonObject o, string ad) => o[ad] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
-    private static long N(JsonObject o, string ad) => o[ad] is JsonValue v && v.TryGetValue<long>(out var n) ? n : 0;
+    private static string Metin(JsonObject o, string ad) => o[ad] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
+    private static long Sayi(JsonObject o, string ad) => o[ad] is JsonValue v && v.TryGetValue<long>(out var n) ? n : 0;
 }

@@ -35,7 +35,7 @@ public sealed partial class PanelSunucusu : Sunucu
         {
             // The playlist download answers wrong credentials with 401, as panels do.
             if (!kimlikDogru) await YazAsync(baglam.Response, 401, "", "text/plain");
-            else await YazAsync(baglam.Response, 200, Oynatmalistesi(istek.QueryString["output"]), "audio/x-mpegurl; charset=utf-8");
+            else await YazAsync(baglam.Response, 200, OynatmaListesi(istek.QueryString["output"]), "audio/x-mpegurl; charset=utf-8");
             return;
         }
         // The API answers wrong credentials with 200 and auth 0, for every action.
@@ -44,21 +44,21 @@ public sealed partial class PanelSunucusu : Sunucu
     }
 
     /// <summary>player_api.php's answer to one action; no action is the login (user_info, server_info).</summary>
-    private object Eylem(System.Collections.Specialized.NameValueCollection s)
+    private object Eylem(System.Collections.Specialized.NameValueCollection sorgu)
     {
-        var k = Katalog;
-        var kategori = s["category_id"];
+        var katalog = Katalog;
+        var kategori = sorgu["category_id"];
         bool Uyar(string kimlik) => string.IsNullOrEmpty(kategori) || kimlik == kategori;
-        switch (s["action"])
+        switch (sorgu["action"])
         {
             case null or "":
                 return new
                 {
                     user_info = new
                     {
-                        username = k.Kullanici, password = k.Parola, message = "", auth = 1, status = k.Durum,
-                        exp_date = k.Bitis > 0 ? k.Bitis.ToString() : null, is_trial = "0", active_cons = "0",
-                        max_connections = k.BaglantiSiniri.ToString(), allowed_output_formats = new[] { "m3u8", "ts" },
+                        username = katalog.Kullanici, password = katalog.Parola, message = "", auth = 1, status = katalog.Durum,
+                        exp_date = katalog.Bitis > 0 ? katalog.Bitis.ToString() : null, is_trial = "0", active_cons = "0",
+                        max_connections = katalog.BaglantiSiniri.ToString(), allowed_output_formats = new[] { "m3u8", "ts" },
                     },
                     server_info = new
                     {
@@ -70,27 +70,27 @@ public sealed partial class PanelSunucusu : Sunucu
             case "get_vod_categories": return Kategoriler(PanelKatalogu.Tur.Film);
             case "get_series_categories": return Kategoriler(PanelKatalogu.Tur.Dizi);
             case "get_live_streams":
-                return k.Kanallar.Where(x => Uyar(x.KategoriKimlik)).Select((x, i) => new
+                return katalog.Kanallar.Where(x => Uyar(x.KategoriKimlik)).Select((x, i) => new
                 {
                     num = i + 1, name = x.Ad, stream_type = "live", stream_id = x.Kimlik, stream_icon = x.Gorsel,
                     epg_channel_id = (string?)null, category_id = x.KategoriKimlik, tv_archive = 0, direct_source = x.DogrudanKaynak,
                 }).ToList();
             case "get_vod_streams":
-                return k.Filmler.Where(x => Uyar(x.KategoriKimlik)).Select((x, i) => new
+                return katalog.Filmler.Where(x => Uyar(x.KategoriKimlik)).Select((x, i) => new
                 {
                     num = i + 1, name = x.Ad, stream_type = "movie", stream_id = x.Kimlik, stream_icon = x.Gorsel,
                     rating = x.Puan, year = x.Yil, plot = x.Konu, genre = x.TurAdi, cast = x.Oyuncular, director = x.Yonetmen,
                     category_id = x.KategoriKimlik, container_extension = x.Uzanti, direct_source = x.DogrudanKaynak,
                 }).ToList();
             case "get_series":
-                return k.Diziler.Where(x => Uyar(x.KategoriKimlik)).Select((x, i) => new
+                return katalog.Diziler.Where(x => Uyar(x.KategoriKimlik)).Select((x, i) => new
                 {
                     num = i + 1, name = x.Ad, series_id = x.Kimlik, cover = x.Gorsel, plot = x.Konu, genre = x.TurAdi,
                     releaseDate = x.Yil.Length > 0 ? x.Yil + "-01-01" : "", rating = x.Puan, backdrop_path = Array.Empty<string>(),
                     episode_run_time = x.Bolumler.Count > 0 ? (x.Bolumler[0].Saniye / 60).ToString() : "", category_id = x.KategoriKimlik,
                 }).ToList();
             case "get_series_info":
-                var dizi = k.Diziler.FirstOrDefault(x => x.Kimlik.ToString() == s["series_id"]);
+                var dizi = katalog.Diziler.FirstOrDefault(x => x.Kimlik.ToString() == sorgu["series_id"]);
                 // An unknown series gets empty parts, as panels answer.
                 if (dizi == null) return new { seasons = Array.Empty<object>(), info = Array.Empty<object>(), episodes = Array.Empty<object>() };
                 var sezonlar = dizi.Bolumler.GroupBy(b => b.Sezon).ToList();
@@ -113,18 +113,18 @@ public sealed partial class PanelSunucusu : Sunucu
         .Select(x => (object)new { category_id = x.Kimlik, category_name = x.Ad, parent_id = 0 }).ToList();
 
     /// <summary>get.php's m3u_plus list: channels, films and episodes, addressed as the panel serves them.</summary>
-    private string Oynatmalistesi(string? cikis)
+    private string OynatmaListesi(string? cikis)
     {
-        var k = Katalog;
-        var kimlik = $"{Uri.EscapeDataString(k.Kullanici)}/{Uri.EscapeDataString(k.Parola)}";
+        var katalog = Katalog;
+        var kimlik = $"{Uri.EscapeDataString(katalog.Kullanici)}/{Uri.EscapeDataString(katalog.Parola)}";
         var canliUzanti = cikis is "m3u8" or "hls" ? "m3u8" : "ts";
-        string Grup(string kategori) => k.Kategoriler.FirstOrDefault(x => x.Kimlik == kategori)?.Ad ?? "";
+        string Grup(string kategori) => katalog.Kategoriler.FirstOrDefault(x => x.Kimlik == kategori)?.Ad ?? "";
         var m = new StringBuilder("#EXTM3U\n");
         void Satir(string ad, string gorsel, string grup, string adres) =>
             m.Append($"#EXTINF:-1 tvg-id=\"\" tvg-name=\"{ad}\" tvg-logo=\"{gorsel}\" group-title=\"{grup}\",{ad}\n{Kok}/{adres}\n");
-        foreach (var x in k.Kanallar) Satir(x.Ad, x.Gorsel, Grup(x.KategoriKimlik), $"live/{kimlik}/{x.Kimlik}.{canliUzanti}");
-        foreach (var x in k.Filmler) Satir(x.Ad, x.Gorsel, Grup(x.KategoriKimlik), $"movie/{kimlik}/{x.Kimlik}.{x.Uzanti}");
-        foreach (var d in k.Diziler)
+        foreach (var x in katalog.Kanallar) Satir(x.Ad, x.Gorsel, Grup(x.KategoriKimlik), $"live/{kimlik}/{x.Kimlik}.{canliUzanti}");
+        foreach (var x in katalog.Filmler) Satir(x.Ad, x.Gorsel, Grup(x.KategoriKimlik), $"movie/{kimlik}/{x.Kimlik}.{x.Uzanti}");
+        foreach (var d in katalog.Diziler)
             foreach (var b in d.Bolumler)
                 Satir($"{d.Ad} S{b.Sezon:00} E{b.No:00}", d.Gorsel, Grup(d.KategoriKimlik), $"series/{kimlik}/{b.Kimlik}.{b.Uzanti}");
         return m.ToString();

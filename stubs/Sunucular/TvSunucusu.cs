@@ -19,7 +19,7 @@ public sealed class TvSunucusu : Sunucu
     private readonly UdpClient _kesif;
     private readonly string _ad;
     private readonly object _kilit = new();
-    private int _sorular;
+    private int _soruSayisi;
 
     private JsonObject? _oge;        // the /oynat body of the playing item
     private int _konum;              // position at _an
@@ -39,7 +39,7 @@ public sealed class TvSunucusu : Sunucu
     }
 
     /// <summary>Discovery questions answered so far.</summary>
-    public int Sorular => Volatile.Read(ref _sorular);
+    public int SoruSayisi => Volatile.Read(ref _soruSayisi);
 
     public static void Calistir(int kapi) => Calistir(new TvSunucusu("Stand-in TV", kapi > 0 ? kapi : 8787), "tv");
 
@@ -58,7 +58,7 @@ public sealed class TvSunucusu : Sunucu
             catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { continue; }
             catch { return; }
             if (!gelen.Buffer.AsSpan().SequenceEqual(Soru)) continue;
-            Interlocked.Increment(ref _sorular);
+            Interlocked.Increment(ref _soruSayisi);
             try { await _kesif.SendAsync(Cevap, gelen.RemoteEndPoint); } catch { }
         }
     }

@@ -14,7 +14,7 @@ public abstract class MerkezTesti : IDisposable
 {
     protected const string Parola = "gizli-parola";
     protected readonly MerkezSunucusu Merkez = new();
-    private readonly string _tani = Ayarlar.Metin("tani_kapali");
+    private readonly string _taniKapali = Ayarlar.Metin("tani_kapali");
 
     protected MerkezTesti()
     {
@@ -28,7 +28,7 @@ public abstract class MerkezTesti : IDisposable
         HesapServisi.YereliTemizle();
         File.Delete(Path.Combine(Gunluk.Klasor, "kaynaklar.json"));
         TestOrtami.YerelAdresler();
-        if (_tani.Length == 0) Ayarlar.Sil("tani_kapali"); else Ayarlar.MetinYaz("tani_kapali", _tani);
+        if (_taniKapali.Length == 0) Ayarlar.Sil("tani_kapali"); else Ayarlar.MetinYaz("tani_kapali", _taniKapali);
         Merkez.Dispose();
     }
 

@@ -80,10 +80,10 @@ public sealed class KayitTestleri : IDisposable
         await LisansKarari();
         var ilerleme = new List<(string, long)>();
         var durumlar = new List<(string, KayitDurumu)>();
-        Action<string, long, int> i = (k, b, _) => { lock (ilerleme) ilerleme.Add((k, b)); };
-        Action<string, KayitDurumu> d = (k, s) => { lock (durumlar) durumlar.Add((k, s)); };
-        KayitMotoru.Ilerleme += i;
-        KayitMotoru.DurumDegisti += d;
+        Action<string, long, int> ilerledi = (k, b, _) => { lock (ilerleme) ilerleme.Add((k, b)); };
+        Action<string, KayitDurumu> durumDegisti = (k, s) => { lock (durumlar) durumlar.Add((k, s)); };
+        KayitMotoru.Ilerleme += ilerledi;
+        KayitMotoru.DurumDegisti += durumDegisti;
         try
         {
             var (kimlik, hata) = KayitMotoru.Baslat(Istek("/live/u/p/101.ts"));
@@ -110,8 +110,8 @@ public sealed class KayitTestleri : IDisposable
         }
         finally
         {
-            KayitMotoru.Ilerleme -= i;
-            KayitMotoru.DurumDegisti -= d;
+            KayitMotoru.Ilerleme -= ilerledi;
+            KayitMotoru.DurumDegisti -= durumDegisti;
         }
     }
 

@@ -26,9 +26,9 @@ public class YayinTestleri
         // sent just before Dispose may still be on its way: the count is taken once it has landed.
         bulucu.Dispose();
         await Task.Delay(300);
-        var sorular = tv.Sorular;
+        var soruSayisi = tv.SoruSayisi;
         await Task.Delay(1200);
-        Assert.Equal(sorular, tv.Sorular);
+        Assert.Equal(soruSayisi, tv.SoruSayisi);
     }
 
     [Fact]
